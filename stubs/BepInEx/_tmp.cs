@@ -1,0 +1,1 @@
+namespace BepInEx { public class Placeholder {} }
