@@ -213,7 +213,7 @@ namespace MiraVia.Abilities.SelfStab
 
             BloodFx.Ring(pos, 0.5f, 9f, new Color(1f, 0.15f, 0.25f, 0.9f), layer, 31, 0.3f);
             BloodFx.Flash(pos, 2.5f, layer, 30, 0.6f);
-            BloodFx.Burst(pos, 10, 7f, 0.22f, layer);
+            BloodFx.Burst(pos, 10, 7f, 0.22f, layer, 31);
             BloodSounds.Play(BloodSounds.Kind.Whoosh, 0.9f, 1.25f);
             BloodSounds.Play(BloodSounds.Kind.Heartbeat, 0.7f, 1.3f);
         }
@@ -236,7 +236,7 @@ namespace MiraVia.Abilities.SelfStab
                 // edge.
                 float angle = i / (float)rays * Mathf.PI * 2f;
                 var dir = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle));
-                BloodFx.Ember(pos + (Vector3)(dir * radius), dir * VisualRandom.Range(2f, 5f), layer);
+                BloodFx.Ember(pos + (Vector3)(dir * radius), dir * VisualRandom.Range(2f, 5f), layer, 31);
             }
 
             BloodSounds.Play(BloodSounds.Kind.Whoosh, 0.7f, 0.8f);

@@ -73,7 +73,7 @@ namespace MiraVia.Abilities.SelfStab
             if (slot == null) return;
 
             // Roll phase blocks input and freezes cooldown timers for the length of this update.
-            if (slot.Phase == SelfStabManager.Phase.Roll)
+            if (slot.Phase == SelfStabManager.Phase.Stab)
             {
                 // Yuvarlanma sırasında oyuncu girdisi bastırılır.
                 if (!__instance.suppressInput)

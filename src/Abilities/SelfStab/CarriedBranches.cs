@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace MiraVia.Abilities.SelfStab
+{
+    /// <summary>
+    /// The extra preview objects (thorns, gashes) added to a held spike, destroyed with the hold.
+    /// </summary>
+    internal sealed class CarriedBranches
+    {
+        public readonly List<GameObject> Dummies = new List<GameObject>();
+    }
+}

@@ -1,1 +1,0 @@
-namespace BepInEx { public class Placeholder {} }

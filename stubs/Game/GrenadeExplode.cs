@@ -1,0 +1,21 @@
+// Stand-in for the game's GrenadeExplode (the game can't be had here): only what the plug-in calls.
+using BoplFixedMath;
+using UnityEngine;
+
+public partial class GrenadeExplode : MonoBehaviour
+{
+    public Explosion explosion;
+    public bool detonated;
+
+    /// <summary>Spawns the explosion where the grenade is, at the grenade's collider scale, and removes the grenade.</summary>
+    public void Detonate()
+    {
+        if (detonated) return;
+        detonated = true;
+        var item = GetComponent<Item>();
+        var col = GetComponent<IPhysicsCollider>();
+        var ft = GetComponent<FixTransform>();
+        Explosion.Spawn(explosion, ft != null ? ft.position : (Vec2)transform.position, col != null ? col.Scale : Fix.One, item != null ? item.OwnerId : -1);
+        Updater.DestroyFix(gameObject);
+    }
+}
