@@ -16,7 +16,7 @@ namespace Example
         public PlayerCollision Collision;
     }
 
-    public static class GameHost
+    public static partial class GameHost
     {
         public const string InvisibilityName = "Invisibility";
         public static MiraVia.Plugin Plugin { get; private set; }
@@ -149,6 +149,15 @@ namespace Example
                 Updater.TickSimulation(GameTime.FixedTimeStep);
                 EngineLoop.Frame((float)GameTime.FixedTimeStep);
             }
+        }
+
+        /// <summary>As a player does: casts the self-stab in the slot and holds the button through the stab, so
+        /// the player turns berserk.</summary>
+        public static void GoBerserk(HostPlayer p, int slot = 0)
+        {
+            p.Player.Inputs.abilityButton_IS_DOWN[slot] = true;
+            Step(Frames(MiraVia.Abilities.SelfStab.SelfStabTuning.StabTime) + 1);
+            p.Player.Inputs.abilityButton_IS_DOWN[slot] = false;
         }
 
         /// <summary>Frames that make up the given seconds of game time.</summary>
