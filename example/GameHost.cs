@@ -203,6 +203,8 @@ namespace Example
                 go.AddComponent<Invisibility>();
                 ability.isInvisibilty = true;
                 ability.AudioOnCast = "invisibility";
+                ability.EffectOnEnter = new GameObject("InvisibilitySmoke");
+                ability.EffectOnEnter.transform.SetParent(prefabRoot.transform, false);
             }
             return go;
         }

@@ -6,7 +6,7 @@ using UnityEngine.UI;
 /// <summary>
 /// The ability-select grid. Awake builds one AbilityGridEntry (a child with a RectTransform and an Image) per
 /// entry of abilityIcons (set by the host; else SteamManager.instance.abilityIcons), laid out row-major in
-/// `columns` columns, and a selection circle if none is set; Init lays out the selection.
+/// `columns` columns, and a selection circle if none is set; Init marks the selection.
 /// </summary>
 public partial class AbilityGrid : MonoBehaviour
 {
@@ -49,6 +49,7 @@ public partial class AbilityGrid : MonoBehaviour
         int cols = Mathf.Max(1, columns);
         rows = (grid.Length + cols - 1) / cols;
         if (rect.rect.width > 0f) entrySize = rect.rect.width / cols;
+        for (int i = 0; i < grid.Length; i++) grid[i].rectTrans.anchoredPosition = new Vector2((i % cols) * entrySize, -(i / cols) * entrySize);
         if (selectionCircle == null)
         {
             var go = new GameObject("SelectionCircle");
@@ -58,14 +59,12 @@ public partial class AbilityGrid : MonoBehaviour
         Init();
     }
 
-    /// <summary>Places the entries row-major and marks the selected one.</summary>
+    /// <summary>Marks the selected entry (its scale) and puts the selection circle on it.</summary>
     public void Init()
     {
-        int cols = Mathf.Max(1, columns);
         for (int i = 0; i < grid.Length; i++)
         {
             var rt = grid[i].rectTrans;
-            rt.anchoredPosition = new Vector2((i % cols) * entrySize, -(i / cols) * entrySize);
             float s = i == SelectedIcon ? selectedScale : nonSelectedScale;
             rt.localScale = new Vector3(s, s, 1f);
         }
