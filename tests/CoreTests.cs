@@ -27,7 +27,8 @@ public class CoreTests
     private static InstantAbility Stab(HostPlayer p) => (InstantAbility)p.Slime.abilities[0];
     private static void Hold(HostPlayer p, bool down) => p.Player.Inputs.abilityButton_IS_DOWN[0] = down;
     private static readonly Color Blue = new Color(0f, 0f, 1f);
-    private static void Near(Color a, Color b) => Assert.True(Mathf.Abs(a.r - b.r) + Mathf.Abs(a.g - b.g) + Mathf.Abs(a.b - b.b) + Mathf.Abs(a.a - b.a) < 0.02f, a + " vs " + b);
+    private static void Near(Color a, Color b)
+        => Assert.True(Mathf.Abs(a.r - b.r) + Mathf.Abs(a.g - b.g) + Mathf.Abs(a.b - b.b) + Mathf.Abs(a.a - b.a) < 0.02f, a + " vs " + b);
     private static int Count(NamedSpriteList list, string name) => list.sprites.FindAll(s => s.name == name).Count;
 
     [Fact]
@@ -40,10 +41,9 @@ public class CoreTests
         EngineLoop.LoadScene("Menu");
         Assert.Equal(1, Count(loaded, Seppuku));                         // sceneLoaded
         var forGrid = GameHost.LateList("GridAbilities");
-        GameHost.BuildGrid();
+        AbilityGrid grid = GameHost.BuildGrid();
         Assert.Equal(1, Count(forGrid, Seppuku));                        // AbilityGrid.Awake, before the grid reads
-        Assert.Contains(GameHost.Abilities.sprites[GameHost.Abilities.IndexOf(Seppuku)],
-            Array.ConvertAll(UnityEngine.Object.FindObjectOfType<AbilityGrid>().grid, e => e.ability));
+        Assert.Contains(grid.grid, e => e.ability.name == Seppuku);
     }
 
     [Fact]
@@ -92,7 +92,7 @@ public class CoreTests
             Sprite icon = IconLoader.LoadOrPlaceholder("a.png", Blue, template);
             Assert.Equal(2, icon.texture.width);
             Near(new Color(1f, 0f, 0f), icon.texture.GetPixel(0, 0));
-            Assert.Equal(template.rect.width / template.pixelsPerUnit, icon.rect.width / icon.pixelsPerUnit, 3);   // the template's world size
+            Assert.Equal(template.rect.width / template.pixelsPerUnit, icon.rect.width / icon.pixelsPerUnit, 3);  // same world size
             foreach (string file in new[] { "bad.png", "missing.png", "" })
             {
                 Sprite p = IconLoader.LoadOrPlaceholder(file, Blue, template);
@@ -139,6 +139,7 @@ public class CoreTests
     {
         GameHost.LoadPlugin();
         GameHost.Boot(fillerAbilities: 52);                              // 55 entries: 11 rows of 5
+        EngineLoop.LoadScene("Menu");
         AbilityGrid grid = GameHost.BuildGrid();
         GameHost.Step(1);
         Assert.Equal("0..9 (10)", Shown(grid));
@@ -175,6 +176,7 @@ public class CoreTests
     {
         GameHost.LoadPlugin();
         GameHost.Boot(fillerAbilities: 46);                              // 49 entries: 10 rows
+        EngineLoop.LoadScene("Menu");
         AbilityGrid grid = GameHost.BuildGrid();
         Mouse.current = new Mouse();
         Mouse.current.scroll.Value = new Vector2(0f, -1f);
@@ -184,5 +186,265 @@ public class CoreTests
         for (int i = 0; i < grid.transform.childCount; i++)
             Assert.NotEqual("MitarelMod_GridScrollbar", grid.transform.GetChild(i).name);
         Mouse.current = null;
+    }
+
+    [Fact]
+    public void CastingStartsTheStabAndASecondCastOrACastAfterUseIsRefused()
+    {
+        HostPlayer p = Level();
+        InstantAbility stab = Stab(p);
+        Assert.True(stab.IsCastable(p.Player));
+        Hold(p, true);
+        GameHost.Step(1);
+        Assert.True(SelfStabManager.IsStabbing(p.Player.Id));
+        Assert.Single(UnityEngine.Object.FindObjectsOfType<BerserkLook>());
+        Assert.False(stab.IsCastable(p.Player));                        // a second cast
+        Assert.True(p.Slime.abilities[1].CanCast(p.Player));             // other abilities and players untouched
+        Assert.True(Stab(p).IsCastable(GameHost.Players[1].Player));
+        GameHost.GoBerserk(p);
+        Assert.True(SelfStabManager.IsUsed(p.Player.Id));
+        Assert.False(stab.IsCastable(p.Player));                        // spent
+        Assert.Single(UnityEngine.Object.FindObjectsOfType<BerserkLook>());
+    }
+
+    [Fact]
+    public void HoldingThroughTheStabTurnsBerserkReleasingEarlyCancelsAndStoppedTimePauses()
+    {
+        HostPlayer p = Level();
+        Fix[] timers = p.Slime.abilityCooldownTimers;
+        Hold(p, true);
+        GameHost.Step(GameHost.Frames(SelfStabTuning.StabTime) / 2);
+        Assert.True(SelfStabManager.IsStabbing(p.Player.Id));
+        Assert.False(p.Slime.suppressInput);                            // input is held back during the update only
+        Hold(p, false);
+        GameHost.Step(1);
+        Assert.False(SelfStabManager.IsStabbing(p.Player.Id));
+        Assert.Equal(SelfStabTuning.Cooldown, Stab(p).GetCooldown());   // the cooldown is given back
+        Assert.False(SelfStabManager.IsUsed(p.Player.Id));
+        GameHost.Step(GameHost.Frames(SelfStabTuning.Cooldown));
+
+        p.Slime.nextAbiltityToChangeOnPickup = 1;
+        Hold(p, true);
+        GameHost.Step(1);
+        timers[1] = Fix.Zero;
+        GameTime.timeStopped = true;
+        GameHost.Step(GameHost.Frames(SelfStabTuning.StabTime));
+        GameTime.timeStopped = false;
+        Assert.True(SelfStabManager.IsStabbing(p.Player.Id));
+        GameHost.Step(GameHost.Frames(SelfStabTuning.StabTime) - 2);
+        Assert.True(SelfStabManager.IsStabbing(p.Player.Id));
+        Assert.Equal(Fix.Zero, timers[1]);                              // Dash, used at the cast, does not cool down
+        GameHost.Step(2);
+        Assert.True(SelfStabManager.IsBerserk(p.Player.Id));
+        Assert.True(SelfStabManager.IsUsed(p.Player.Id));
+        Assert.True(timers[1] >= (Fix)100000);                          // other cooldowns refilled
+        Assert.Equal(0, p.Slime.nextAbiltityToChangeOnPickup);          // the next pickup replaces the spent slot
+        Hold(p, false);
+        GameHost.Step(1);
+        Assert.True(SelfStabManager.IsBerserk(p.Player.Id));            // releasing no longer matters
+    }
+
+    [Fact]
+    public void BerserkMakesThePlayerFasterHigherAndQuickerToCoolDownFadingThenLimping()
+    {
+        HostPlayer p = Level(), other = GameHost.Players[1];
+        GameHost.GoBerserk(p);
+        p.Player.Inputs.joystick = other.Player.Inputs.joystick = new Vec2(Fix.One, Fix.Zero);
+        p.Slime.abilityCooldownTimers[1] = Fix.Zero;
+        GameHost.Step(30);
+        Assert.True(p.Slime.abilityCooldownTimers[1] > (Fix)1.3);       // about 3x faster (1x: 0.5)
+        GameHost.Step(30);
+        Fix early = p.Body.selfImposedVelocity.x;
+        Assert.True(early > (Fix)12 * (Fix)1.35, early.ToString());
+        Assert.Equal((Fix)12, other.Body.selfImposedVelocity.x);        // a player not berserk is untouched
+        Assert.Equal((Fix)12, p.Physics.Speed);                         // restored after every call
+        p.Player.Inputs.joystick = Vec2.zero;
+        p.Player.Inputs.jumpButton_IS_DOWN = true;
+        GameHost.Step(1);
+        Assert.True(p.Body.selfImposedVelocity.y > (Fix)20 * (Fix)1.25);
+        p.Player.Inputs.jumpButton_IS_DOWN = false;
+
+        GameHost.Step(GameHost.Frames(SelfStabTuning.BerserkTime - SelfStabTuning.DyingTime) - 160);
+        p.Player.Inputs.joystick = new Vec2(-Fix.One, Fix.Zero);
+        GameHost.Step(60);
+        Fix late = -p.Body.selfImposedVelocity.x;
+        Assert.True(late > (Fix)12 && late < early, late.ToString());    // fades with the time left
+
+        p.Player.Inputs.joystick = Vec2.zero;
+        GameHost.Step(GameHost.Frames((Fix)1));                         // dying
+        p.Player.Inputs.joystick = new Vec2(-Fix.One, Fix.Zero);
+        Assert.True(SelfStabManager.IsDying(p.Player.Id));
+        Fix slowest = (Fix)100;
+        for (int i = 0; i < 60; i++) { GameHost.Step(1); slowest = Fix.Min(slowest, -p.Body.selfImposedVelocity.x); }
+        Assert.True(slowest < (Fix)6, slowest.ToString());              // limps
+        p.Player.Inputs.joystick = Vec2.zero;
+        p.Player.Inputs.jumpButton_IS_DOWN = true;
+        GameHost.Step(5);
+        Assert.Equal(Fix.Zero, p.Body.selfImposedVelocity.y);          // cannot jump
+        Assert.True(p.Player.Inputs.jumpButton_IS_DOWN);               // the held button is given back
+    }
+
+    [Fact]
+    public void BuffValuesAreRestoredEvenWhenTheMovementThrows()
+    {
+        HostPlayer p = Level();
+        GameHost.GoBerserk(p);
+        UnityEngine.Object.DestroyImmediate(p.Body);
+        p.Physics.body = null;
+        Assert.Throws<NullReferenceException>(() => p.Physics.Move());
+        Assert.Throws<NullReferenceException>(() => p.Physics.Jump());
+        Assert.Equal((Fix)12, p.Physics.Speed);
+        Assert.Equal((Fix)80, p.Physics.accel);
+        Assert.Equal((Fix)20, p.Physics.jumpStrength);
+    }
+
+    [Fact]
+    public void WhenBerserkRunsOutTheRockFormShattersAndThePlayerDiesOnce()
+    {
+        HostPlayer p = Level();
+        BounceBall rock = GameHost.GiveRockForm(p);
+        rock.maxDuration = (Fix)100;
+        GameHost.GoBerserk(p);
+        p.Player.Inputs.abilityButton_IS_DOWN[2] = true;
+        GameHost.Step(1);
+        p.Player.Inputs.abilityButton_IS_DOWN[2] = false;
+        Assert.False(p.Slime.gameObject.activeSelf);                    // the rock has taken the slime's place
+        int shattered = BloodRock.Shattered;
+        GameHost.Step(GameHost.Frames(SelfStabTuning.BerserkTime));
+        Assert.Equal(shattered + 1, BloodRock.Shattered);
+        Assert.False(rock.active);
+        Assert.False(p.Player.IsAlive);
+        Assert.Equal(CauseOfDeath.killByChain, p.Collision.lastCauseOfDeath);
+        Assert.Equal(0, p.Player.playersAndClonesStillAlive);
+        Assert.Empty(SelfStabManager.States);
+
+        // A player killed while berserk is dropped at once and not killed again when the time would run out.
+        p = Level();
+        GameHost.GoBerserk(p);
+        p.Collision.killPlayer(2, false, true, CauseOfDeath.Other);
+        GameHost.Step(1);
+        Assert.Empty(SelfStabManager.States);
+        Assert.Empty(UnityEngine.Object.FindObjectsOfType<BerserkLook>());
+        GameHost.Step(GameHost.Frames(SelfStabTuning.BerserkTime));
+        Assert.Equal(CauseOfDeath.Other, p.Collision.lastCauseOfDeath);
+        Assert.Equal(0, p.Player.playersAndClonesStillAlive);
+    }
+
+    [Fact]
+    public void ASpentAbilityIsNotDroppedNeverComesReadyAndALevelLoadResetsAll()
+    {
+        GameHost.LoadPlugin();
+        GameHost.Boot();
+        GameHost.BuildLevel(new[] { "Dash", Seppuku }, new[] { "Dash", Seppuku });
+        HostPlayer p = GameHost.Players[0], other = GameHost.Players[1];
+        GameHost.GoBerserk(p, 1);
+        GameHost.Step(GameHost.Frames(SelfStabTuning.BerserkTime - (Fix)1));
+        Assert.True(p.Slime.abilityCooldownTimers[1] < Fix.One);        // held back every update
+        Assert.True(p.Slime.abilities[1].GetCooldown() >= (Fix)10000);
+        GameHost.Step(GameHost.Frames((Fix)1) + 1);
+        Assert.False(p.Player.IsAlive);
+        Assert.Empty(p.Slime.droppedAbilities);                         // the spent ability stays on the bar
+        other.Collision.killPlayer(1, false, true, CauseOfDeath.Other);
+        Assert.Single(other.Slime.droppedAbilities);                    // an unused one is dropped as usual
+
+        GameHost.BuildLevel(new[] { "Dash", Seppuku });
+        Assert.False(SelfStabManager.IsUsed(p.Player.Id));
+        Assert.True(GameHost.Players[0].Slime.abilities[1].GetComponent<InstantAbility>().IsCastable(GameHost.Players[0].Player));
+    }
+
+    private static SpriteRenderer Child(Transform t, string name)
+    {
+        for (int i = 0; i < t.childCount; i++) if (t.GetChild(i).name == name) return t.GetChild(i).GetComponent<SpriteRenderer>();
+        return null;
+    }
+
+    [Fact]
+    public void TheLookFollowsThePlayerAndItsTintIsRestoredWhenTheStabIsCancelledOrThePlayerDies()
+    {
+        HostPlayer p = Level();
+        Material mat = GameHost.PlayerMaterial(p);
+        int main = Shader.PropertyToID("_MainColor");
+        Color before = mat.GetColor(main);
+        Transform sprite = p.Slime.spriteRen.transform;
+        Hold(p, true);
+        GameHost.Step(60);
+        Assert.True(Child(sprite, "StabKnife").transform.localScale.x > 0f);   // the knife comes in
+        Assert.Contains(BloodSounds.Clip(BloodSounds.Kind.Draw), AudioSource.AllPlayed);
+        Hold(p, false);
+        GameHost.Step(30);                                                   // cancelled: the knife is drawn back
+        Assert.Null(Child(sprite, "StabKnife"));
+        Assert.Empty(UnityEngine.Object.FindObjectsOfType<BerserkLook>());
+        Assert.Equal(before, mat.GetColor(main));
+
+        GameHost.Step(GameHost.Frames(SelfStabTuning.Cooldown));
+        GameHost.GoBerserk(p);
+        p.Player.Inputs.joystick = new Vec2(Fix.One, Fix.Zero);
+        GameHost.Step(60);
+        BerserkLook look = UnityEngine.Object.FindObjectOfType<BerserkLook>();
+        Assert.NotEqual(before, mat.GetColor(main));                         // tinted
+        Assert.True(Child(sprite, "BerserkEyes").enabled);
+        Assert.True(Child(look.transform, "BerserkAura").color.a > 0f);
+        Assert.True((look.transform.position - (Vector3)(Vector2)p.Body.position).magnitude < 0.01f);
+        AudioSource heart = look.GetComponent<AudioSource>();
+        Assert.True(heart.loop && heart.isPlaying);
+        Assert.Equal("MitarelStabHeart", heart.clip.name);                   // no WAV file: synthesized
+        float pitch = heart.pitch;
+        GameHost.Step(GameHost.Frames(SelfStabTuning.BerserkTime - SelfStabTuning.DyingTime));
+        Assert.True(heart.pitch > pitch);                                    // beats faster as time runs out
+        GameHost.Step(GameHost.Frames(SelfStabTuning.DyingTime));
+        Assert.False(p.Player.IsAlive);
+        Assert.Equal(before, mat.GetColor(main));
+        Assert.Empty(UnityEngine.Object.FindObjectsOfType<BerserkLook>());
+    }
+
+    [Fact]
+    public void SoundsAreReadFromWavFilesInTheSoundsFolderAndOthersAreSynthesized()
+    {
+        GameHost.LoadPlugin();
+        string dir = MiraVia.Plugin.PluginDir, temp = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            MiraVia.Plugin.PluginDir = temp;
+            Directory.CreateDirectory(Path.Combine(temp, "sounds"));
+            File.WriteAllBytes(Path.Combine(temp, "sounds", "kalp_atisi.wav"), Wav(16, 8000));
+            File.WriteAllBytes(Path.Combine(temp, "sounds", "kanama.wav"), Wav(8, 8000));   // only 16-bit is read
+            ReloadSounds();
+            HostPlayer p = Level();
+            GameHost.GoBerserk(p);
+            GameHost.Step(5);
+            AudioSource heart = UnityEngine.Object.FindObjectOfType<BerserkLook>().GetComponent<AudioSource>();
+            Assert.Equal("Mitarel_kalp_atisi.wav", heart.clip.name);
+            Assert.Equal(8000, heart.clip.samples);
+            Assert.Equal("MitarelStabSquelch28", BloodSounds.Clip(BloodSounds.Kind.Bleed).name);
+        }
+        finally { MiraVia.Plugin.PluginDir = dir; Directory.Delete(temp, true); ReloadSounds(); }
+    }
+
+    // The clips are made once per process, with the sound sources; emptied and with the sources gone (as a full
+    // unload would leave them), they are made again from the sounds folder.
+    private static void ReloadSounds()
+    {
+        foreach (string field in new[] { "clips", "basePitch" })
+            ((System.Collections.IDictionary)typeof(BloodSounds).GetField(field, System.Reflection.BindingFlags.NonPublic
+                | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
+        foreach (AudioSource source in UnityEngine.Object.FindObjectsOfType<AudioSource>())
+            if (source.gameObject.name == "MitarelMod_BloodSounds") UnityEngine.Object.DestroyImmediate(source.gameObject);
+    }
+
+    // A one-second mono PCM WAV of a 440 Hz tone.
+    private static byte[] Wav(short bits, int rate)
+    {
+        var ms = new MemoryStream();
+        var w = new BinaryWriter(ms);
+        int bytes = rate * bits / 8;
+        w.Write("RIFF"u8.ToArray()); w.Write(36 + bytes); w.Write("WAVEfmt "u8.ToArray());
+        w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * bits / 8); w.Write((short)(bits / 8)); w.Write(bits);
+        w.Write("data"u8.ToArray()); w.Write(bytes);
+        for (int i = 0; i < rate; i++)
+        {
+            double v = Math.Sin(i * 2 * Math.PI * 440 / rate) * 0.5;
+            if (bits == 16) w.Write((short)(v * 32767)); else w.Write((byte)(128 + v * 127));
+        }
+        return ms.ToArray();
     }
 }

@@ -72,10 +72,10 @@ namespace MiraVia.Abilities.SelfStab
             var slot = SelfStabManager.Find(id);
             if (slot == null) return;
 
-            // Roll phase blocks input and freezes cooldown timers for the length of this update.
+            // Stab phase blocks input and freezes cooldown timers for the length of this update.
             if (slot.Phase == SelfStabManager.Phase.Stab)
             {
-                // Yuvarlanma sırasında oyuncu girdisi bastırılır.
+                // Saplama sırasında oyuncu girdisi bastırılır.
                 if (!__instance.suppressInput)
                 {
                     __instance.suppressInput = true;
