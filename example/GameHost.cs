@@ -130,7 +130,7 @@ namespace Example
             for (int i = 0; i < abilityNames.Length; i++)
             {
                 var entry = Abilities.sprites[Abilities.IndexOf(abilityNames[i])];
-                var ability = Object.Instantiate(entry.associatedGameObject, go.transform).GetComponent<AbilityMonoBehaviour>();
+                var ability = Object.Instantiate(entry.associatedGameObject).GetComponent<AbilityMonoBehaviour>();
                 slime.abilities.Add(ability);
                 slime.abilityCooldownTimers[i] = (Fix)100000;
                 slime.AbilityReadyIndicators[i] = ability.gameObject.AddComponent<AbilityReadyIndicator>();

@@ -13,9 +13,10 @@ public partial class Teleport : MonoBehaviour
     public TeleportIndicator teleportIndicator;
     public TeleportIndicator indicatorPrefab;
 
+    private void Awake() { instantAbility = GetComponent<InstantAbility>(); }
+
     public void CastAbility()
     {
-        if (instantAbility == null) instantAbility = GetComponent<InstantAbility>();
         var info = instantAbility != null ? instantAbility.playerInfo : null;
         var slime = info != null ? info.slimeController : null;
         if (slime == null || slime.IsDestroyed || slime.body == null) return;
@@ -34,7 +35,6 @@ public partial class Teleport : MonoBehaviour
         var target = teleportIndicator.GetComponent<FixTransform>();
         if (target != null) slime.body.position = target.position;
         AudioManager.Get()?.Play("teleport2", 0f, 0.1f);
-        Updater.DestroyFix(teleportIndicator.gameObject);
-        teleportIndicator = null;
+        teleportIndicator.used = true;
     }
 }

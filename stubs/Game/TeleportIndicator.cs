@@ -7,8 +7,12 @@ public partial class TeleportIndicator : MonoBehaviour
 {
     public Fix teleportRadius = Fix.One;
     public Fix scale = Fix.One;
+    /// <summary>Set once the caster has gone there: the indicator goes at the end of the step.</summary>
+    public bool used;
 
     public bool IsDestroyed => this == null;
+
+    public void LateUpdateSim() { if (used) Updater.DestroyFix(gameObject); }
 
     public void SetScale(Fix scale)
     {

@@ -18,5 +18,18 @@ namespace UnityEngine.Events
         {
             foreach (UnityAction a in listeners.ToArray()) a();
         }
+
+        /// <summary>The copy an Instantiate makes: listeners on objects of the copied prefab call their copies.</summary>
+        internal UnityEvent CloneRemapped(System.Func<object, object> remap)
+        {
+            var copy = new UnityEvent();
+            foreach (UnityAction a in listeners)
+            {
+                object target = a.Target is Object ? remap(a.Target) : a.Target;
+                copy.listeners.Add(ReferenceEquals(target, a.Target) ? a
+                    : (UnityAction)System.Delegate.CreateDelegate(typeof(UnityAction), target, a.Method));
+            }
+            return copy;
+        }
     }
 }

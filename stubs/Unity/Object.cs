@@ -219,6 +219,7 @@ namespace UnityEngine
             {
                 case null: return null;
                 case Object o: return map.TryGetValue(o, out Object m) ? m : o;
+                case UnityEngine.Events.UnityEvent e: return e.CloneRemapped(o => Remap(o, map));
                 case Array a:
                 {
                     var copy = (Array)a.Clone();
