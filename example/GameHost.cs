@@ -60,6 +60,7 @@ namespace Example
             Abilities = AbilityList("AbilityIcons", invisibility, fillerAbilities);
             DemoAbilities = AbilityList("AbilityIcons_demo", invisibility, 0);
             var steam = new GameObject("SteamManager");
+            Object.DontDestroyOnLoad(steam); // the game's SteamManager outlives level loads
             steam.SetActive(false);
             steam.AddComponent<SteamManager>().abilityIcons = Abilities;
             steam.SetActive(true);

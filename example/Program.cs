@@ -4,6 +4,8 @@ using BoplFixedMath;
 using Example;
 using MiraVia.Abilities.SelfStab;
 
+// "--freeze-ray": a round with the optional freeze-ray plug-in present, loaded first as the loader would.
+if (args.Length > 0 && args[0] == "--freeze-ray") { GameHost.FreezeRayRound(); return; }
 GameHost.LoadPlugin();
 Console.WriteLine(GameHost.LoadLog.Contains("Patch uygulanamadi") ? "Some patches failed to apply" : "Every patch class applied");
 GameHost.Boot(fillerAbilities: 52);

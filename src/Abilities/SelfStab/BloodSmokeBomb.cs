@@ -1,12 +1,23 @@
 using BoplFixedMath;
+using HarmonyLib;
 using MiraVia.Abilities.FreezeRay;
 using UnityEngine;
 
 namespace MiraVia.Abilities.SelfStab
 {
     /// <summary>Kan temali duman bombasi: kirmizi, parlayan ve kanayan top.</summary>
+    /// <remarks>Put on a berserk player's smoke grenade (Patch_ThrowItem2_BloodGrenade); its detonation bursts in blood.</remarks>
+    [HarmonyPatch(typeof(GrenadeExplode), "Detonate")]
     internal sealed class BloodSmokeBomb : MonoBehaviour
     {
+        private static void Postfix(GrenadeExplode __instance)
+        {
+            BloodSmokeBomb bomb = __instance.GetComponent<BloodSmokeBomb>();
+            if (bomb == null || !bomb.enabled) return;
+            bomb.enabled = false;
+            Burst(__instance.transform.position, (float)bomb.BaseScale);
+        }
+
         public Fix BaseScale = Fix.One;
         private SpriteRenderer ren;
         private SpriteRenderer glow;

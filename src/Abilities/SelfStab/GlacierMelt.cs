@@ -178,7 +178,13 @@ namespace MiraVia.Abilities.SelfStab
         private static System.Reflection.MethodBase TargetMethod() => target;
 
         [HarmonyPriority(Priority.High)]
-        private static bool Prefix(StickyRoundedRectangle platform) => !GlacierMelt.FreezeHit(platform);
+        private static bool Prefix(StickyRoundedRectangle platform)
+        {
+            // A freeze hit sets a space platform glitching; the ray's shooter is not known here, so its blasts have no
+            // owner.
+            Shared.SpaceTrash.FreezeHit(platform, -1);
+            return !GlacierMelt.FreezeHit(platform);
+        }
     }
 
     // Buzulun görselleri: erirken damlar, ışın altında buhar çıkarır;

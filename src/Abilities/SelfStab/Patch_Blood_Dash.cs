@@ -52,6 +52,15 @@ namespace MiraVia.Abilities.SelfStab
         private static void Postfix(Teleport __instance, Saved __state)
         {
             if (!__state.Active) return;
+            // A teleport to an indicator placed before the call is the dash: it starts the dash boost where the
+            // player lands.
+            if (__state.HadIndicator)
+            {
+                int id = abilityRef.Invoke(__instance).GetPlayerId();
+                SelfStabManager.StartDashBoost(id);
+                var landed = PlayerHandler.Get().GetPlayer(id);
+                if (landed != null) BloodDash.Boost((Vector2)landed.Position);
+            }
 
             var ti = indicatorRef.Invoke(__instance);
             if (ti == null || ti.IsDestroyed) return;

@@ -1,11 +1,23 @@
+using HarmonyLib;
 using UnityEngine;
 
 namespace MiraVia.Abilities.SelfStab
 {
     /// <summary>
-    /// Marks an arrow shot by a berserk player as poisoned.
+    /// Marks an arrow shot by a berserk player as poisoned. A poisoned arrow that strikes a player leaves a poison
+    /// cloud there, owned by the arrow's owner, and is poisoned no more.
     /// </summary>
+    [HarmonyPatch(typeof(PlayerCollision), "KillPlayerOnCollision")]
     internal sealed class PoisonArrow : MonoBehaviour
     {
+        private static void Postfix(CollisionInformation collision)
+        {
+            FixTransform ft = collision.colliderPP.fixTrans;
+            PoisonArrow poison = ft != null && !ft.IsDestroyed ? ft.GetComponent<PoisonArrow>() : null;
+            if (poison == null) return;
+            Item item = ft.GetComponent<Item>();
+            SelfStabManager.AddPoisonCloud(ft.position, item != null ? item.OwnerId : -1);
+            Destroy(poison);
+        }
     }
 }
