@@ -56,6 +56,27 @@ namespace Example
             return ability;
         }
 
+        /// <summary>The teleport (an InstantAbility with a Teleport, and an indicator prefab) added to the main list.</summary>
+        public static InstantAbility AddTeleport()
+        {
+            var indicator = new GameObject("TeleportIndicator");
+            indicator.transform.SetParent(prefabRoot.transform, false);
+            indicator.AddComponent<FixTransform>();
+            var prefab = indicator.AddComponent<TeleportIndicator>();
+            return AddAbility<InstantAbility>("Teleport", (go, ability) => go.AddComponent<Teleport>().indicatorPrefab = prefab);
+        }
+
+        /// <summary>As the game wires a spawned teleport: its InstantAbility runs the Teleport's CastAbility on cast.</summary>
+        public static Teleport WireTeleport(HostPlayer p, int slot)
+        {
+            var ability = (InstantAbility)p.Slime.abilities[slot];
+            var teleport = ability.GetComponent<Teleport>();
+            teleport.instantAbility = ability;
+            ability.funcOnEnter = new UnityEngine.Events.UnityEvent();
+            ability.funcOnEnter.AddListener(teleport.CastAbility);
+            return teleport;
+        }
+
         /// <summary>As a player does: presses the slot's button for one frame.</summary>
         public static void Cast(HostPlayer p, int slot)
         {

@@ -10,7 +10,7 @@ namespace MiraVia.Abilities.SelfStab
     [HarmonyPatch(typeof(GrenadeExplode), "Detonate")]
     internal sealed class BloodSmokeBomb : MonoBehaviour
     {
-        private static void Postfix(GrenadeExplode __instance)
+        private static void Prefix(GrenadeExplode __instance)
         {
             BloodSmokeBomb bomb = __instance.GetComponent<BloodSmokeBomb>();
             if (bomb == null || !bomb.enabled) return;

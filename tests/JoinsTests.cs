@@ -1,0 +1,164 @@
+using System.Linq;
+using BoplFixedMath;
+using Example;
+using MiraVia.Abilities.FreezeRay;
+using MiraVia.Abilities.SelfStab;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+/// <summary>The pieces that are started by a join: each one through a berserk player's real cast, and left alone for
+/// a player who is not berserk.</summary>
+public class JoinsTests
+{
+    private static (HostPlayer berserk, HostPlayer calm) Level(string ability)
+    {
+        GameHost.BuildLevel(new[] { SelfStabAbility.AbilityName, ability }, new[] { ability });
+        return (GameHost.Players[0], GameHost.Players[1]);
+    }
+
+    private static void Start(System.Action addAbility)
+    {
+        GameHost.LoadPlugin();
+        GameHost.Boot();
+        addAbility();
+    }
+
+    private static Debris[] Rings() => Object.FindObjectsOfType<Debris>().Where(d => d.GetComponent<SpriteRenderer>().sprite == BloodArt.Ring).ToArray();
+
+    [Fact]
+    public void BerserkRockTakesTheBloodLookAndHopsWhenItBounces()
+    {
+        Start(() => GameHost.AddAbility<BounceBall>("Rock"));
+        var (p, other) = Level("Rock");
+        var rock = GameHost.OwnAbility<BounceBall>(p, 1);
+        var calm = GameHost.OwnAbility<BounceBall>(other, 0);
+        GameHost.GoBerserk(p);
+        GameHost.Cast(p, 1);
+        GameHost.Cast(other, 0);
+        Assert.NotNull(rock.GetComponent<BloodRock>());
+        Assert.Null(calm.GetComponent<BloodRock>());
+
+        // Each hop (a bounce off the ground) leaves its ring at the berserk rock, and nothing else does.
+        int hops = 0;
+        for (int i = 0; i < 60; i++)
+        {
+            var before = Rings();
+            Updater.TickSimulation(GameTime.FixedTimeStep);
+            foreach (var ring in Rings().Except(before))
+            {
+                Assert.True((ring.transform.position - rock.transform.position).magnitude < 0.1f);
+                hops++;
+            }
+            EngineLoop.Frame((float)GameTime.FixedTimeStep);
+        }
+        Assert.True(hops > 0);
+    }
+
+    [Fact]
+    public void BerserkDrillGetsTheBloodClaw()
+    {
+        Start(() => GameHost.AddAbility<Drill>("Drill"));
+        var (p, other) = Level("Drill");
+        var drill = GameHost.OwnAbility<Drill>(p, 1);
+        var calm = GameHost.OwnAbility<Drill>(other, 0);
+        GameHost.GoBerserk(p);
+        GameHost.Cast(p, 1);
+        GameHost.Cast(other, 0);
+        GameHost.Step(1);
+        Assert.Single(drill.GetComponents<BloodDrillLook>());
+        Assert.Contains(drill.GetComponentsInChildren<SpriteRenderer>(), r => r.gameObject.name == "BloodDrillBit");
+        Assert.Null(calm.GetComponent<BloodDrillLook>());
+    }
+
+    [Fact]
+    public void BerserkRollIsInvulnerableWithATrailAndASafetyValidOnlyWhileItRolls()
+    {
+        Start(() => GameHost.AddAbility<Roll>("Roll", (go, roll) => go.AddComponent<PlayerCollision>()));
+        var (p, other) = Level("Roll");
+        var roll = GameHost.OwnAbility<Roll>(p, 1);
+        var calm = GameHost.OwnAbility<Roll>(other, 0);
+        GameHost.GoBerserk(p);
+        GameHost.Cast(p, 1);
+        GameHost.Cast(other, 0);
+
+        Assert.True(roll.GetComponent<RollSafety>().Valid);
+        Assert.NotNull(roll.GetComponent<BloodRollTrail>());
+        Assert.False(roll.playerCollision.killPlayer(other.Player.Id, false, true, CauseOfDeath.Other));
+        Assert.True(p.Player.IsAlive);
+        Assert.Null(calm.GetComponent<RollSafety>());
+        Assert.False(calm.playerCollision.IsInvulnerable);
+
+        // Once the roll is over its safety is no longer valid and its collision can be hurt again.
+        GameHost.Step(GameHost.Frames(roll.duration));
+        Assert.False(roll.gameObject.activeSelf);
+        Assert.False(roll.GetComponent<RollSafety>().Valid);
+        Assert.False(roll.playerCollision.IsInvulnerable);
+    }
+
+    [Fact]
+    public void BerserkPoisonedArrowLeavesAPoisonCloudWhereItStrikes()
+    {
+        Start(() => GameHost.AddAbility<BowTransform>("Bow", (go, bow) => bow.arrowPrefab = GameHost.BodyPrefab("Arrow", "Projectile")));
+        var (p, other) = Level("Bow");
+        GameHost.GoBerserk(p);
+        GameHost.Cast(p, 1);
+        for (int i = 0; i < 30 && SelfStabManager.PoisonCount == 0; i++) GameHost.Step(1);
+
+        var cloud = SelfStabManager.NewestField;
+        Assert.Equal(1, SelfStabManager.PoisonCount);
+        Assert.Equal(p.Player.Id, cloud.OwnerId);
+        Assert.True(Fix.Abs(cloud.Position.x - other.Body.position.x) < Fix.One);
+        Assert.NotNull(cloud.PoisonVisual);
+        // The arrow that struck is poisoned no more; the two that flew past still are.
+        GameHost.Step(1);
+        Assert.Equal(2, Object.FindObjectsOfType<PoisonArrow>().Length);
+    }
+
+    [Fact]
+    public void BerserkTeleportStartsTheDashBoostThatRunsOut()
+    {
+        Start(() => GameHost.AddTeleport());
+        var (p, _) = Level("Teleport");
+        GameHost.WireTeleport(p, 1);
+        GameHost.GoBerserk(p);
+        Fix speed = SelfStabManager.SpeedFactor(p.Player.Id);
+        GameHost.Cast(p, 1);
+        Assert.False(SelfStabManager.HasDashBoost(p.Player.Id));
+
+        p.Slime.abilityCooldownTimers[1] = (Fix)100000;
+        GameHost.Cast(p, 1);
+        Assert.True(SelfStabManager.HasDashBoost(p.Player.Id));
+        Assert.True(SelfStabManager.SpeedFactor(p.Player.Id) > speed);
+        GameHost.Step(GameHost.Frames(SelfStabTuning.DashBoostTime));
+        Assert.False(SelfStabManager.HasDashBoost(p.Player.Id));
+    }
+
+    [Fact]
+    public void BerserkSmokeGrenadeIsABloodSmokeBombThatBurstsOnceWhenItGoesOff()
+    {
+        Start(() => GameHost.AddAbility<ThrowItem2>("Smoke", (go, thrower) =>
+        {
+            thrower.ItemPrefab = GameHost.BodyPrefab("SmokeGrenade", "item");
+            thrower.ItemPrefab.gameObject.AddComponent<GrenadeExplode>();
+            thrower.ItemPrefab.gameObject.AddComponent<SmokeGrenadeExplode2>();
+        }));
+        var (p, other) = Level("Smoke");
+        GameHost.GoBerserk(p);
+        GameHost.Cast(p, 1);
+        GameHost.Cast(other, 0);
+        var smoke = Object.FindObjectsOfType<SmokeGrenadeExplode2>();
+        var bombs = Object.FindObjectsOfType<BloodSmokeBomb>();
+        Assert.Equal(2, smoke.Length);
+        Assert.Single(bombs);
+        Assert.Null(bombs[0].GetComponent<BloodItemMark>());
+
+        int debris = Object.FindObjectsOfType<Debris>().Length;
+        var grenade = bombs[0].GetComponent<GrenadeExplode>();
+        grenade.Detonate();
+        int burst = Object.FindObjectsOfType<Debris>().Length;
+        Assert.True(burst > debris);
+        grenade.Detonate();
+        Assert.Equal(burst, Object.FindObjectsOfType<Debris>().Length);
+    }
+}
