@@ -2,9 +2,10 @@
 using BoplFixedMath;
 
 /// <summary>
-/// The boulder throw: shrinks the platform under the caster (shrinkPlatform), lifts a boulder from it
-/// (SpawnBoulder) and carries it over its head (the slime uses MachoMove meanwhile); letting go of the button
-/// throws it along the aim (Fire; a quick throw if let go within quickThrowTime). Thrown boulders are kept in ringBuffer.
+/// The boulder throw: shrinks the platform under the caster (shrinkPlatform); held past quickThrowTime, it lifts a
+/// boulder from it (SpawnBoulder) and carries it over its head (the slime uses MachoMove meanwhile) until the button
+/// is let go; then Fire throws it along the aim. Let go sooner, Fire throws a boulder straight off the platform (a
+/// quick throw). Thrown boulders are kept in ringBuffer.
 /// </summary>
 public partial class MachoThrow2 : AbilityMonoBehaviour
 {
@@ -16,18 +17,16 @@ public partial class MachoThrow2 : AbilityMonoBehaviour
     public Boulder heldBoulder;
     public RingBufferSimple<Boulder> ringBuffer = new RingBufferSimple<Boulder>(4);
     public Fix holdTime;
-    public bool holding;
+    public bool casting;
     public int boulderCount;
 
     public override void Cast(PlayerInfo info)
     {
         playerInfo = info;
         shrinkPlatform();
-        SpawnBoulder();
+        heldBoulder = null;
         holdTime = Fix.Zero;
-        holding = heldBoulder != null;
-        var phys = info.slimeController != null ? info.slimeController.playerPhysics : null;
-        if (phys != null && holding) phys.isMacho = true;
+        casting = true;
     }
 
     private Vec2 HeldAt() => CasterPosition(playerInfo) + Vec2.up * (Fix)1.5;
@@ -35,31 +34,46 @@ public partial class MachoThrow2 : AbilityMonoBehaviour
     public void SpawnBoulder()
     {
         if (boulderPrefab == null) return;
-        heldBoulder = FixTransform.InstantiateFixed(boulderPrefab, HeldAt());
-        heldBoulder.HierarchyNumber = ++boulderCount;
-        if (heldBoulder.hitbox == null) heldBoulder.hitbox = heldBoulder.GetComponent<DPhysicsBox>();
+        heldBoulder = NewBoulder();
+        var phys = playerInfo.slimeController != null ? playerInfo.slimeController.playerPhysics : null;
+        if (phys != null) phys.isMacho = true;
+    }
+
+    private Boulder NewBoulder()
+    {
+        var boulder = FixTransform.InstantiateFixed(boulderPrefab, HeldAt());
+        boulder.HierarchyNumber = ++boulderCount;
+        if (boulder.hitbox == null) boulder.hitbox = boulder.GetComponent<DPhysicsBox>();
+        return boulder;
     }
 
     public void UpdateSim()
     {
-        if (!holding) return;
-        if (heldBoulder == null || heldBoulder.IsDestroyed) { holding = false; EndMacho(); return; }
+        if (!casting) return;
         holdTime += GameTime.FixedDeltaTime(playerInfo.playerId, Updater.simDeltaTime);
+        if (heldBoulder == null)
+        {
+            if (!ButtonHeld(playerInfo)) Fire(true);
+            else if (holdTime >= quickThrowTime) SpawnBoulder();
+            return;
+        }
+        if (heldBoulder.IsDestroyed) { casting = false; EndMacho(); return; }
         var body = heldBoulder.GetComponent<BoplBody>();
         if (body != null) { body.position = HeldAt(); body.velocity = Vec2.zero; }
-        if (!ButtonHeld(playerInfo)) Fire(holdTime < quickThrowTime);
+        if (!ButtonHeld(playerInfo)) Fire(false);
     }
 
     public void Fire(bool quickThrow)
     {
-        if (heldBoulder == null || heldBoulder.IsDestroyed) return;
-        Vec2 v = Aim(playerInfo) * throwSpeed;
-        if (heldBoulder.hitbox != null) heldBoulder.hitbox.velocity = v;
-        else { var b = heldBoulder.GetComponent<BoplBody>(); if (b != null) b.velocity = v; }
-        ringBuffer.Add(heldBoulder);
-        heldBoulder = null;
-        holding = false;
+        casting = false;
         EndMacho();
+        Boulder boulder = quickThrow && boulderPrefab != null ? NewBoulder() : heldBoulder;
+        heldBoulder = null;
+        if (boulder == null || boulder.IsDestroyed) return;
+        Vec2 v = Aim(playerInfo) * throwSpeed;
+        if (boulder.hitbox != null) boulder.hitbox.velocity = v;
+        else { var b = boulder.GetComponent<BoplBody>(); if (b != null) b.velocity = v; }
+        ringBuffer.Add(boulder);
     }
 
     private void EndMacho()

@@ -3,8 +3,8 @@ using BoplFixedMath;
 
 /// <summary>
 /// The meteor smash: takes the slime's place and charges while the button is held (Vibrate each step, or
-/// Vibrate_fromAirStart when cast in the air) up to maxHoldTime; then Dash sends it down, and on landing a
-/// Shockwave is spawned with groundForce/playerPushForce scaled by the charge.
+/// Vibrate_fromAirStart when cast in the air) up to maxHoldTime or until the button is let go; then Dash slams it
+/// down onto the platform below.
 /// </summary>
 public partial class MeteorSmash : AbilityMonoBehaviour, IAbilityComponent
 {
@@ -12,13 +12,11 @@ public partial class MeteorSmash : AbilityMonoBehaviour, IAbilityComponent
     public Fix maxHoldTime = (Fix)1;
     public Fix playerPushForce = (Fix)20;
     public Fix shakeStr = Fix.One;
-    public Fix dashSpeed = (Fix)40;
     public Shockwave ShockwavePrefab;
     public PlayerInfo playerInfo = new PlayerInfo();
     public Fix timePassed;
     public bool airStart;
     public bool charging;
-    public bool dashing;
     public Fix vibration;
 
     public override void Cast(PlayerInfo info)
@@ -29,34 +27,14 @@ public partial class MeteorSmash : AbilityMonoBehaviour, IAbilityComponent
         TakeOver(info);
         timePassed = Fix.Zero;
         charging = true;
-        dashing = false;
     }
 
     public void UpdateSim()
     {
-        Fix dt = GameTime.FixedDeltaTime(playerInfo.playerId, Updater.simDeltaTime);
-        if (charging)
-        {
-            timePassed += dt;
-            if (airStart) Vibrate_fromAirStart(); else Vibrate();
-            if (!ButtonHeld(playerInfo) || timePassed >= maxHoldTime) { charging = false; Dash(); }
-            return;
-        }
-        if (!dashing) return;
-        Fix step = dashSpeed * dt;
-        RaycastInformation hit = DetPhysics.Get().RaycastToClosestRoundedRect(Ft.position, Vec2.down, step + Fix.Half);
-        if (!hit) { Ft.position = Ft.position + Vec2.down * step; return; }
-        Ft.position = new Vec2(Ft.position.x, hit.nearPos.y + Fix.Half);
-        dashing = false;
-        if (ShockwavePrefab != null)
-        {
-            Fix charge = Fix.Clamp01(timePassed / maxHoldTime);
-            var wave = FixTransform.InstantiateFixed(ShockwavePrefab, hit.nearPos);
-            wave.defaultForce = playerPushForce * (Fix.Half + charge * Fix.Half);
-            wave.platformForce = groundForce * (Fix.Half + charge * Fix.Half);
-            wave.ownerId = playerInfo.playerId;
-        }
-        ExitAbility(default);
+        if (!charging) return;
+        timePassed += GameTime.FixedDeltaTime(playerInfo.playerId, Updater.simDeltaTime);
+        if (airStart) Vibrate_fromAirStart(); else Vibrate();
+        if (!ButtonHeld(playerInfo) || timePassed >= maxHoldTime) { charging = false; Dash(); }
     }
 
     /// <summary>Charging shake (strength grows with the charge).</summary>
@@ -64,11 +42,32 @@ public partial class MeteorSmash : AbilityMonoBehaviour, IAbilityComponent
 
     public void Vibrate_fromAirStart() { vibration = shakeStr * Fix.Clamp01(timePassed / maxHoldTime) * Fix.Half; }
 
-    public void Dash() { dashing = true; }
+    /// <summary>
+    /// The slam: straight down onto the platform below, where a copy of ShockwavePrefab strikes with
+    /// playerPushForce/groundForce scaled by the charge and the slam shakes with shakeStr; then the slime comes back.
+    /// </summary>
+    public void Dash()
+    {
+        RaycastInformation hit = DetPhysics.Get().RaycastToClosestRoundedRect(Ft.position, Vec2.down, (Fix)100);
+        if (hit)
+        {
+            Ft.position = new Vec2(Ft.position.x, hit.nearPos.y + Fix.Half);
+            Fix charge = Fix.Clamp01(timePassed / maxHoldTime);
+            vibration = shakeStr * charge;
+            if (ShockwavePrefab != null)
+            {
+                var wave = FixTransform.InstantiateFixed(ShockwavePrefab, hit.nearPos);
+                wave.defaultForce = playerPushForce * (Fix.Half + charge * Fix.Half);
+                wave.platformForce = groundForce * (Fix.Half + charge * Fix.Half);
+                wave.ownerId = playerInfo.playerId;
+            }
+        }
+        ExitAbility(default);
+    }
 
     public void ExitAbility(AbilityExitInfo exitInfo)
     {
-        charging = dashing = false;
+        charging = false;
         GiveBack(playerInfo, Ft.position);
     }
 }

@@ -14,15 +14,14 @@ public partial class PlayerCollision : MonoBehaviour
 
     private IPlayerIdHolder Holder => playerIdHolder ?? (playerIdHolder = GetComponent<IPlayerIdHolder>() ?? PhysicsColliderBase.FindInParents<SlimeController>(transform));
 
-    /// <summary>Layers whose colliders kill a player on touch.</summary>
+    /// <summary>Layers whose colliders kill a player on touch (water kills through its KillZone).</summary>
     public static bool IsLethal(int layer)
         => layer == LayerMask.NameToLayer("LethalTerrain") || layer == LayerMask.NameToLayer("Explosion")
-        || layer == LayerMask.NameToLayer("weapon") || layer == LayerMask.NameToLayer("Projectile")
-        || layer == LayerMask.NameToLayer("Water");
+        || layer == LayerMask.NameToLayer("weapon") || layer == LayerMask.NameToLayer("Projectile");
 
     public void OnCollide(CollisionInformation collision) { KillPlayerOnCollision(collision); }
 
-    /// <summary>Kills the player if the other collider is lethal; returns whether it did.</summary>
+    /// <summary>Kills the player if the other collider is lethal (a player's own spike is not); returns whether it did.</summary>
     public bool KillPlayerOnCollision(CollisionInformation collision)
     {
         if (IsDestroyed || isInvulnerable || !IsLethal(collision.layer)) return false;
@@ -30,12 +29,13 @@ public partial class PlayerCollision : MonoBehaviour
         var ft = collision.colliderPP.fixTrans;
         if (ft != null)
         {
+            var spike = ft.GetComponent<SpikeAttack>();
+            if (spike != null && Holder != null && spike.ownerId == Holder.GetPlayerId()) return false;
             var holder = ft.GetComponent<IPlayerIdHolder>();
             var item = ft.GetComponent<Item>();
             killer = holder != null ? holder.GetPlayerId() : item != null ? item.OwnerId : -1;
         }
-        var cause = collision.layer == LayerMask.NameToLayer("Water") ? CauseOfDeath.Drowned
-            : collision.layer == LayerMask.NameToLayer("Explosion") ? CauseOfDeath.Exploded : CauseOfDeath.Other;
+        var cause = collision.layer == LayerMask.NameToLayer("Explosion") ? CauseOfDeath.Exploded : CauseOfDeath.Other;
         return killPlayer(killer, false, true, cause);
     }
 

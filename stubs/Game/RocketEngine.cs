@@ -4,15 +4,15 @@ using UnityEngine;
 
 /// <summary>
 /// A rocket engine stuck on a platform at an outline position: while on, it pushes the platform's body against the
-/// surface normal with thrust * ForceAnim(time since start) * hitbox scale; after burnTime it stops.
+/// surface normal with the force ForceAnim gives for the time since start, times the hitbox scale; after burnTime it
+/// stops.
 /// </summary>
 public partial class RocketEngine : MonoBehaviour
 {
-    public AnimationCurveFixed ForceAnim = new AnimationCurveFixed();
+    public AnimationCurveFixed ForceAnim = new AnimationCurveFixed(new Vec2(Fix.Zero, (Fix)40));
     public Fix LocalPlatformPosition;
     public Vec2 offset;
     public Fix radius = Fix.One;
-    public Fix thrust = (Fix)40;
     public Fix burnTime = (Fix)3;
     public Fix stopTime = (Fix)0.3;
     public bool isEngineOn;
@@ -50,6 +50,6 @@ public partial class RocketEngine : MonoBehaviour
         if (timeSinceEngineStarted >= burnTime) { inStoppingAnimation = true; return; }
         if (groundBody == null || groundBody.IsDestroyed) return;
         Fix size = hitbox != null ? hitbox.Scale : Fix.One;
-        groundBody.AddForceAtPosition(-n * (ForceAnim.Evaluate(timeSinceEngineStarted) * size * thrust), pos, ForceMode2D.Force);
+        groundBody.AddForceAtPosition(-n * (ForceAnim.Evaluate(timeSinceEngineStarted) * size), pos, ForceMode2D.Force);
     }
 }

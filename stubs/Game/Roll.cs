@@ -4,7 +4,8 @@ using UnityEngine;
 
 /// <summary>
 /// The roll: takes the slime's place as a rolling body (a BoplBody on this object) for duration; while rolling,
-/// hits are taken by playerCollision (this object's PlayerCollision).
+/// hits are taken by playerCollision (this object's PlayerCollision), and the player's physics tells whether it is on
+/// the ground.
 /// </summary>
 public partial class Roll : AbilityMonoBehaviour, IAbilityComponent
 {
@@ -34,6 +35,8 @@ public partial class Roll : AbilityMonoBehaviour, IAbilityComponent
         if (!active) return;
         timeActive += GameTime.FixedDeltaTime(playerInfo.playerId, Updater.simDeltaTime);
         RaycastInformation ground = DetPhysics.Get().RaycastToClosestRoundedRect(Body.position, Vec2.down, (Fix)0.6);
+        var physics = playerInfo.slimeController != null ? playerInfo.slimeController.playerPhysics : null;
+        if (physics != null) physics.grounded = ground;
         if (ground && Body.velocity.y < Fix.Zero)
         {
             Body.velocity = new Vec2(Body.velocity.x, Fix.Zero);

@@ -1,7 +1,7 @@
 // Stand-in for the game's Spike ability (the game can't be had here): only what the plug-in calls.
 using BoplFixedMath;
 
-/// <summary>The spike: raises a SpikeAttack out of the platform under the caster.</summary>
+/// <summary>The spike: raises a SpikeAttack out of the platform under the caster and lets it sink after stayTime.</summary>
 public partial class Spike : AbilityMonoBehaviour
 {
     public SpikeAttack spikePrefab;
@@ -14,6 +14,8 @@ public partial class Spike : AbilityMonoBehaviour
     /// <summary>How far from the surface the spike's base sits.</summary>
     public Fix surfaceOffset = Fix.Zero;
     public Fix reach = (Fix)2;
+    public Fix stayTime = (Fix)0.5;
+    public Fix timeSinceCast;
 
     public override void Cast(PlayerInfo info)
     {
@@ -39,5 +41,13 @@ public partial class Spike : AbilityMonoBehaviour
         currentSpike = FixTransform.InstantiateFixed(spikePrefab, hit.nearPos);
         currentSpike.ownerId = playerInfo.playerId;
         currentSpike.Initialize(hit.nearPos, surfaceOffset, ground, hitBox.Scale, true, false);
+        timeSinceCast = Fix.Zero;
+    }
+
+    public void UpdateSim(Fix simDeltaTime)
+    {
+        if (currentSpike == null || currentSpike.IsDestroyed) return;
+        timeSinceCast += GameTime.FixedDeltaTime(playerInfo.playerId, simDeltaTime);
+        if (timeSinceCast >= stayTime) currentSpike.sinking = true;
     }
 }

@@ -3,9 +3,9 @@ using BoplFixedMath;
 using UnityEngine;
 
 /// <summary>
-/// A spike standing on a platform at an outline position (LocalPlatformPosition). It rises out of the surface,
-/// stays, and sinks back (extension 0..1), then goes. Its hitbox (weapon layer) is a child body of the platform's
-/// BoplBody; it pushes bodies it touches away along its up axis.
+/// A spike standing on a platform at an outline position (LocalPlatformPosition). It rises out of the surface
+/// (extension 0..1) and stays until the Spike that cast it lets it sink back; sunk, it goes. Its hitbox (weapon
+/// layer) is a child body of the platform's BoplBody; it pushes bodies it touches away along its up axis.
 /// </summary>
 public partial class SpikeAttack : MonoBehaviour
 {
@@ -13,9 +13,9 @@ public partial class SpikeAttack : MonoBehaviour
     public Fix LocalPlatformPosition;
     public Fix offset;
     public Fix riseTime = (Fix)0.15;
-    public Fix stayTime = (Fix)0.5;
-    public Fix age;
     public Fix extension;
+    /// <summary>Set by the Spike that cast it when its time is up.</summary>
+    public bool sinking;
     public Fix pushForce = (Fix)20;
     public int ownerId = -1;
 
@@ -34,17 +34,14 @@ public partial class SpikeAttack : MonoBehaviour
             box.parentBody = attachedGround != null ? attachedGround.GetGroundBody() : null;
         }
         LocalPlatformPosition = attachedGround != null ? attachedGround.LocalPlayerPosFromPosition(pos) : Fix.Zero;
-        age = Fix.Zero;
         extension = Fix.Zero;
         UpdatePosition();
     }
 
     public void UpdateSim(Fix simDeltaTime)
     {
-        age += simDeltaTime;
-        Fix total = riseTime * (Fix)2 + stayTime;
-        if (age >= total || attachedGround == null || attachedGround.IsDestroyed) { Updater.DestroyFix(gameObject); return; }
-        extension = age < riseTime ? age / riseTime : age < riseTime + stayTime ? Fix.One : (total - age) / riseTime;
+        extension = Fix.Clamp01(extension + (sinking ? -simDeltaTime : simDeltaTime) / riseTime);
+        if ((sinking && extension == Fix.Zero) || attachedGround == null || attachedGround.IsDestroyed) { Updater.DestroyFix(gameObject); return; }
         UpdatePosition();
         RepositionOnParent();
     }
