@@ -120,7 +120,9 @@ public class WeaponsTests
         GameHost.GoBerserk(p);
         GameHost.Step(GameHost.Frames(SelfStabTuning.BerserkTime - rock.maxDuration - Fix.One));
         Press(p, 1, true);
-        GameHost.Step(GameHost.Frames(rock.maxDuration) + 1);
+        GameHost.Step(1);
+        Press(p, 1, false);
+        GameHost.Step(GameHost.Frames(rock.maxDuration + Fix.Half));
         Assert.True(rock.active);
         Assert.Equal((Fix)3, rock.maxDuration);
         int shattered = BloodRock.Shattered;
@@ -194,5 +196,150 @@ public class WeaponsTests
         Assert.False(roll.active);
         Assert.False(roll.IsDestroyed);
         Assert.True(p.Slime.gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void WeaponsOfAPlayerWhoIsNotBerserkWorkAsTheGameMadeThem()
+    {
+        var p = Level(second: true);
+        var q = GameHost.Players[1];
+        GameHost.GoBerserk(p);
+        var magnet = GameHost.Equip<MagnetGun>(q, 0);
+        Vec2 fire = q.Body.position + Vec2.right;
+        var first = GameHost.Thing(fire + Vec2.right * Fix.Half);
+        var second = GameHost.Thing(fire + Vec2.right * (Fix)3);
+        Press(q, 0, true);
+        GameHost.Step(40);
+        Assert.Same(first, magnet.heldItem);
+        Assert.Null(second.magnetGunHolder);
+        Press(q, 0, false);
+        GameHost.Step(1);
+        Assert.Equal(magnet.FireForce, first.velocity.x);
+        var spike = GameHost.Equip<Spike>(q, 1);
+        Press(q, 1, true);
+        GameHost.Step(1);
+        Press(q, 1, false);
+        Assert.Equal(Fix.One, spike.currentSpike.GetHitbox().Scale);
+        Assert.Empty(UnityEngine.Object.FindObjectsOfType<BranchSpike>());
+        Assert.Empty(UnityEngine.Object.FindObjectsOfType<SideSpike>());
+        var macho = GameHost.Equip<MachoThrow2>(q, 2);
+        Fix ground = GameHost.Ground.rr.Scale;
+        Press(q, 2, true);
+        GameHost.Step(1);
+        Press(q, 2, false);
+        GameHost.Step(1);
+        Assert.Equal(ground - macho.scaleReductionOnGroundPlatform, GameHost.Ground.rr.Scale);
+        Assert.Equal(Fix.One, macho.ringBuffer[0].hitbox.Scale);
+        Assert.Equal(macho.throwSpeed, macho.ringBuffer[0].hitbox.velocity.x);
+        GameHost.Equip<PlaceRocketEngine>(q, 0);
+        Press(q, 0, true);
+        GameHost.Step(1);
+        var engine = UnityEngine.Object.FindObjectOfType<RocketEngine>();
+        Assert.Equal(Fix.One, engine.radius);
+        Assert.Null(engine.GetComponent<BloodEngine>());
+    }
+
+    [Fact]
+    public void FormsThatTakeThePlaceOfAPlayerWhoIsNotBerserkWorkAsTheGameMadeThem()
+    {
+        var p = Level(second: true);
+        var q = GameHost.Players[1];
+        var water = GameHost.Water();
+        GameHost.GoBerserk(p);
+        var rock = GameHost.Equip<BounceBall>(q, 1);
+        Press(q, 1, true);
+        GameHost.Step(1);
+        Press(q, 1, false);
+        GameHost.Step(GameHost.Frames(rock.maxDuration + Fix.Half));
+        Assert.False(rock.active);
+        var drill = GameHost.Equip<Drill>(q, 2);
+        q.Player.Inputs.joystick = Vec2.down;
+        Press(q, 2, true);
+        while (!DetPhysics.Get().PointCheckAllRoundedRects(drill.Ft.position)) GameHost.Step(1);
+        GameHost.Step(1);
+        Assert.True(Vec2.Magnitude(drill.velocity) < drill.minUndergroundSpeed * SelfStabTuning.DrillStartSpeed);
+        Assert.Equal(drill.drillHitbox, drill.hitbox.startExtents);
+        Press(q, 2, false);
+        drill.ExitAbility(default);
+        var slam = GameHost.Equip<MeteorSmash>(q, 0);
+        Press(q, 0, true);
+        GameHost.Step(3);
+        Press(q, 0, false);
+        GameHost.Step(1);
+        Assert.Null(slam.GetComponent<BloodSlamCharge>());
+        var wave = UnityEngine.Object.FindObjectOfType<Shockwave>();
+        Assert.True(wave.defaultForce < slam.playerPushForce);
+        Assert.Equal(slam.ShockwavePrefab.radius, wave.radius);
+        Assert.Empty(GameHost.Ground.GetComponentsInChildren<BloodCrack>());
+        var roll = GameHost.Equip<Roll>(q, 0);
+        Press(q, 0, true);
+        GameHost.Step(1);
+        roll.GetComponent<BoplBody>().position = new Vec2(Fix.Zero, SceneBounds.WaterHeight + (Fix)0.3);
+        GameHost.Step(1);
+        Assert.False(q.Player.IsAlive);
+        // Too deep, a berserk roll without a safe state is lost as the game decides.
+        var deep = GameHost.Equip<Roll>(p, 1);
+        Press(p, 1, true);
+        GameHost.Step(1);
+        deep.GetComponent<BoplBody>().position = new Vec2(Fix.Zero, SceneBounds.WaterHeight - SelfStabTuning.RollWaterDepth - Fix.One);
+        GameHost.Step(1);
+        Assert.True(deep.IsDestroyed);
+    }
+
+    [Fact]
+    public void ValuesBoostedForACallAreRestoredAfterItEvenWhenItThrows()
+    {
+        var p = Level();
+        GameHost.GoBerserk(p);
+        var info = new PlayerInfo { playerId = p.Player.Id, slimeController = p.Slime, AbilityButtonUsedIndex012 = 1 };
+        var magnet = GameHost.Equip<MagnetGun>(p, 1);
+        Fix[] Forces() => new[] { magnet.FireForce, magnet.FireForceMines, magnet.FireRagdollForce, magnet.FireBlackHoleForce,
+            magnet.FireRockForce, magnet.FireMissileForce, magnet.FireBoulderForce };
+        var forces = Forces();
+        magnet.Cast(info);
+        using (Broken(typeof(MagnetGun), "Shoot")) Assert.Throws<InvalidOperationException>(() => magnet.Shoot(Vec2.right));
+        Assert.Equal(forces, Forces());
+        var slam = GameHost.Equip<MeteorSmash>(p, 1);
+        var wave = slam.ShockwavePrefab;
+        Fix[] Slam() => new[] { slam.groundForce, slam.playerPushForce, slam.shakeStr, wave.defaultForce, wave.platformForce, wave.radius };
+        var slamValues = Slam();
+        slam.Cast(info);
+        using (Broken(typeof(MeteorSmash), "Dash")) Assert.Throws<InvalidOperationException>(() => slam.Dash());
+        Assert.Equal(slamValues, Slam());
+        slam.ExitAbility(default);
+        var drill = GameHost.Equip<Drill>(p, 1);
+        var tip = (drill.drillOffset, drill.drillHitbox, drill.drillstr, drill.minUndergroundSpeed);
+        drill.Cast(info);
+        using (Broken(typeof(Drill), "UpdateSim")) Assert.Throws<InvalidOperationException>(() => drill.UpdateSim());
+        Assert.Equal(tip, (drill.drillOffset, drill.drillHitbox, drill.drillstr, drill.minUndergroundSpeed));
+        drill.ExitAbility(default);
+        var rock = GameHost.Equip<BounceBall>(p, 1);
+        Fix duration = rock.maxDuration;
+        rock.Cast(info);
+        using (Broken(typeof(BounceBall), "LateUpdateSim")) Assert.Throws<InvalidOperationException>(() => rock.LateUpdateSim());
+        Assert.Equal(duration, rock.maxDuration);
+        rock.ExitAbility(default);
+        var macho = GameHost.Equip<MachoThrow2>(p, 1);
+        Fix shrink = macho.scaleReductionOnGroundPlatform;
+        using (Broken(typeof(MachoThrow2), "shrinkPlatform")) Assert.Throws<InvalidOperationException>(() => macho.Cast(info));
+        Assert.Equal(shrink, macho.scaleReductionOnGroundPlatform);
+    }
+
+    // Makes a game method throw once the plug-in's prefixes have run, as a failing game call would.
+    private static IDisposable Broken(Type type, string method)
+    {
+        var harmony = new Harmony("tests.weapons.broken");
+        var target = AccessTools.Method(type, method);
+        harmony.Patch(target, prefix: new HarmonyMethod(typeof(WeaponsTests), nameof(Throw)) { priority = Priority.Last });
+        return new Undo(() => harmony.Unpatch(target, HarmonyPatchType.Prefix, harmony.Id));
+    }
+
+    private static void Throw() => throw new InvalidOperationException("the game's call failed");
+
+    private sealed class Undo : IDisposable
+    {
+        private readonly Action undo;
+        public Undo(Action undo) { this.undo = undo; }
+        public void Dispose() => undo();
     }
 }

@@ -32,7 +32,9 @@ public partial class BounceBall : AbilityMonoBehaviour, IAbilityComponent
         Fix dt = GameTime.FixedDeltaTime(playerInfo.playerId, Updater.simDeltaTime);
         var p = PlayerOf(playerInfo);
         if (p != null) Body.velocity = Body.velocity + new Vec2(p.Inputs.joystick.x * steer * dt, Fix.Zero);
-        // bounce off the platform below
+        // kept out of platforms, and bounces off the one below
+        var collider = GetComponent<IPhysicsCollider>();
+        if (collider != null) DetPhysics.Get().MoveObjectOutOfWalls(collider);
         RaycastInformation ground = DetPhysics.Get().RaycastToClosestRoundedRect(Body.position, Vec2.down, Fix.Half + Fix.Max(Fix.Zero, -Body.velocity.y * dt));
         if (ground && Body.velocity.y < Fix.Zero) Body.velocity = new Vec2(Body.velocity.x, -Body.velocity.y * bounce);
     }
