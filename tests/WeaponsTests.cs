@@ -48,6 +48,34 @@ public class WeaponsTests
     }
 
     [Fact]
+    public void BerserkMagnetLetsGoOfTheSecondOutOfReachWhenTheAbilityExitsAndWhenBerserkEnds()
+    {
+        var p = Level();
+        var magnet = GameHost.Equip<MagnetGun>(p, 1);
+        GameHost.GoBerserk(p);
+        Vec2 fire = p.Body.position + Vec2.right;
+        GameHost.Thing(fire + Vec2.right * Fix.Half);
+        var second = GameHost.Thing(fire + Vec2.right * (Fix)3);
+        Press(p, 1, true);
+        GameHost.Step(40);
+        var dm = magnet.GetComponent<DoubleMagnet>();
+        second.position = fire + Vec2.up * (Fix)5;
+        GameHost.Step(1);
+        Assert.False(dm.HasSecond);
+        second.position = fire + Vec2.right * (Fix)3;
+        GameHost.Step(40);
+        Assert.True(dm.HasSecond);
+        magnet.ExitAbility(default);
+        Assert.False(dm.HasSecond);
+        p.Slime.abilityCooldownTimers[1] = (Fix)100000;
+        GameHost.Step(40);
+        Assert.True(dm.HasSecond);
+        GameHost.Step(GameHost.Frames(SelfStabTuning.BerserkTime));
+        Assert.False(SelfStabManager.IsBerserk(p.Player.Id));
+        Assert.False(dm.HasSecond);
+    }
+
+    [Fact]
     public void BerserkSlamLandsAtFullPowerPushesHarderCracksTheGroundAndShowsItsCharge()
     {
         var p = Level();
@@ -90,6 +118,10 @@ public class WeaponsTests
         GameHost.Step(2);
         Assert.True(p.Player.IsAlive);
         Assert.True(Patch_PlayerCollision_SideSpikeOwner.Spared > 0);
+        // A wall the far side spike runs into neither pushes it nor is pushed.
+        var wall = GameHost.Platform(sides.First(s => s.Delay > Fix.Zero).Self.GetHitbox().position, new Vec2(Fix.Half, Fix.Half));
+        GameHost.Step(2);
+        Assert.Equal(Vec2.zero, wall.GetGroundBody().velocity);
         GameHost.Step(GameHost.Frames(SelfStabTuning.SideSpikeLife + SelfStabTuning.SideSpikeSink));
         Assert.Empty(UnityEngine.Object.FindObjectsOfType<SideSpike>());
         Assert.Empty(UnityEngine.Object.FindObjectsOfType<BranchSpike>());
