@@ -9,6 +9,8 @@ public partial class DestroyIfOutsideSceneBounds : MonoBehaviour
     public void UpdateSim()
     {
         if (fixTrans == null) fixTrans = GetComponent<FixTransform>();
-        if (fixTrans != null && (fixTrans.position.y < SceneBounds.WaterHeight || SceneBounds.IsOutside(fixTrans.position))) Updater.DestroyFix(gameObject);
+        if (fixTrans == null) return;
+        Vec2 p = fixTrans.position;
+        if (p.y < SceneBounds.WaterHeight || SceneBounds.IsOutside(p)) Updater.DestroyFix(gameObject);
     }
 }
