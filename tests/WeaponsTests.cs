@@ -221,8 +221,7 @@ public class WeaponsTests
         GameHost.Step(1);
         Assert.Single(water.splashes);
         Assert.True(roll.active && p.Player.IsAlive);
-        // Below the line, with the safe state the roll keeps (as the joins give it): out of the ability, not destroyed.
-        roll.gameObject.AddComponent<RollSafety>().Valid = true;
+        // Below the line, with the safe state the rolling berserk roll keeps: out of the ability, not destroyed.
         body.position = new Vec2(Fix.Zero, SceneBounds.WaterHeight - (Fix)1.5);
         GameHost.Step(1);
         Assert.False(roll.active);
