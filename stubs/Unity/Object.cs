@@ -67,8 +67,8 @@ namespace UnityEngine
         public static void Destroy(Object obj)
         {
             if (IsNull(obj)) return;
-            if (EngineLoop.InFrame) EngineLoop.DeferDestroy(obj);
-            else obj.DestroyNow();
+            // As in Unity, always after the current frame (the host's simulation step is part of its frame).
+            EngineLoop.DeferDestroy(obj);
         }
 
         public static void DestroyImmediate(Object obj)

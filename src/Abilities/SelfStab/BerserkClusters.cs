@@ -35,17 +35,15 @@ namespace MiraVia.Abilities.SelfStab
 
         public static void Tick(Fix dt)
         {
-            if (pending.Count == 0) return;
-            // Spawning runs after the list is updated, so a spawn that schedules again is safe.
-            List<Pending> due = null;
+            // Backwards, so removing a due one (or a spawn that schedules again) keeps the rest in place.
             for (int i = pending.Count - 1; i >= 0; i--)
             {
-                pending[i].Left -= dt;
-                if (pending[i].Left > Fix.Zero) continue;
-                (due ??= new List<Pending>()).Add(pending[i]);
+                Pending p = pending[i];
+                p.Left -= dt;
+                if (p.Left > Fix.Zero) continue;
                 pending.RemoveAt(i);
+                Spawn(p);
             }
-            if (due != null) foreach (Pending p in due) Spawn(p);
         }
 
         public static void ResetAll()
