@@ -59,7 +59,9 @@ namespace Example
             GameObject invisibility = AbilityPrefab(InvisibilityName, true);
             Abilities = AbilityList("AbilityIcons", invisibility, fillerAbilities);
             DemoAbilities = AbilityList("AbilityIcons_demo", invisibility, 0);
+            if (SteamManager.instance != null) Object.DestroyImmediate(SteamManager.instance.gameObject);
             var steam = new GameObject("SteamManager");
+            Object.DontDestroyOnLoad(steam);   // a boot object: it stays through the levels
             steam.SetActive(false);
             steam.AddComponent<SteamManager>().abilityIcons = Abilities;
             steam.SetActive(true);
@@ -103,7 +105,7 @@ namespace Example
             var platform = go.AddComponent<StickyRoundedRectangle>();
             platform.rr = rr;
             var ren = go.AddComponent<SpriteRenderer>();
-            ren.sprite = BlankSprite(new Color(0.5f, 0.5f, 0.5f), 64);
+            ren.sprite = PlatformSprite(new Color(0.5f, 0.5f, 0.5f), extents + new Vec2(rr.startRadius, rr.startRadius));
             return platform;
         }
 

@@ -219,10 +219,27 @@ public partial class DetPhysics : MonoBehaviour
                 PhysicsColliderBase a = list[i], b = list[j];
                 if (a == null || b == null || a.gameObject == b.gameObject) continue;
                 if (a is DPhysicsRoundedRect && b is DPhysicsRoundedRect) continue;
-                if (!PhysTools.Overlap(a.GetShape(), b.GetShape(), ref m)) continue;
+                if (!Touch(a, b, ref m)) continue;
                 Tell(a, b, m.normal, m.point);
                 if (a != null && b != null) Tell(b, a, -m.normal, m.point);
             }
+    }
+
+    // A box or circle against a platform goes through the game's collision test; other pairs overlap as shapes.
+    // The normal points from b towards a.
+    private static bool Touch(PhysicsColliderBase a, PhysicsColliderBase b, ref CollisionManifold m)
+    {
+        if (a is DPhysicsRoundedRect && !(b is DPhysicsRoundedRect))
+        {
+            if (!Touch(b, a, ref m)) return false;
+            m.normal = -m.normal;
+            return true;
+        }
+        RoundedRect s = a.GetShape();
+        if (b is DPhysicsRoundedRect && a is DPhysicsBox) return PhysTools.CollisionTest(s.box, b.GetShape(), ref m);
+        if (b is DPhysicsRoundedRect && a is DPhysicsCircle)
+            return PhysTools.CollisionTest(new Circle { center = s.box.center, radius = s.radius, layer = s.layer }, b.GetShape(), ref m);
+        return PhysTools.Overlap(s, b.GetShape(), ref m);
     }
 
     private static void Tell(PhysicsColliderBase self, PhysicsColliderBase other, Vec2 normal, Vec2 point)

@@ -2,7 +2,7 @@
 using BoplFixedMath;
 using UnityEngine;
 
-/// <summary>Shoots a ray along the aim; what it hits has its scale multiplied by ScaleChangerPrefab.multiplier.</summary>
+/// <summary>Shoots a ray along the aim (a muzzle inside a platform hits that platform); what it hits has its scale multiplied by ScaleChangerPrefab.multiplier.</summary>
 public partial class ShootScaleChange : AbilityMonoBehaviour
 {
     public ScaleChanger ScaleChangerPrefab;
@@ -18,8 +18,10 @@ public partial class ShootScaleChange : AbilityMonoBehaviour
 
     public void Shoot()
     {
-        Vec2 aim = Aim(playerInfo);
-        RaycastInformation hit = DetPhysics.Get().RaycastToClosest(CasterPosition(playerInfo) + aim, aim, range, hitMask);
+        Vec2 aim = Aim(playerInfo), muzzle = CasterPosition(playerInfo) + aim;
+        // a muzzle inside a platform hits that platform
+        RaycastInformation hit = DetPhysics.Get().PointCheckAllRoundedRects(muzzle);
+        if (!hit) hit = DetPhysics.Get().RaycastToClosest(muzzle, aim, range, hitMask);
         if (hit) ApplyScaleChange(hit);
     }
 
