@@ -23,7 +23,7 @@ namespace Example
             return beam;
         }
 
-        /// <summary>Puts a grow/shrink ray (the ray's effect scales what it hits by multiplier) into the player's slot.</summary>
+        /// <summary>Puts a grow (multiplier above 0) or shrink (below 0) ray into the player's slot.</summary>
         public static ShootScaleChange RayGunAbility(HostPlayer p, int slot, Fix multiplier)
         {
             var go = new GameObject("ShootScaleChange");

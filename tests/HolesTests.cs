@@ -10,15 +10,16 @@ public class HolesTests
 {
     private static readonly Vec2 Down = new Vec2(Fix.Zero, -Fix.One), Up = new Vec2(Fix.Zero, Fix.One);
 
-    // Player 1 (self-stab, a beam in slot 1) at (-2, 0) over the ground (top at -0.5, bottom at -3.5); player 2 at (2, 0).
+    // Player 1 (a beam in slot 1) at (-2, 0) over the ground (top at -0.5, bottom at -3.5); player 2 at (2, 0). Both
+    // have the self-stab; player 1 (or else player 2) goes berserk.
     private static HostPlayer Level(bool berserk = true)
     {
         GameHost.LoadPlugin();
         GameHost.Boot();
-        GameHost.BuildLevel(new[] { SelfStabAbility.AbilityName }, new[] { "Dash" });
+        GameHost.BuildLevel(new[] { SelfStabAbility.AbilityName }, new[] { SelfStabAbility.AbilityName });
         var p = GameHost.Players[0];
         GameHost.BeamAbility(p, 1);
-        if (berserk) GameHost.GoBerserk(p);
+        GameHost.GoBerserk(berserk ? p : GameHost.Players[1]);
         return p;
     }
 
@@ -60,7 +61,7 @@ public class HolesTests
     public void ThroughATunnelMissilesFlyRayGunShotsPassAndMissileSpritesShowAboveTheHole()
     {
         var p = Level();
-        var gun = GameHost.RayGunAbility(p, 2, (Fix)1.5);
+        GameHost.RayGunAbility(p, 2, Fix.Half);
         GameHost.Fire(p, 1, Down, 1);
         GameHost.Step(GameHost.Frames(SelfStabTuning.BeamTime * (Fix)1.5));   // drilled through, the beam is over
         Assert.True(BeamPierce.AnyThrough);
@@ -119,5 +120,92 @@ public class HolesTests
         GameHost.Players[1].Player.Inputs.joystick = new Vec2(Fix.One, Fix.Zero);
         GameHost.Step(60);
         Assert.True(rock.gameObject.activeSelf);
+    }
+
+    [Fact]
+    public void ABeamOfAPlayerNotBerserkLeavesPlatformsAndTheGameHitAlone()
+    {
+        var p = Level(berserk: false);
+        GameHost.AddGrenadeEntry();
+        var ice = GameHost.Platform(new Vec2((Fix)(-2), (Fix)4), new Vec2((Fix)2, Fix.Half), PlatformType.Ice);
+        var rock = GameHost.Platform(new Vec2((Fix)(-6), Fix.Zero), new Vec2(Fix.Half, Fix.Half), PlatformType.space);
+        GameHost.Fire(p, 1, Down, 30);
+        Assert.Equal(0.5f, (float)BeamDistance(), 2);
+        Assert.Same(GameHost.Ground.GetComponent<FixTransform>(), BeamHit());
+        p.Player.Inputs.joystick = Up;
+        GameHost.Step(30);
+        p.Player.Inputs.joystick = -Vec2.right;
+        GameHost.Step(30);
+        Assert.Same(rock.GetComponent<FixTransform>(), BeamHit());
+        Assert.Equal(0, BeamPierce.Count);
+        Assert.Equal(Fix.One, ice.rr.Scale);
+        Assert.Equal(0f, SpaceTrash.HeatOf(rock));
+    }
+
+    [Fact]
+    public void WhileTimeIsStoppedForTheOwnerTheTunnelHoldsItsDepthAndHealsNot()
+    {
+        var p = Level();
+        GameHost.Fire(p, 1, Down, 30);
+        GameTime.timeStopped = true;
+        GameTime.timeStopOwner = 2;
+        Fix depth = BeamDistance();
+        GameHost.Step(60);
+        Assert.Equal(depth, BeamDistance());                     // the beam still ends in the tunnel
+        Assert.Equal(1, BeamPierce.Count);
+        GameTime.timeStopped = false;
+        GameHost.Step(10);
+        Assert.True(BeamDistance() > depth);
+    }
+
+    [Fact]
+    public void AGrowRayHitOnAHoledPlatformHealsItsTunnelsAShrinkRayDoesNot()
+    {
+        var p = Level();
+        var p2 = GameHost.Players[1];
+        GameHost.RayGunAbility(p2, 1, -Fix.Half);
+        GameHost.RayGunAbility(p2, 2, Fix.Half);
+        GameHost.Fire(p, 1, Down, GameHost.Frames(SelfStabTuning.BeamTime * (Fix)1.5));
+        GameHost.Fire(p2, 1, Down, 1);                           // its muzzle is in the ground, away from the tunnel
+        Assert.Equal(Fix.Half, GameHost.Ground.rr.Scale);
+        Assert.Equal(1, BeamPierce.Count);
+        GameHost.Fire(p2, 2, Down, 1);
+        Assert.Equal(0, BeamPierce.Count);
+    }
+
+    [Fact]
+    public void OutsideARayGunShotRaysAndPointChecksStillMeetThePlatformAtATunnel()
+    {
+        var p = Level();
+        GameHost.RayGunAbility(p, 2, Fix.Half);
+        GameHost.Fire(p, 1, Down, GameHost.Frames(SelfStabTuning.BeamTime * (Fix)1.5) + 1);
+        GameHost.Fire(p, 2, Down, 1);
+        Assert.Equal(Fix.Zero, p.Slime.abilityCooldownTimers[2]);    // the shot is out
+        Assert.True(BeamPierce.AnyThrough);
+        var det = DetPhysics.Get();
+        var inHole = new Vec2((Fix)(-2), (Fix)(-1));
+        Assert.True(det.RaycastToClosest(inHole, Down, (Fix)50, -1));
+        Assert.True(det.PointCheckAllRoundedRects(inHole));
+    }
+
+    [Fact]
+    public void ASpacePlatformCoolsWhenTheBeamTurnsAwayAndOnASpaceLevelTheBeamGoesPastTheWaterLine()
+    {
+        var p = Level();
+        var rock = GameHost.Platform(new Vec2((Fix)(-6), Fix.Zero), new Vec2(Fix.Half, Fix.Half), PlatformType.space);
+        Constants.leveltype = LevelType.space;
+        try
+        {
+            GameHost.Fire(p, 1, Down, 100);
+            Assert.True(BeamPierce.AnyThrough);
+            Assert.True(BeamDistance() > (Fix)50);               // far past the water line at -10
+            p.Player.Inputs.joystick = -Vec2.right;
+            GameHost.Step(30);
+            Assert.True(SpaceTrash.HeatOf(rock) > 0.2f);
+            GameHost.Step(80);                                   // the beam is over: it cools off
+            Assert.Equal(0f, SpaceTrash.HeatOf(rock));
+            Assert.True(rock.gameObject.activeSelf);
+        }
+        finally { Constants.leveltype = LevelType.grass; }
     }
 }

@@ -4,6 +4,6 @@ using UnityEngine;
 
 public partial class ScaleChanger : MonoBehaviour
 {
-    /// <summary>Factor applied to the scale of what the ray hits (above 1 grows, below shrinks).</summary>
-    public Fix multiplier = (Fix)1.5;
+    /// <summary>Share by which the ray changes the scale of what it hits: above 0 grows, below 0 shrinks.</summary>
+    public Fix multiplier = Fix.Half;
 }
