@@ -23,6 +23,8 @@ public class HolesTests
         return p;
     }
 
+    // Frames a berserk player's beam fires: the beam's 1.5 s on the ground, stretched.
+    private static int BeamFrames => GameHost.Frames(SelfStabTuning.BeamTime * (Fix)1.5);
     private static Fix BeamDistance() => DetPhysics.Get().beamBodies[0].distance;
     private static FixTransform BeamHit() => DetPhysics.Get().beamRaycastHitRRs[0];
     // Alpha of the ground's picture at a world point.
@@ -63,10 +65,11 @@ public class HolesTests
         var p = Level();
         GameHost.RayGunAbility(p, 2, Fix.Half);
         GameHost.Fire(p, 1, Down, 1);
-        GameHost.Step(GameHost.Frames(SelfStabTuning.BeamTime * (Fix)1.5));   // drilled through, the beam is over
+        GameHost.Step(BeamFrames);   // drilled through, the beam is over
         Assert.True(BeamPierce.AnyThrough);
         // The grow ray's muzzle (-2, -1) is inside the tunnel: its point check and its ray find nothing to grow.
         GameHost.Fire(p, 2, Down, 1);
+        Assert.Equal(Fix.Zero, p.Slime.abilityCooldownTimers[2]);    // the shot is out
         Assert.Equal(Fix.One, GameHost.Ground.rr.Scale);
         Assert.Equal(1, BeamPierce.Count);
         // A missile inside the tunnel flies out below instead of bursting on the platform, drawn above the hole.
@@ -89,7 +92,7 @@ public class HolesTests
         GameHost.Fire(p, 1, Up, 61);
         Assert.InRange((float)ice.rr.Scale, 0.74f, 0.76f);         // a quarter a second under the beam
         Assert.Equal(0, BeamPierce.Count);                       // no tunnel: it melts instead
-        GameHost.Step(GameHost.Frames(SelfStabTuning.BeamTime * (Fix)1.5) - 55);
+        GameHost.Step(BeamFrames - 55);
         Fix after = ice.rr.Scale;
         GameHost.Step(60);                                       // the beam is over: it melts slowly
         Assert.Equal(0.02f, (float)(after - ice.rr.Scale), 2);
@@ -165,7 +168,7 @@ public class HolesTests
         var p2 = GameHost.Players[1];
         GameHost.RayGunAbility(p2, 1, -Fix.Half);
         GameHost.RayGunAbility(p2, 2, Fix.Half);
-        GameHost.Fire(p, 1, Down, GameHost.Frames(SelfStabTuning.BeamTime * (Fix)1.5));
+        GameHost.Fire(p, 1, Down, BeamFrames);
         GameHost.Fire(p2, 1, Down, 1);                           // its muzzle is in the ground, away from the tunnel
         Assert.Equal(Fix.Half, GameHost.Ground.rr.Scale);
         Assert.Equal(1, BeamPierce.Count);
@@ -178,7 +181,7 @@ public class HolesTests
     {
         var p = Level();
         GameHost.RayGunAbility(p, 2, Fix.Half);
-        GameHost.Fire(p, 1, Down, GameHost.Frames(SelfStabTuning.BeamTime * (Fix)1.5) + 1);
+        GameHost.Fire(p, 1, Down, BeamFrames + 1);
         GameHost.Fire(p, 2, Down, 1);
         Assert.Equal(Fix.Zero, p.Slime.abilityCooldownTimers[2]);    // the shot is out
         Assert.True(BeamPierce.AnyThrough);
