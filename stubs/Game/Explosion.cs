@@ -52,4 +52,14 @@ public partial class Explosion : MonoBehaviour
         if (ft != null) ft.Scale = scale;
         return e;
     }
+
+    /// <summary>An item goes off: its explosion where it is, at its collider scale, owned by its owner; the item is removed.</summary>
+    public static void SpawnFrom(Explosion prefab, MonoBehaviour item)
+    {
+        var owner = item.GetComponent<Item>();
+        var col = item.GetComponent<IPhysicsCollider>();
+        var ft = item.GetComponent<FixTransform>();
+        Spawn(prefab, ft != null ? ft.position : (Vec2)item.transform.position, col != null ? col.Scale : Fix.One, owner != null ? owner.OwnerId : -1);
+        Updater.DestroyFix(item.gameObject);
+    }
 }

@@ -12,10 +12,6 @@ public partial class GrenadeExplode : MonoBehaviour
     {
         if (detonated) return;
         detonated = true;
-        var item = GetComponent<Item>();
-        var col = GetComponent<IPhysicsCollider>();
-        var ft = GetComponent<FixTransform>();
-        Explosion.Spawn(explosion, ft != null ? ft.position : (Vec2)transform.position, col != null ? col.Scale : Fix.One, item != null ? item.OwnerId : -1);
-        Updater.DestroyFix(gameObject);
+        Explosion.SpawnFrom(explosion, this);
     }
 }

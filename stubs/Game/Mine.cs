@@ -23,10 +23,6 @@ public partial class Mine : MonoBehaviour
     {
         if (detonated) return;
         detonated = true;
-        var item = GetComponent<Item>();
-        var col = GetComponent<IPhysicsCollider>();
-        var ft = GetComponent<FixTransform>();
-        Explosion.Spawn(Explosion, ft != null ? ft.position : (Vec2)transform.position, col != null ? col.Scale : Fix.One, item != null ? item.OwnerId : -1);
-        Updater.DestroyFix(gameObject);
+        Explosion.SpawnFrom(Explosion, this);
     }
 }

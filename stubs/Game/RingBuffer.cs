@@ -20,21 +20,7 @@ public partial class RingBuffer<T>
     }
 }
 
-public partial class RingBufferSimple<T>
+public partial class RingBufferSimple<T> : RingBuffer<T>
 {
-    private readonly T[] items;
-    private int start, count;
-
-    public RingBufferSimple(int capacity = 4) { items = new T[capacity]; }
-
-    public int Length => count;
-    public T this[int i] => items[(start + i) % items.Length];
-
-    public T Add(T item)
-    {
-        T dropped = default;
-        if (count == items.Length) { dropped = items[start]; items[start] = item; start = (start + 1) % items.Length; }
-        else items[(start + count++) % items.Length] = item;
-        return dropped;
-    }
+    public RingBufferSimple(int capacity = 4) : base(capacity) { }
 }
