@@ -27,10 +27,7 @@ namespace Example
             go.AddComponent<FixTransform>();
             go.AddComponent<BoplBody>().gravityScale = Fix.Zero;
             var ball = go.AddComponent<BounceBall>();
-            int slot = p.Slime.abilities.Count;
-            p.Slime.abilities.Add(ball);
-            p.Slime.abilityCooldownTimers[slot] = (Fix)100000;
-            p.Slime.AbilityReadyIndicators[slot] = go.AddComponent<AbilityReadyIndicator>();
+            PutInSlot(p.Slime, p.Slime.abilities.Count, ball);
             return ball;
         }
 

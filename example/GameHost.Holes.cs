@@ -16,10 +16,7 @@ namespace Example
             go.layer = LayerMask.NameToLayer("Player");
             go.AddComponent<FixTransform>();
             var beam = go.AddComponent<Beam>();
-            while (p.Slime.abilities.Count <= slot) p.Slime.abilities.Add(null);
-            p.Slime.abilities[slot] = beam;
-            p.Slime.abilityCooldownTimers[slot] = (Fix)100000;
-            p.Slime.AbilityReadyIndicators[slot] = go.AddComponent<AbilityReadyIndicator>();
+            PutInSlot(p.Slime, slot, beam);
             return beam;
         }
 
@@ -32,10 +29,7 @@ namespace Example
             gun.ScaleChangerPrefab = new GameObject("ScaleChanger").AddComponent<ScaleChanger>();
             gun.ScaleChangerPrefab.multiplier = multiplier;
             gun.ScaleChangerPrefab.gameObject.SetActive(false);
-            while (p.Slime.abilities.Count <= slot) p.Slime.abilities.Add(null);
-            p.Slime.abilities[slot] = gun;
-            p.Slime.abilityCooldownTimers[slot] = (Fix)100000;
-            p.Slime.AbilityReadyIndicators[slot] = go.AddComponent<AbilityReadyIndicator>();
+            PutInSlot(p.Slime, slot, gun);
             return gun;
         }
 

@@ -22,10 +22,7 @@ namespace Example
             go.layer = LayerMask.NameToLayer("Player");
             go.AddComponent<FixTransform>();
             var a = go.AddComponent<T>();
-            while (p.Slime.abilities.Count <= slot) p.Slime.abilities.Add(null);
-            p.Slime.abilities[slot] = a;
-            p.Slime.abilityCooldownTimers[slot] = (Fix)100000;
-            p.Slime.AbilityReadyIndicators[slot] = go.AddComponent<AbilityReadyIndicator>();
+            PutInSlot(p.Slime, slot, a);
             if (a is Roll roll)
             {
                 go.AddComponent<BoplBody>().gravityScale = Fix.Zero;

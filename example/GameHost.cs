@@ -132,15 +132,21 @@ namespace Example
             for (int i = 0; i < abilityNames.Length; i++)
             {
                 var entry = Abilities.sprites[Abilities.IndexOf(abilityNames[i])];
-                var ability = Object.Instantiate(entry.associatedGameObject).GetComponent<AbilityMonoBehaviour>();
-                slime.abilities.Add(ability);
-                slime.abilityCooldownTimers[i] = (Fix)100000;
-                slime.AbilityReadyIndicators[i] = ability.gameObject.AddComponent<AbilityReadyIndicator>();
+                PutInSlot(slime, i, Object.Instantiate(entry.associatedGameObject).GetComponent<AbilityMonoBehaviour>());
             }
             var player = new Player { Id = id, Team = team, slimeController = slime };
             PlayerHandler.Get().AddPlayer(player);
             go.SetActive(true);
             return new HostPlayer { Player = player, Slime = slime, Physics = physics, Body = body, Collision = collision };
+        }
+
+        /// <summary>Puts an ability object in the slime's slot, ready to cast, as the game fills a slot.</summary>
+        public static void PutInSlot(SlimeController slime, int slot, AbilityMonoBehaviour ability)
+        {
+            while (slime.abilities.Count <= slot) slime.abilities.Add(null);
+            slime.abilities[slot] = ability;
+            slime.abilityCooldownTimers[slot] = (Fix)100000;
+            slime.AbilityReadyIndicators[slot] = ability.gameObject.AddComponent<AbilityReadyIndicator>();
         }
 
         /// <summary>One game frame: a simulation step, then Unity's frame (Start/Update/LateUpdate).</summary>
