@@ -1,5 +1,5 @@
 // The host's part for throwers: the game's grenade (ThrowItem2) and mine (ThrowItem) abilities in the ability list,
-// their item prefabs (with the explosion prefab) wired as the game wires them, and a flying missile.
+// the smoke grenade, their item prefabs (with the explosion prefab) wired as the game wires them, and a flying missile.
 using BoplFixedMath;
 using UnityEngine;
 
@@ -9,44 +9,40 @@ namespace Example
     {
         public const string GrenadeName = "Grenade";
         public const string MineName = "Mine";
-        private static BoplBody grenadeItem, mineItem, missileItem;
+        public const string SmokeName = "Smoke Grenade";
+        private static BoplBody grenadeItem, mineItem, smokeItem, missileItem;
 
-        /// <summary>Adds the grenade and mine abilities to the main list (after Boot), as the game's list has them.</summary>
+        /// <summary>Adds the grenade, mine and smoke grenade abilities to the main list (after Boot), as the game's list has them.</summary>
         public static void AddThrowers()
         {
             if (grenadeItem == null)
             {
-                GameObject root = prefabRoot;
-                var ex = new GameObject("Explosion");
-                ex.transform.SetParent(root.transform, false);
+                var ex = Prefab("Explosion");
                 ex.layer = LayerMask.NameToLayer("Explosion");
-                ex.AddComponent<FixTransform>();
-                ex.AddComponent<DPhysicsCircle>().startRadius = (Fix)2;
+                ex.AddComponent<DPhysicsCircle>().startRadius = Fix.One;
                 ex.AddComponent<SpriteRenderer>().sprite = BlankSprite(new Color(1f, 0.8f, 0.3f), 32);
                 Explosion explosion = ex.AddComponent<Explosion>();
 
-                grenadeItem = ItemPrefab(GrenadeName, root);
+                grenadeItem = ItemPrefab(GrenadeName);
                 grenadeItem.gameObject.AddComponent<Grenade>();
                 grenadeItem.gameObject.AddComponent<GrenadeExplode>().explosion = explosion;
-                mineItem = ItemPrefab(MineName, root);
+                mineItem = ItemPrefab(MineName);
                 var mine = mineItem.gameObject.AddComponent<Mine>();
                 mine.Explosion = explosion;
                 var light = new GameObject("Light");
                 light.transform.SetParent(mineItem.transform, false);
                 mine.Light = light.AddComponent<SpriteRenderer>();
-                missileItem = ItemPrefab("Missile", root);
-                missileItem.gravityScale = Fix.Zero;
+                // A smoke grenade carries GrenadeExplode too, without an explosion.
+                smokeItem = ItemPrefab(SmokeName);
+                smokeItem.gameObject.AddComponent<GrenadeExplode>();
+                smokeItem.gameObject.AddComponent<SmokeGrenadeExplode2>();
+                missileItem = ProjectilePrefab("Missile");
                 missileItem.gameObject.AddComponent<Missile>().onHitExplosionPrefab = explosion;
             }
             if (Abilities.IndexOf(GrenadeName) >= 0) return;
-            var grenade = new GameObject(GrenadeName);
-            grenade.transform.SetParent(prefabRoot.transform, false);
-            grenade.AddComponent<ThrowItem2>().ItemPrefab = grenadeItem;
-            var mines = new GameObject(MineName);
-            mines.transform.SetParent(prefabRoot.transform, false);
-            mines.AddComponent<ThrowItem>().GrenadePrefab = mineItem;
-            Abilities.sprites.Add(new NamedSprite(GrenadeName, BlankSprite(new Color(0.3f, 0.6f, 0.2f), 64), grenade, true));
-            Abilities.sprites.Add(new NamedSprite(MineName, BlankSprite(new Color(0.6f, 0.2f, 0.2f), 64), mines, true));
+            AddAbility<ThrowItem2>(GrenadeName, (go, thrower) => thrower.ItemPrefab = grenadeItem);
+            AddAbility<ThrowItem>(MineName, (go, thrower) => thrower.GrenadePrefab = mineItem);
+            AddAbility<ThrowItem2>(SmokeName, (go, thrower) => thrower.ItemPrefab = smokeItem);
         }
 
         /// <summary>A missile of the owner, flying from position along direction (as the missile ability fires it).</summary>
@@ -60,11 +56,9 @@ namespace Example
         }
 
         // A thrown item: a body on a fixed transform with a circle collider, a sprite and the Item owner mark.
-        private static BoplBody ItemPrefab(string name, GameObject root)
+        private static BoplBody ItemPrefab(string name)
         {
-            var go = new GameObject(name + "Item");
-            go.transform.SetParent(root.transform, false);
-            go.AddComponent<FixTransform>();
+            var go = Prefab(name + "Item");
             go.AddComponent<DPhysicsCircle>().startRadius = (Fix)0.4;
             go.AddComponent<SpriteRenderer>().sprite = BlankSprite(new Color(0.4f, 0.4f, 0.4f), 16);
             go.AddComponent<Item>();

@@ -1,6 +1,4 @@
-// The host's part for the self-stab core: the player's material, a rock form in a slot and a later-loaded ability
-// list, as the game gives them.
-using BoplFixedMath;
+// The host's part for the self-stab core: the player's material and a later-loaded ability list, as the game gives them.
 using UnityEngine;
 
 namespace Example
@@ -16,19 +14,6 @@ namespace Example
             mat.SetColor("_ReflectionColour", new Color(0.8f, 1f, 0.8f));
             p.Slime.spriteRen.sharedMaterial = mat;
             return mat;
-        }
-
-        /// <summary>A rock form (BounceBall) in the player's next slot: an object of its own, outside the slime, as
-        /// it takes the slime's place.</summary>
-        public static BounceBall GiveRockForm(HostPlayer p)
-        {
-            var go = new GameObject("BounceBall");
-            go.SetActive(false);
-            go.AddComponent<FixTransform>();
-            go.AddComponent<BoplBody>().gravityScale = Fix.Zero;
-            var ball = go.AddComponent<BounceBall>();
-            PutInSlot(p.Slime, p.Slime.abilities.Count, ball);
-            return ball;
         }
 
         /// <summary>An ability list loaded after boot that holds the invisibility entry.</summary>

@@ -5,7 +5,6 @@ using System.IO;
 using System.Reflection;
 using BoplFixedMath;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace Example
 {
@@ -14,38 +13,11 @@ namespace Example
         /// <summary>Adds a game ability to the main list (after Boot): a prefab with a FixTransform and T, built further by build.</summary>
         public static T AddAbility<T>(string name, Action<GameObject, T> build = null) where T : AbilityMonoBehaviour
         {
-            var go = new GameObject(name);
-            go.transform.SetParent(prefabRoot.transform, false);
-            go.AddComponent<FixTransform>();
+            var go = Prefab(name);
             var ability = go.AddComponent<T>();
             build?.Invoke(go, ability);
             Abilities.sprites.Add(new NamedSprite(name, BlankSprite(new Color(0.8f, 0.3f, 0.3f), 64), go, false));
             return ability;
-        }
-
-        /// <summary>A body prefab (an arrow, a grenade): FixTransform, BoplBody, Item and a small circle collider on layer.</summary>
-        public static BoplBody BodyPrefab(string name, string layer)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(prefabRoot.transform, false);
-            go.layer = LayerMask.NameToLayer(layer);
-            go.AddComponent<FixTransform>();
-            go.AddComponent<Item>();
-            go.AddComponent<DPhysicsCircle>().startRadius = (Fix)0.25;
-            return go.AddComponent<BoplBody>();
-        }
-
-        /// <summary>The grenade thrower, whose grenade's explosion the game's other explosions are made from.</summary>
-        public static ThrowItem2 AddGrenade()
-        {
-            var blast = new GameObject("Explosion");
-            blast.transform.SetParent(prefabRoot.transform, false);
-            blast.layer = LayerMask.NameToLayer("Explosion");
-            blast.AddComponent<FixTransform>();
-            blast.AddComponent<DPhysicsCircle>().startRadius = Fix.One;
-            var grenade = BodyPrefab("Grenade", "item");
-            grenade.gameObject.AddComponent<GrenadeExplode>().explosion = blast.AddComponent<Explosion>();
-            return AddAbility<ThrowItem2>("Grenade", (go, thrower) => thrower.ItemPrefab = grenade);
         }
 
         /// <summary>The ability in the slot, as an object of the level of its own (it takes the slime's place when cast).</summary>
@@ -56,33 +28,12 @@ namespace Example
             return ability;
         }
 
-        /// <summary>The teleport (an InstantAbility with a Teleport, and an indicator prefab) added to the main list.</summary>
-        public static InstantAbility AddTeleport()
-        {
-            var indicator = new GameObject("TeleportIndicator");
-            indicator.transform.SetParent(prefabRoot.transform, false);
-            indicator.AddComponent<FixTransform>();
-            var prefab = indicator.AddComponent<TeleportIndicator>();
-            return AddAbility<InstantAbility>("Teleport", (go, ability) => go.AddComponent<Teleport>().indicatorPrefab = prefab);
-        }
-
-        /// <summary>As the game wires a spawned teleport: its InstantAbility runs the Teleport's CastAbility on cast.</summary>
-        public static Teleport WireTeleport(HostPlayer p, int slot)
-        {
-            var ability = (InstantAbility)p.Slime.abilities[slot];
-            var teleport = ability.GetComponent<Teleport>();
-            teleport.instantAbility = ability;
-            ability.funcOnEnter = new UnityEngine.Events.UnityEvent();
-            ability.funcOnEnter.AddListener(teleport.CastAbility);
-            return teleport;
-        }
-
-        /// <summary>As a player does: presses the slot's button for one frame.</summary>
+        /// <summary>As a player does: presses the slot's button for one frame (let go even when the frame throws).</summary>
         public static void Cast(HostPlayer p, int slot)
         {
             p.Player.Inputs.abilityButton_IS_DOWN[slot] = true;
-            Step(1);
-            p.Player.Inputs.abilityButton_IS_DOWN[slot] = false;
+            try { Step(1); }
+            finally { p.Player.Inputs.abilityButton_IS_DOWN[slot] = false; }
         }
 
         /// <summary>As the loader does with a soft dependency: the freeze-ray plug-in (its stand-in) is loaded before
@@ -101,7 +52,7 @@ namespace Example
             LoadFreezeRay();
             LoadPlugin();
             Boot();
-            AddGrenade();
+            AddThrowers();
             BuildLevel(new[] { MiraVia.Abilities.SelfStab.SelfStabAbility.AbilityName }, new[] { MiraVia.Abilities.SelfStab.SelfStabAbility.AbilityName });
             HostPlayer stabber = Players[0], berserker = Players[1];
             GoBerserk(berserker);

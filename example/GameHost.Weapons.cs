@@ -9,14 +9,14 @@ namespace Example
     {
         /// <summary>
         /// Puts a game ability in the player's slot, as the game does for a slot that holds it: an object ready to
-        /// cast. Abilities that take the slime's place (roll, drill, rock, slam) are objects of their own, waiting
+        /// cast. Abilities that take the slime's place (roll, drill, rock, slam, beam) are objects of their own, waiting
         /// inactive; the others ride on the slime.
         /// </summary>
         public static T Equip<T>(HostPlayer p, int slot) where T : AbilityMonoBehaviour
         {
             var go = new GameObject(typeof(T).Name);
             bool takesOver = typeof(T) == typeof(Roll) || typeof(T) == typeof(Drill)
-                || typeof(T) == typeof(BounceBall) || typeof(T) == typeof(MeteorSmash);
+                || typeof(T) == typeof(BounceBall) || typeof(T) == typeof(MeteorSmash) || typeof(T) == typeof(Beam);
             if (takesOver) go.SetActive(false);
             else go.transform.SetParent(p.Slime.transform, false);
             go.layer = LayerMask.NameToLayer("Player");

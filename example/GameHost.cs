@@ -171,14 +171,17 @@ namespace Example
         /// <summary>Frames that make up the given seconds of game time.</summary>
         public static int Frames(Fix seconds) => (int)(seconds / GameTime.FixedTimeStep) + 1;
 
-        public static Sprite BlankSprite(Color color, int size)
+        public static Sprite BlankSprite(Color color, int size) => BlankSprite(color, size, size, size);
+
+        // A plain sprite of w by h pixels, at the given pixels a unit.
+        private static Sprite BlankSprite(Color color, int w, int h, float pixelsPerUnit)
         {
-            var tex = new Texture2D(size, size, TextureFormat.RGBA32, false);
-            var pixels = new Color[size * size];
+            var tex = new Texture2D(w, h, TextureFormat.RGBA32, false);
+            var pixels = new Color[w * h];
             for (int i = 0; i < pixels.Length; i++) pixels[i] = color;
             tex.SetPixels(pixels);
             tex.Apply();
-            return Sprite.Create(tex, new Rect(0f, 0f, size, size), new Vector2(0.5f, 0.5f), size);
+            return Sprite.Create(tex, new Rect(0f, 0f, w, h), new Vector2(0.5f, 0.5f), pixelsPerUnit);
         }
 
         private static NamedSpriteList AbilityList(string name, GameObject invisibility, int filler)

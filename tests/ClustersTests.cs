@@ -23,14 +23,6 @@ public class ClustersTests
         return GameHost.Players.ToArray();
     }
 
-    // As a player does: presses the ability button of the slot for one frame.
-    private static void Cast(HostPlayer p, int slot)
-    {
-        p.Player.Inputs.abilityButton_IS_DOWN[slot] = true;
-        GameHost.Step(1);
-        p.Player.Inputs.abilityButton_IS_DOWN[slot] = false;
-    }
-
     private static T[] All<T>() where T : UnityEngine.Object => Object.FindObjectsOfType<T>();
     private static T Newest<T>() where T : UnityEngine.Object => All<T>().OrderBy(o => o.GetInstanceID()).Last();
     private static Fix ScaleOf(UnityEngine.Component c) => c.GetComponent<IPhysicsCollider>().Scale;
@@ -51,7 +43,7 @@ public class ClustersTests
     public void BerserkGrenadeBlowsUpBigAndRedAndItsPoolSlowsAnEnemyWhileItLasts()
     {
         var ps = Level();
-        Cast(ps[0], 1);
+        GameHost.Cast(ps[0], 1);
         Fix before = Fix.Zero;
         for (int i = 0; i < 300 && All<GrenadeExplode>().Length > 0; i++)
         {
@@ -75,7 +67,7 @@ public class ClustersTests
     public void BerserkGrenadeIsABloodItemWhoseBlastBringsAMiniClusterThatDoesNotClusterAgain()
     {
         var ps = Level();
-        Cast(ps[0], 1);
+        GameHost.Cast(ps[0], 1);
         GrenadeExplode grenade = All<GrenadeExplode>().Single();
         Assert.False(grenade.GetComponent<BloodItemMark>().Mini);
         Assert.NotNull(grenade.GetComponent<BloodMineLook>());
@@ -104,8 +96,8 @@ public class ClustersTests
     public void AThrowerNotBerserkGetsThePlainGame()
     {
         var ps = Level(berserk: false);
-        Cast(ps[0], 1);
-        Cast(ps[0], 2);
+        GameHost.Cast(ps[0], 1);
+        GameHost.Cast(ps[0], 2);
         Assert.Empty(All<BloodItemMark>());
         All<Mine>().Single().Detonate();
         Explosion blast = Newest<Explosion>();
@@ -120,12 +112,12 @@ public class ClustersTests
     public void OnlyTheBerserkOwnersNewMinesAreBloodMinesAndOnlyTheirBlastClusters()
     {
         var ps = Level(berserk: false);
-        Cast(ps[0], 2);
+        GameHost.Cast(ps[0], 2);
         Mine before = All<Mine>().Single();
         GameHost.GoBerserk(ps[0]);
-        Cast(ps[1], 0);
+        GameHost.Cast(ps[1], 0);
         Mine enemys = All<Mine>().Single(m => m.GetComponent<Item>().OwnerId == 2);
-        Cast(ps[0], 2);
+        GameHost.Cast(ps[0], 2);
         Mine blood = All<Mine>().Single(m => m.GetComponent<BloodItemMark>() != null);
         Assert.NotSame(before, blood);
         Assert.Equal(Owner, blood.GetComponent<Item>().OwnerId);
@@ -151,14 +143,14 @@ public class ClustersTests
     public void BlastSizeIsRestoredAfterTheCallEvenWhenItThrows()
     {
         var ps = Level();
-        Cast(ps[0], 1);
+        GameHost.Cast(ps[0], 1);
         GrenadeExplode grenade = All<GrenadeExplode>().Single();
         grenade.Detonate();
         Assert.Equal(SelfStabManager.ExplosionFactor(Owner), ScaleOf(Newest<Explosion>()));
         Assert.Equal(Fix.One, ScaleOf(grenade));
         Assert.Equal(-1, BerserkExplosions.PendingOwner);
 
-        Cast(ps[0], 2);
+        GameHost.Cast(ps[0], 2);
         Mine mine = All<Mine>().Single();
         var harmony = new Harmony("tests.clusters.throw");
         harmony.Patch(AccessTools.Method(typeof(Explosion), "Spawn"),

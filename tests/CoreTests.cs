@@ -302,7 +302,7 @@ public class CoreTests
     public void WhenBerserkRunsOutTheRockFormShattersAndThePlayerDiesOnce()
     {
         HostPlayer p = Level();
-        BounceBall rock = GameHost.GiveRockForm(p);
+        BounceBall rock = GameHost.Equip<BounceBall>(p, 2);
         rock.maxDuration = (Fix)100;
         GameHost.GoBerserk(p);
         p.Player.Inputs.abilityButton_IS_DOWN[2] = true;

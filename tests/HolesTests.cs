@@ -18,7 +18,7 @@ public class HolesTests
         GameHost.Boot();
         GameHost.BuildLevel(new[] { SelfStabAbility.AbilityName }, new[] { SelfStabAbility.AbilityName });
         var p = GameHost.Players[0];
-        GameHost.BeamAbility(p, 1);
+        GameHost.Equip<Beam>(p, 1);
         GameHost.GoBerserk(berserk ? p : GameHost.Players[1]);
         return p;
     }
@@ -63,6 +63,7 @@ public class HolesTests
     public void ThroughATunnelMissilesFlyRayGunShotsPassAndMissileSpritesShowAboveTheHole()
     {
         var p = Level();
+        GameHost.AddThrowers();
         GameHost.RayGunAbility(p, 2, Fix.Half);
         GameHost.Fire(p, 1, Down, 1);
         GameHost.Step(BeamFrames);   // drilled through, the beam is over
@@ -73,7 +74,7 @@ public class HolesTests
         Assert.Equal(Fix.One, GameHost.Ground.rr.Scale);
         Assert.Equal(1, BeamPierce.Count);
         // A missile inside the tunnel flies out below instead of bursting on the platform, drawn above the hole.
-        var missile = GameHost.LaunchMissile(new Vec2((Fix)(-2), (Fix)(-1.2)), Down, 2);
+        var missile = GameHost.FireMissile(2, new Vec2((Fix)(-2), (Fix)(-1.2)), Down);
         var ren = missile.GetComponent<SpriteRenderer>();
         var holes = PlatformHoles.Find(GameHost.Ground);
         GameHost.Step(5);
@@ -105,7 +106,7 @@ public class HolesTests
     public void BerserkBeamHeatsASpacePlatformUntilItExplodesForTheOwnerAndComesBackWhenNoPlayerIsInTheWay()
     {
         var p = Level();
-        GameHost.AddGrenadeEntry();
+        GameHost.AddThrowers();
         // Above player 2, who stands within reach of its edge.
         var rock = GameHost.Platform(new Vec2((Fix)2, (Fix)1.8), new Vec2((Fix)2, Fix.Half), PlatformType.space);
         GameHost.Fire(p, 1, new Vec2(Fix.One, Fix.Half), 1);
@@ -129,7 +130,7 @@ public class HolesTests
     public void ABeamOfAPlayerNotBerserkLeavesPlatformsAndTheGameHitAlone()
     {
         var p = Level(berserk: false);
-        GameHost.AddGrenadeEntry();
+        GameHost.AddThrowers();
         var ice = GameHost.Platform(new Vec2((Fix)(-2), (Fix)4), new Vec2((Fix)2, Fix.Half), PlatformType.Ice);
         var rock = GameHost.Platform(new Vec2((Fix)(-6), Fix.Zero), new Vec2(Fix.Half, Fix.Half), PlatformType.space);
         GameHost.Fire(p, 1, Down, 30);
@@ -180,6 +181,7 @@ public class HolesTests
     public void OutsideARayGunShotRaysAndPointChecksStillMeetThePlatformAtATunnel()
     {
         var p = Level();
+        GameHost.AddThrowers();
         GameHost.RayGunAbility(p, 2, Fix.Half);
         GameHost.Fire(p, 1, Down, BeamFrames + 1);
         GameHost.Fire(p, 2, Down, 1);

@@ -99,8 +99,8 @@ public class JoinsTests
     [Fact]
     public void BerserkPoisonedArrowLeavesAPoisonCloudWhereItStrikes()
     {
-        Start(() => GameHost.AddAbility<BowTransform>("Bow", (go, bow) => bow.arrowPrefab = GameHost.BodyPrefab("Arrow", "Projectile")));
-        var (p, other) = Level("Bow");
+        Start(GameHost.AddProjectileAbilities);
+        var (p, other) = Level(GameHost.BowName);
         GameHost.GoBerserk(p);
         GameHost.Cast(p, 1);
         for (int i = 0; i < 30 && SelfStabManager.PoisonCount == 0; i++) GameHost.Step(1);
@@ -118,9 +118,8 @@ public class JoinsTests
     [Fact]
     public void BerserkTeleportStartsTheDashBoostThatRunsOut()
     {
-        Start(() => GameHost.AddTeleport());
-        var (p, _) = Level("Teleport");
-        GameHost.WireTeleport(p, 1);
+        Start(GameHost.AddProjectileAbilities);
+        var (p, _) = Level(GameHost.TeleportName);
         GameHost.GoBerserk(p);
         Fix speed = SelfStabManager.SpeedFactor(p.Player.Id);
         GameHost.Cast(p, 1);
@@ -137,13 +136,8 @@ public class JoinsTests
     [Fact]
     public void BerserkSmokeGrenadeIsABloodSmokeBombThatBurstsOnceWhenItGoesOff()
     {
-        Start(() => GameHost.AddAbility<ThrowItem2>("Smoke", (go, thrower) =>
-        {
-            thrower.ItemPrefab = GameHost.BodyPrefab("SmokeGrenade", "item");
-            thrower.ItemPrefab.gameObject.AddComponent<GrenadeExplode>();
-            thrower.ItemPrefab.gameObject.AddComponent<SmokeGrenadeExplode2>();
-        }));
-        var (p, other) = Level("Smoke");
+        Start(GameHost.AddThrowers);
+        var (p, other) = Level(GameHost.SmokeName);
         GameHost.GoBerserk(p);
         GameHost.Cast(p, 1);
         GameHost.Cast(other, 0);

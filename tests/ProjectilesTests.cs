@@ -28,13 +28,11 @@ public class ProjectilesTests
         return p;
     }
 
-    // As a player does: presses the slot's button for one frame.
+    // As a player does: presses the slot's button for one frame, the ability ready.
     private static void Cast(HostPlayer p, int slot)
     {
         p.Slime.abilityCooldownTimers[slot] = (Fix)100000;
-        p.Player.Inputs.abilityButton_IS_DOWN[slot] = true;
-        try { GameHost.Step(); }
-        finally { p.Player.Inputs.abilityButton_IS_DOWN[slot] = false; }
+        GameHost.Cast(p, slot);
     }
 
     private static void Near(Fix expected, Fix actual) => Assert.True(Fix.Abs(expected - actual) < Tiny, $"{(float)expected} != {(float)actual}");
