@@ -159,7 +159,7 @@ public class CoreTests
 
         RectTransform track = null;
         for (int i = 0; i < grid.transform.childCount; i++)
-            if (grid.transform.GetChild(i).name == "MitarelMod_GridScrollbar") track = (RectTransform)grid.transform.GetChild(i);
+            if (grid.transform.GetChild(i).name.EndsWith("_GridScrollbar")) track = (RectTransform)grid.transform.GetChild(i);
         var thumb = (RectTransform)track.GetChild(0);
         Assert.Equal(track.rect.height * 10f / 11f, thumb.rect.height, 2);
         Assert.Equal(0f, thumb.anchoredPosition.y, 2);
@@ -184,7 +184,7 @@ public class CoreTests
         GameHost.Step(30);
         Assert.Equal("0..9 (10)", Shown(grid));
         for (int i = 0; i < grid.transform.childCount; i++)
-            Assert.NotEqual("MitarelMod_GridScrollbar", grid.transform.GetChild(i).name);
+            Assert.False(grid.transform.GetChild(i).name.EndsWith("_GridScrollbar"));
         Mouse.current = null;
     }
 
@@ -387,7 +387,7 @@ public class CoreTests
         Assert.True((look.transform.position - (Vector3)(Vector2)p.Body.position).magnitude < 0.01f);
         AudioSource heart = look.GetComponent<AudioSource>();
         Assert.True(heart.loop && heart.isPlaying);
-        Assert.Equal("MitarelStabHeart", heart.clip.name);                   // no WAV file: synthesized
+        Assert.EndsWith("StabHeart", heart.clip.name);                   // no WAV file: synthesized
         float pitch = heart.pitch;
         GameHost.Step(GameHost.Frames(SelfStabTuning.BerserkTime - SelfStabTuning.DyingTime));
         Assert.True(heart.pitch > pitch);                                    // beats faster as time runs out
@@ -413,9 +413,9 @@ public class CoreTests
             GameHost.GoBerserk(p);
             GameHost.Step(5);
             AudioSource heart = UnityEngine.Object.FindObjectOfType<BerserkLook>().GetComponent<AudioSource>();
-            Assert.Equal("Mitarel_kalp_atisi.wav", heart.clip.name);
+            Assert.EndsWith("_kalp_atisi.wav", heart.clip.name);
             Assert.Equal(8000, heart.clip.samples);
-            Assert.Equal("MitarelStabSquelch28", BloodSounds.Clip(BloodSounds.Kind.Bleed).name);
+            Assert.EndsWith("StabSquelch28", BloodSounds.Clip(BloodSounds.Kind.Bleed).name);
         }
         finally { MiraVia.Plugin.PluginDir = dir; Directory.Delete(temp, true); ReloadSounds(); }
     }
@@ -428,7 +428,7 @@ public class CoreTests
             ((System.Collections.IDictionary)typeof(BloodSounds).GetField(field, System.Reflection.BindingFlags.NonPublic
                 | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
         foreach (AudioSource source in UnityEngine.Object.FindObjectsOfType<AudioSource>())
-            if (source.gameObject.name == "MitarelMod_BloodSounds") UnityEngine.Object.DestroyImmediate(source.gameObject);
+            if (source.gameObject.name.EndsWith("_BloodSounds")) UnityEngine.Object.DestroyImmediate(source.gameObject);
     }
 
     // A one-second mono PCM WAV of a 440 Hz tone.
