@@ -32,8 +32,9 @@ namespace Example
                 var light = new GameObject("Light");
                 light.transform.SetParent(mineItem.transform, false);
                 mine.Light = light.AddComponent<SpriteRenderer>();
-                // A smoke grenade carries GrenadeExplode too, without an explosion.
+                // A smoke grenade carries the grenade's fuse and GrenadeExplode too, without an explosion.
                 smokeItem = ItemPrefab(SmokeName);
+                smokeItem.gameObject.AddComponent<Grenade>();
                 smokeItem.gameObject.AddComponent<GrenadeExplode>();
                 smokeItem.gameObject.AddComponent<SmokeGrenadeExplode2>();
                 missileItem = ProjectilePrefab("Missile");

@@ -123,6 +123,12 @@ namespace Example
             go.AddComponent<DPhysicsCircle>();
             slime.spriteRen = go.AddComponent<SpriteRenderer>();
             slime.spriteRen.sprite = BlankSprite(new Color(0.3f, 0.8f, 0.3f), 32);
+            // The player's material: the colours the slime shader reads.
+            var mat = new Material((Shader)null);
+            mat.SetColor("_ShadowColor", new Color(0.1f, 0.5f, 0.1f));
+            mat.SetColor("_MainColor", new Color(0.3f, 0.8f, 0.3f));
+            mat.SetColor("_ReflectionColour", new Color(0.8f, 1f, 0.8f));
+            slime.spriteRen.sharedMaterial = mat;
             slime.playerId = id;
             slime.body = body;
             slime.playerPhysics = physics;

@@ -362,7 +362,7 @@ public class CoreTests
     public void TheLookFollowsThePlayerAndItsTintIsRestoredWhenTheStabIsCancelledOrThePlayerDies()
     {
         HostPlayer p = Level();
-        Material mat = GameHost.PlayerMaterial(p);
+        Material mat = p.Slime.GetPlayerMaterial();
         int main = Shader.PropertyToID("_MainColor");
         Color before = mat.GetColor(main);
         Transform sprite = p.Slime.spriteRen.transform;

@@ -147,12 +147,15 @@ public class JoinsTests
         Assert.Single(bombs);
         Assert.Null(bombs[0].GetComponent<BloodItemMark>());
 
-        int debris = Object.FindObjectsOfType<Debris>().Length;
+        // Its fuse sets it off: one blood burst (its ring), and none when it is set off again.
         var grenade = bombs[0].GetComponent<GrenadeExplode>();
+        GameHost.Step(GameHost.Frames(bombs[0].GetComponent<Grenade>().selfDestructDelay) - 3);
+        int rings = Rings().Length;
+        Assert.False(grenade.detonated);
+        GameHost.Step(4);
+        Assert.True(grenade.detonated);
+        Assert.Equal(rings + 1, Rings().Length);
         grenade.Detonate();
-        int burst = Object.FindObjectsOfType<Debris>().Length;
-        Assert.True(burst > debris);
-        grenade.Detonate();
-        Assert.Equal(burst, Object.FindObjectsOfType<Debris>().Length);
+        Assert.Equal(rings + 1, Rings().Length);
     }
 }

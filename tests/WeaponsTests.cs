@@ -43,7 +43,7 @@ public class WeaponsTests
         Assert.Equal(magnet.FireForce * SelfStabTuning.MagnetThrow, first.velocity.x);
         Vec2 spread = new Vec2(SelfStabTuning.MagnetSecondSpread);
         Near(spread.y / spread.x, second.velocity.y / second.velocity.x);
-        Near(magnet.FireForce * SelfStabTuning.MagnetThrow * GameTime.FixedTimeStep, Vec2.Magnitude(second.velocity));
+        Near(magnet.FireForce * SelfStabTuning.MagnetThrow, Vec2.Magnitude(second.velocity));
         Assert.False(dm.HasSecond);
     }
 
@@ -113,6 +113,15 @@ public class WeaponsTests
         Assert.All(branches, b => Assert.Equal((Fix)0.1, b.Self.GetHitbox().Scale));
         GameHost.Step(GameHost.Frames(SelfStabTuning.SpikeBranchDelay + SelfStabTuning.SpikeBranchThrustTime) + 2);
         Assert.All(branches, b => Assert.Equal(size * SelfStabTuning.SpikeBranchScale, b.Self.GetHitbox().Scale));
+        // Each branch's base sits BaseAlong of the stab's half height out from its centre, and it points out.
+        var stab = spike.currentSpike.GetHitbox();
+        Vec2 joint = stab.position + Vec2.up * (stab.CalcExtents().y * BranchSpike.BaseAlong);
+        Assert.All(branches, b => Near(joint.y, b.Self.GetHitbox().position.y + b.Self.GetHitbox().up.y * b.Self.GetHitbox().CalcExtents().y));
+        Assert.All(branches, b => Assert.True(b.Self.GetHitbox().position.y > joint.y));
+        // Side spikes show SideSpikeOut of their height above the ground.
+        Fix surface = GameHost.Ground.PositionFromLocalPlayerPos(sides[0].Self.LocalPlatformPosition, Fix.Zero).y;
+        Assert.All(sides, s => Near(surface + SelfStabTuning.SideSpikeOut * (Fix)2 * s.Self.GetHitbox().CalcExtents().y,
+            s.Self.GetHitbox().position.y + s.Self.GetHitbox().CalcExtents().y));
         // The caster steps onto a risen side spike and lives.
         p.Body.position = sides[0].Self.GetHitbox().position;
         GameHost.Step(2);

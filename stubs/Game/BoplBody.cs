@@ -33,7 +33,8 @@ public partial class BoplBody : MonoBehaviour
         }
     }
 
-    public void AddForce(Vec2 force, ForceMode2D mode = ForceMode2D.Force)
+    /// <summary>With no mode, an instant change of speed (an impulse); a steady push names ForceMode2D.Force.</summary>
+    public void AddForce(Vec2 force, ForceMode2D mode = ForceMode2D.Impulse)
     {
         Vec2 dv = force / mass;
         velocity = velocity + (mode == ForceMode2D.Impulse ? dv : dv * GameTime.FixedTimeStep);

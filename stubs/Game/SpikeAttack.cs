@@ -5,7 +5,8 @@ using UnityEngine;
 /// <summary>
 /// A spike standing on a platform at an outline position (LocalPlatformPosition). It rises out of the surface
 /// (extension 0..1) and stays until the Spike that cast it lets it sink back; sunk, it goes. Its hitbox (weapon
-/// layer) is a child body of the platform's BoplBody; it pushes bodies it touches away along its up axis.
+/// layer) is a child body of the platform's BoplBody. Its up axis points into the ground (the tip is at -up); it
+/// pushes bodies it touches away out of the ground.
 /// </summary>
 public partial class SpikeAttack : MonoBehaviour
 {
@@ -55,7 +56,7 @@ public partial class SpikeAttack : MonoBehaviour
         var box = GetHitbox();
         Fix half = box != null ? box.CalcExtents().y : Fix.Half;
         Vec2 goal = at + n * (half * ((Fix)2 * extension - Fix.One));
-        Vec2 right = -Vec2.MulByI(n);
+        Vec2 right = Vec2.MulByI(n);
         BoplBody body = attachedGround.GetGroundBody();
         if (box != null && body != null)
         {
@@ -66,7 +67,7 @@ public partial class SpikeAttack : MonoBehaviour
         var ft = GetComponent<FixTransform>();
         if (ft == null) return;
         ft.position = goal;
-        ft.up = n;
+        ft.up = -n;
     }
 
     /// <summary>Follows the platform: re-applies the hitbox's place relative to the platform body.</summary>
@@ -76,13 +77,13 @@ public partial class SpikeAttack : MonoBehaviour
         if (box != null && box.parentBody != null) box.SetRelativePositionOfChildBody(box.relativeAnchor, box.relativeRotation);
     }
 
-    /// <summary>Pushes what it touches along its up axis (platforms included: the wall push).</summary>
+    /// <summary>Pushes what it touches out along -up (platforms included: the wall push).</summary>
     public void OnCollide(CollisionInformation collision)
     {
         var ft = collision.colliderPP.fixTrans;
         if (ft == null || ft.IsDestroyed || ft.GetComponent<StickyRoundedRectangle>() == attachedGround) return;
         var me = GetComponent<FixTransform>();
-        Vec2 up = me != null ? me.up : Vec2.up;
+        Vec2 up = me != null ? -me.up : Vec2.up;
         var pb = ft.GetComponent<PlayerBody>();
         if (pb != null) { pb.externalVelocity += up * pushForce; return; }
         var b = ft.GetComponent<BoplBody>();
