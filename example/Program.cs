@@ -31,7 +31,7 @@ p.Slime.abilityCooldownTimers[1] = Fix.Zero;
 Show("Round starts, Dash just used");
 p.Player.Inputs.abilityButton_IS_DOWN[0] = true;
 GameHost.Step(1);
-Show("Player 1 casts Seppuku and holds the button");
+Show($"Player 1 casts {SelfStabAbility.AbilityName} and holds the button");
 GameHost.Step(GameHost.Frames(SelfStabTuning.StabTime));
 Show("The stab is through: berserk");
 p.Player.Inputs.abilityButton_IS_DOWN[0] = false;

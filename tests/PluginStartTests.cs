@@ -7,7 +7,7 @@ public class PluginStartTests
     public void EveryPatchClassAppliesWhenTheLoaderStartsThePlugin()
     {
         GameHost.LoadPlugin();
-        Assert.Contains("Seppuku 1.0.0 yuklendi.", GameHost.LoadLog);
+        Assert.Contains($"{MiraVia.Plugin.Name} {MiraVia.Plugin.Version} yuklendi.", GameHost.LoadLog);
         Assert.DoesNotContain("Patch uygulanamadi", GameHost.LoadLog);
     }
 }

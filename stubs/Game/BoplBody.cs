@@ -1,4 +1,4 @@
-// Stand-in for the game's BoplBody (the game can't be had here): only what the plug-in calls.
+// Stand-in for the game's physics body (the game can't be had here): only what the plug-in calls.
 using BoplFixedMath;
 using UnityEngine;
 

@@ -1,4 +1,4 @@
-// Stand-in for the game's BounceBall ability, the rock form (the game can't be had here): only what the plug-in calls.
+// Stand-in for the game's rock-form ability (the game can't be had here): only what the plug-in calls.
 using BoplFixedMath;
 using UnityEngine;
 

@@ -1,4 +1,4 @@
-// Stand-in for the game's fixed-point number BoplFixedMath.Fix (the game can't be had here): only what the plug-in calls.
+// Stand-in for the game's fixed-point number (the game can't be had here): only what the plug-in calls.
 using System;
 using System.Globalization;
 

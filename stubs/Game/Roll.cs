@@ -1,4 +1,4 @@
-// Stand-in for the game's Roll ability (the game can't be had here): only what the plug-in calls.
+// Stand-in for the game's roll ability (the game can't be had here): only what the plug-in calls.
 using BoplFixedMath;
 using UnityEngine;
 

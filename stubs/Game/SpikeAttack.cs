@@ -1,4 +1,4 @@
-// Stand-in for the game's SpikeAttack (the game can't be had here): only what the plug-in calls.
+// Stand-in for the game's spike that rises from a platform (the game can't be had here): only what the plug-in calls.
 using BoplFixedMath;
 using UnityEngine;
 
