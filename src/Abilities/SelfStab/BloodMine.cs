@@ -62,7 +62,9 @@ namespace MiraVia.Abilities.SelfStab
             if (body == null) return;
             // Only real explosive grenades get the mark.
             if (body.GetComponent<GrenadeExplode>() == null) return;
-            if (body.GetComponent<SmokeGrenadeExplode2>() != null) { if (body.GetComponent<BloodSmokeBomb>() == null) body.gameObject.AddComponent<BloodSmokeBomb>(); return; }
+            // A berserk player's smoke grenade becomes a blood smoke bomb instead.
+            if (body.GetComponent<SmokeGrenadeExplode2>() != null && body.GetComponent<BloodSmokeBomb>() == null) body.gameObject.AddComponent<BloodSmokeBomb>();
+            if (body.GetComponent<SmokeGrenadeExplode2>() != null) return;
             if (body.GetComponent<BloodItemMark>() != null) return;
 
             body.gameObject.AddComponent<BloodItemMark>();

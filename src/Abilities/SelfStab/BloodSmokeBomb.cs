@@ -7,17 +7,8 @@ namespace MiraVia.Abilities.SelfStab
 {
     /// <summary>Kan temali duman bombasi: kirmizi, parlayan ve kanayan top.</summary>
     /// <remarks>Put on a berserk player's smoke grenade (Patch_ThrowItem2_BloodGrenade); its detonation bursts in blood.</remarks>
-    [HarmonyPatch(typeof(GrenadeExplode), "Detonate")]
     internal sealed class BloodSmokeBomb : MonoBehaviour
     {
-        private static void Prefix(GrenadeExplode __instance)
-        {
-            BloodSmokeBomb bomb = __instance.GetComponent<BloodSmokeBomb>();
-            if (bomb == null || !bomb.enabled) return;
-            bomb.enabled = false;
-            Burst(__instance.transform.position, (float)bomb.BaseScale);
-        }
-
         public Fix BaseScale = Fix.One;
         private SpriteRenderer ren;
         private SpriteRenderer glow;
@@ -79,6 +70,19 @@ namespace MiraVia.Abilities.SelfStab
             BloodFx.Burst(pos, 12, 7f, 0.32f, layer, 22);
             for (int i = 0; i < 4; i++)
                 BloodFx.Smoke(pos, 1.6f * scale, layer, 19);
+        }
+    }
+
+    // A blood smoke bomb bursts in blood once, when its grenade goes off.
+    [HarmonyPatch(typeof(GrenadeExplode), "Detonate")]
+    internal static class Patch_Grenade_BloodSmokeBomb
+    {
+        private static void Prefix(GrenadeExplode __instance)
+        {
+            BloodSmokeBomb bomb = __instance.GetComponent<BloodSmokeBomb>();
+            if (bomb == null || !bomb.enabled) return;
+            bomb.enabled = false;
+            BloodSmokeBomb.Burst(__instance.transform.position, (float)bomb.BaseScale);
         }
     }
 }

@@ -7,8 +7,12 @@ namespace MiraVia.Abilities.SelfStab
     /// Marks an arrow shot by a berserk player as poisoned. A poisoned arrow that strikes a player leaves a poison
     /// cloud there, owned by the arrow's owner, and is poisoned no more.
     /// </summary>
-    [HarmonyPatch(typeof(PlayerCollision), "KillPlayerOnCollision")]
     internal sealed class PoisonArrow : MonoBehaviour
+    {
+    }
+
+    [HarmonyPatch(typeof(PlayerCollision), "KillPlayerOnCollision")]
+    internal static class Patch_PlayerCollision_PoisonArrow
     {
         private static void Postfix(CollisionInformation collision)
         {
@@ -17,7 +21,7 @@ namespace MiraVia.Abilities.SelfStab
             if (poison == null) return;
             Item item = ft.GetComponent<Item>();
             SelfStabManager.AddPoisonCloud(ft.position, item != null ? item.OwnerId : -1);
-            Destroy(poison);
+            Object.Destroy(poison);
         }
     }
 }
