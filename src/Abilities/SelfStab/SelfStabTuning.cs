@@ -14,8 +14,8 @@ namespace MiraVia.Abilities.SelfStab
         public static readonly Fix StabTime = (Fix)6.2;             // hold time of the stab phase, seconds (>= 3.05 + 1.15)
         public static readonly Fix BerserkTime = (Fix)15L;          // length of the berserk phase, seconds
         public static readonly Fix StageTime = (Fix)4L;             // seconds of berserk per stage step (stage 1 at 4 s, stage 2 at 8 s)
-        public static readonly Fix DyingTime = (Fix)5L;             // last seconds of berserk that count as dying (stage 3)
-        public static readonly Fix FinaleTime = (Fix)2L;            // last seconds of berserk spent collapsing (within DyingTime)
+        public static readonly Fix DyingTime = (Fix)2L;             // last seconds of berserk that count as dying (stage 3)
+        public static readonly Fix FinaleTime = (Fix)1L;            // last seconds of berserk spent collapsing (within DyingTime)
 
         // Berserk strength and player buffs.
         public static readonly Fix EndPower = (Fix)0.5;             // power at zero time left (1 at the start), fraction
