@@ -45,7 +45,7 @@ namespace Example
             => Updater.Invoke(MiraVia.Abilities.SelfStab.FreezeBridge.FindType("FreezeRayGun").GetMethod("Shoot"), null, new object[] { origin, dir });
 
         /// <summary>A round with the freeze-ray plug-in present (run in a process of its own: "Example --freeze-ray"):
-        /// freezes a stabbing and a berserk player, hits a melting glacier, a plain ice platform and a space platform,
+        /// freezes a stabbing and a berserk player, hits a glacier the berserk player's beam melted, a plain ice platform and a space platform,
         /// and prints what it measured as name=value lines.</summary>
         public static void FreezeRayRound()
         {
@@ -71,21 +71,21 @@ namespace Example
             Step(10);
             Print("berserkRunsWhenThawed", MiraVia.Abilities.SelfStab.SelfStabManager.Remaining(berserker.Player.Id) < remaining);
 
-            var glacier = Platform(new Vec2((Fix)(-20), (Fix)10), new Vec2((Fix)2, Fix.Half));
-            var ice = Platform(new Vec2((Fix)(-30), (Fix)10), new Vec2((Fix)2, Fix.Half));
-            glacier.platformType = ice.platformType = PlatformType.Ice;
-            MiraVia.Abilities.SelfStab.GlacierMelt.BeamHit(glacier, glacier.rr.position, Vec2.down);
-            Step(30);
+            // The berserk player's beam melts the ice platform above it; the beam is over before the freeze ray hits.
+            var glacier = Platform(new Vec2((Fix)2, (Fix)4), new Vec2((Fix)2, Fix.Half), PlatformType.Ice);
+            var ice = Platform(new Vec2((Fix)(-30), (Fix)10), new Vec2((Fix)2, Fix.Half), PlatformType.Ice);
+            var beam = Equip<Beam>(berserker, 1);
+            Fire(berserker, 1, Vec2.up, 1);
+            Step(Frames(beam.maxTime * MiraVia.Abilities.SelfStab.SelfStabTuning.BeamTime) + 1);
             Fix melted = glacier.rr.Scale;
-            ShootFreezeRay(new Vec2((Fix)(-20), (Fix)20), Vec2.down);
+            ShootFreezeRay(new Vec2((Fix)2, (Fix)20), Vec2.down);
             ShootFreezeRay(new Vec2((Fix)(-30), (Fix)20), Vec2.down);
             Print("glacierMelted", melted < Fix.One);
             Print("glacierRegrown", glacier.rr.Scale > melted);
             Print("glacierIced", IsTemporarilyIced(glacier));
             Print("plainIceIced", IsTemporarilyIced(ice));
 
-            var space = Platform(new Vec2((Fix)30, (Fix)10), new Vec2((Fix)2, Fix.Half));
-            space.platformType = PlatformType.space;
+            var space = Platform(new Vec2((Fix)30, (Fix)10), new Vec2((Fix)2, Fix.Half), PlatformType.space);
             int booms = MiraVia.Shared.SpaceTrash.DebugExplosions;
             ShootFreezeRay(new Vec2((Fix)30, (Fix)20), Vec2.down);
             Print("spaceGlitching", MiraVia.Shared.SpaceTrash.Find(space)?.Mode == MiraVia.Shared.SpaceTrash.Mode.Glitch);

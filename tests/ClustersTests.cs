@@ -1,8 +1,6 @@
-using System;
 using System.Linq;
 using BoplFixedMath;
 using Example;
-using HarmonyLib;
 using MiraVia.Abilities.SelfStab;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -40,9 +38,10 @@ public class ClustersTests
     }
 
     [Fact]
-    public void BerserkGrenadeBlowsUpBigAndRedAndItsPoolSlowsAnEnemyWhileItLasts()
+    public void BerserkBlastsAreBigAndRedAndTheirPoolsSlowOnlyOtherTeamsWithoutStackingWhileTheyLast()
     {
         var ps = Level();
+        ps[2].Player.Team = ps[0].Player.Team;
         GameHost.Cast(ps[0], 1);
         Fix before = Fix.Zero;
         for (int i = 0; i < 300 && All<GrenadeExplode>().Length > 0; i++)
@@ -55,10 +54,20 @@ public class ClustersTests
         Assert.True(Red(blast));
         Vec2 spot = blast.GetComponent<FixTransform>().position;
         Assert.Single(All<BloodPoolVisual>());
+        // The owner's mine goes off beside it: a second pool over the first.
+        GameHost.Cast(ps[0], 2);
+        Mine mine = All<Mine>().Single();
+        mine.GetComponent<FixTransform>().position = spot + Vec2.right * Fix.Half;
+        mine.Detonate();
+        Assert.Equal(2, All<BloodPoolVisual>().Length);
 
         GameHost.Step(GameHost.Frames((Fix)0.3));
         Fix full = ps[1].Physics.Speed;
         Assert.Equal(full * SelfStabTuning.SlowFieldSpeed, RunSpeedAt(ps[1], spot));
+        Assert.Equal(ps[2].Physics.Speed, RunSpeedAt(ps[2], spot));
+        Assert.Equal(Fix.One, SelfStabManager.SlowFactorAt(Owner, spot));
+        PlayerHandler.Get().players.Remove(ps[0].Player);                // an owner the level no longer knows is still spared
+        Assert.Equal(Fix.One, SelfStabManager.SlowFactorAt(Owner, spot));
         GameHost.Step(GameHost.Frames(SelfStabTuning.SlowFieldTime));
         Assert.Equal(full, RunSpeedAt(ps[1], spot));
     }
@@ -152,16 +161,10 @@ public class ClustersTests
 
         GameHost.Cast(ps[0], 2);
         Mine mine = All<Mine>().Single();
-        var harmony = new Harmony("tests.clusters.throw");
-        harmony.Patch(AccessTools.Method(typeof(Explosion), "Spawn"),
-            prefix: new HarmonyMethod(typeof(ClustersTests), nameof(Throw)));
-        try { Assert.Throws<InvalidOperationException>(() => mine.Detonate()); }
-        finally { harmony.UnpatchAll("tests.clusters.throw"); }
+        GameMethod.ThrowsInside(typeof(Explosion), "Spawn", () => mine.Detonate());
         Assert.Equal(Fix.One, ScaleOf(mine));
         Assert.Equal(-1, BerserkExplosions.PendingOwner);
     }
-
-    private static bool Throw() => throw new InvalidOperationException("explosion failed");
 
     [Fact]
     public void BerserkMissileBlastGrowsUnlessItIsHeldOrHitsARope()
@@ -181,23 +184,5 @@ public class ClustersTests
         Assert.True(Red(Newest<Explosion>()));
         Assert.Equal(Fix.One, Blast(wall, true));
         Assert.Equal(Fix.One, Blast(UnityEngine.LayerMask.NameToLayer("Rope"), false));
-    }
-
-    [Fact]
-    public void PoolsSlowOnlyOtherTeamsAndDoNotStack()
-    {
-        var ps = Level();
-        ps[2].Player.Team = ps[0].Player.Team;
-        Vec2 at = new Vec2((Fix)10, (Fix)10);
-        SelfStabManager.AddSlowField(at, (Fix)2, Owner);
-        SelfStabManager.AddSlowField(at + Vec2.right, (Fix)2, Owner);
-        Assert.Equal(SelfStabTuning.SlowFieldSpeed, SelfStabManager.SlowFactorAt(2, at));
-        Assert.Equal(Fix.One, SelfStabManager.SlowFactorAt(2, at + new Vec2((Fix)(-3), Fix.Zero)));
-        Assert.Equal(Fix.One, SelfStabManager.SlowFactorAt(Owner, at));
-        Assert.Equal(Fix.One, SelfStabManager.SlowFactorAt(3, at));
-        // An owner the level no longer knows is still spared its own pool.
-        SelfStabManager.AddSlowField(-at, (Fix)2, 9);
-        Assert.Equal(Fix.One, SelfStabManager.SlowFactorAt(9, -at));
-        Assert.Equal(SelfStabTuning.SlowFieldSpeed, SelfStabManager.SlowFactorAt(2, -at));
     }
 }

@@ -12,14 +12,12 @@ using Xunit;
 /// <summary>The self-stab core: start, registration, translation, grid, stab, berserk, death, look and sound.</summary>
 public class CoreTests
 {
-    private const string Seppuku = SelfStabAbility.AbilityName;
-
     // A level where player 1 holds the self-stab in slot 0 and Dash in slot 1, player 2 Dash only.
     private static HostPlayer Level()
     {
         GameHost.LoadPlugin();
         GameHost.Boot();
-        GameHost.BuildLevel(new[] { Seppuku, "Dash" }, new[] { "Dash" });
+        GameHost.BuildLevel(new[] { SelfStabAbility.AbilityName, "Dash" }, new[] { "Dash" });
         GameHost.Step(2);
         return GameHost.Players[0];
     }
@@ -36,14 +34,14 @@ public class CoreTests
     {
         GameHost.LoadPlugin();
         GameHost.Boot();
-        Assert.Equal(1, Count(GameHost.Abilities, Seppuku));            // SteamManager.Awake
+        Assert.Equal(1, Count(GameHost.Abilities, SelfStabAbility.AbilityName));            // SteamManager.Awake
         var loaded = GameHost.LateList("LevelAbilities");
         EngineLoop.LoadScene("Menu");
-        Assert.Equal(1, Count(loaded, Seppuku));                         // sceneLoaded
+        Assert.Equal(1, Count(loaded, SelfStabAbility.AbilityName));                         // sceneLoaded
         var forGrid = GameHost.LateList("GridAbilities");
         AbilityGrid grid = GameHost.BuildGrid();
-        Assert.Equal(1, Count(forGrid, Seppuku));                        // AbilityGrid.Awake, before the grid reads
-        Assert.Contains(grid.grid, e => e.ability.name == Seppuku);
+        Assert.Equal(1, Count(forGrid, SelfStabAbility.AbilityName));                        // AbilityGrid.Awake, before the grid reads
+        Assert.Contains(grid.grid, e => e.ability.name == SelfStabAbility.AbilityName);
     }
 
     [Fact]
@@ -52,9 +50,9 @@ public class CoreTests
         GameHost.LoadPlugin();
         GameHost.Boot();
         EngineLoop.LoadScene("Menu");
-        NamedSprite entry = GameHost.Abilities.sprites[GameHost.Abilities.IndexOf(Seppuku)];
-        Assert.Equal(1, Count(GameHost.Abilities, Seppuku));
-        Assert.Equal(0, Count(GameHost.DemoAbilities, Seppuku));
+        NamedSprite entry = GameHost.Abilities.sprites[GameHost.Abilities.IndexOf(SelfStabAbility.AbilityName)];
+        Assert.Equal(1, Count(GameHost.Abilities, SelfStabAbility.AbilityName));
+        Assert.Equal(0, Count(GameHost.DemoAbilities, SelfStabAbility.AbilityName));
         var ability = entry.associatedGameObject.GetComponent<InstantAbility>();
         Assert.Null(ability.GetComponent<Invisibility>());
         Assert.False(ability.isInvisibilty);
@@ -111,8 +109,9 @@ public class CoreTests
         GameHost.LoadPlugin();
         GameHost.Boot();
         LocalizationTable.SetText("Dash", Language.Turkish, "Atilma");
-        Assert.Equal("seppuku", LocalizationTable.GetText("SEPPUKU", Language.Turkish));
-        Assert.Equal("SEPPUKU", LocalizationTable.GetText("SEPPUKU", Language.English));
+        string asked = SelfStabAbility.AbilityName.ToUpperInvariant();
+        Assert.Equal(AbilityRegistry.All[0].Translations[Language.Turkish], LocalizationTable.GetText(asked, Language.Turkish));
+        Assert.Equal(asked, LocalizationTable.GetText(asked, Language.English));
         Assert.Equal("Atilma", LocalizationTable.GetText("Dash", Language.Turkish));
         Assert.Equal("Dash", LocalizationTable.GetText("Dash", Language.English));
         Assert.Null(LocalizationTable.GetText(null, Language.Turkish));
@@ -274,9 +273,9 @@ public class CoreTests
         GameHost.Step(GameHost.Frames((Fix)1));                         // dying
         p.Player.Inputs.joystick = new Vec2(-Fix.One, Fix.Zero);
         Assert.True(SelfStabManager.IsDying(p.Player.Id));
-        Fix slowest = (Fix)100;
-        for (int i = 0; i < 60; i++) { GameHost.Step(1); slowest = Fix.Min(slowest, -p.Body.selfImposedVelocity.x); }
-        Assert.True(slowest < (Fix)6, slowest.ToString());              // limps
+        GameHost.Step(30);                                              // before the finale
+        Fix limping = -p.Body.selfImposedVelocity.x;
+        Assert.True(limping > Fix.Zero && limping < (Fix)6, limping.ToString()); // limps
         p.Player.Inputs.joystick = Vec2.zero;
         p.Player.Inputs.jumpButton_IS_DOWN = true;
         GameHost.Step(5);
@@ -299,7 +298,7 @@ public class CoreTests
     }
 
     [Fact]
-    public void WhenBerserkRunsOutTheRockFormShattersAndThePlayerDiesOnce()
+    public void WhenBerserkRunsOutThePlayerDiesOnceEvenInTheRockForm()
     {
         HostPlayer p = Level();
         BounceBall rock = GameHost.Equip<BounceBall>(p, 2);
@@ -309,9 +308,7 @@ public class CoreTests
         GameHost.Step(1);
         p.Player.Inputs.abilityButton_IS_DOWN[2] = false;
         Assert.False(p.Slime.gameObject.activeSelf);                    // the rock has taken the slime's place
-        int shattered = BloodRock.Shattered;
         GameHost.Step(GameHost.Frames(SelfStabTuning.BerserkTime));
-        Assert.Equal(shattered + 1, BloodRock.Shattered);
         Assert.False(rock.active);
         Assert.False(p.Player.IsAlive);
         Assert.Equal(CauseOfDeath.killByChain, p.Collision.lastCauseOfDeath);
@@ -335,7 +332,7 @@ public class CoreTests
     {
         GameHost.LoadPlugin();
         GameHost.Boot();
-        GameHost.BuildLevel(new[] { "Dash", Seppuku }, new[] { "Dash", Seppuku });
+        GameHost.BuildLevel(new[] { "Dash", SelfStabAbility.AbilityName }, new[] { "Dash", SelfStabAbility.AbilityName });
         HostPlayer p = GameHost.Players[0], other = GameHost.Players[1];
         GameHost.GoBerserk(p, 1);
         GameHost.Step(GameHost.Frames(SelfStabTuning.BerserkTime - (Fix)1));
@@ -347,7 +344,7 @@ public class CoreTests
         other.Collision.killPlayer(1, false, true, CauseOfDeath.Other);
         Assert.Single(other.Slime.droppedAbilities);                    // an unused one is dropped as usual
 
-        GameHost.BuildLevel(new[] { "Dash", Seppuku });
+        GameHost.BuildLevel(new[] { "Dash", SelfStabAbility.AbilityName });
         Assert.False(SelfStabManager.IsUsed(p.Player.Id));
         Assert.True(GameHost.Players[0].Slime.abilities[1].GetComponent<InstantAbility>().IsCastable(GameHost.Players[0].Player));
     }

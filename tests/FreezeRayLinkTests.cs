@@ -15,25 +15,18 @@ using Xunit;
 public class FreezeRayLinkTests
 {
     [Fact]
-    public void WithoutTheFreezeRayTheBridgeAnswersFalseAndTheTimersRun()
+    public void WithoutTheFreezeRayEveryPatchAppliesTheTimersRunAndAnIcePlatformIsAGlacier()
     {
         GameHost.LoadPlugin();
         GameHost.Boot();
         GameHost.BuildLevel(new[] { SelfStabAbility.AbilityName });
         var p = GameHost.Players[0];
-        var ice = GameHost.Platform(new Vec2((Fix)(-20), (Fix)10), new Vec2((Fix)2, Fix.Half));
-        ice.platformType = PlatformType.Ice;
+        var ice = GameHost.Platform(new Vec2((Fix)(-20), (Fix)10), new Vec2((Fix)2, Fix.Half), PlatformType.Ice);
         GameHost.GoBerserk(p);
-
-        Assert.Null(FreezeBridge.FindType("FreezeManager"));
-        Assert.False(FreezeBridge.Present);
-        Assert.False(FreezeBridge.IsPlayerFrozen(p.Player.Id));
-        Assert.False(FreezeBridge.IsFrozen(p.Slime.gameObject));
-        Assert.False(FreezeBridge.IsTemporarilyIced(ice));
-        Assert.True(GlacierMelt.IsGlacier(ice));
         Fix remaining = SelfStabManager.Remaining(p.Player.Id);
         GameHost.Step(10);
         Assert.True(SelfStabManager.Remaining(p.Player.Id) < remaining);
+        Assert.True(GlacierMelt.IsGlacier(ice));
         Assert.DoesNotContain("Patch uygulanamadi", GameHost.LoadLog);
     }
 

@@ -1,7 +1,5 @@
-using System;
 using BoplFixedMath;
 using Example;
-using HarmonyLib;
 using MiraVia.Abilities.SelfStab;
 using Xunit;
 
@@ -193,35 +191,23 @@ public class ProjectilesTests
         Cast(p1, 1);
         var missile = ((SparkShot)p1.Slime.abilities[1]).sparkBody.GetComponent<Missile>();
         Fix accel = missile.accel, min = missile.minimumForwardsSpeed, wobble = missile.instabilityAccel;
-        ThrowsInside(typeof(Missile), "UpdateSim", () => GameHost.Step());
+        GameMethod.ThrowsInside(typeof(Missile), "UpdateSim", () => GameHost.Step());
         Assert.Equal((accel, min, wobble), (missile.accel, missile.minimumForwardsSpeed, missile.instabilityAccel));
 
         var beam = (Beam)p1.Slime.abilities[2];
         Cast(p1, 2);
         Fix maxTime = beam.maxTime, maxTimeAir = beam.maxTimeAir;
-        ThrowsInside(typeof(Beam), "UpdateSim", () => GameHost.Step());
+        GameMethod.ThrowsInside(typeof(Beam), "UpdateSim", () => GameHost.Step());
         Assert.Equal((maxTime, maxTimeAir), (beam.maxTime, beam.maxTimeAir));
 
         var clap = (BlackHoleClap)p2.Slime.abilities[1];
         Vec2 offset = clap.blackholeOffset;
-        ThrowsInside(typeof(BlackHoleClap), "FireCommon", () => Cast(p2, 1));
+        GameMethod.ThrowsInside(typeof(BlackHoleClap), "FireCommon", () => Cast(p2, 1));
         Assert.Equal(offset, clap.blackholeOffset);
 
         var teleport = p2.Slime.abilities[2].GetComponent<Teleport>();
         Fix radius = teleport.radius;
-        ThrowsInside(typeof(Teleport), "CastAbility", () => Cast(p2, 2));
+        GameMethod.ThrowsInside(typeof(Teleport), "CastAbility", () => Cast(p2, 2));
         Assert.Equal(radius, teleport.radius);
     }
-
-    // Runs call with the game method made to throw inside, after the plug-in's prefixes have changed its values.
-    private static void ThrowsInside(Type type, string method, Action call)
-    {
-        var harmony = new Harmony("tests.projectiles.throw");
-        var target = AccessTools.Method(type, method);
-        harmony.Patch(target, prefix: new HarmonyMethod(typeof(ProjectilesTests), nameof(Throw)) { priority = Priority.Last });
-        try { Assert.Throws<InvalidOperationException>(call); }
-        finally { harmony.Unpatch(target, HarmonyPatchType.Prefix, harmony.Id); }
-    }
-
-    private static void Throw() => throw new InvalidOperationException("thrown inside the game method");
 }

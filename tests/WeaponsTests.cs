@@ -1,8 +1,6 @@
-using System;
 using System.Linq;
 using BoplFixedMath;
 using Example;
-using HarmonyLib;
 using MiraVia.Abilities.SelfStab;
 using UnityEngine;
 using Xunit;
@@ -337,49 +335,31 @@ public class WeaponsTests
             magnet.FireRockForce, magnet.FireMissileForce, magnet.FireBoulderForce };
         var forces = Forces();
         magnet.Cast(info);
-        using (Broken(typeof(MagnetGun), "Shoot")) Assert.Throws<InvalidOperationException>(() => magnet.Shoot(Vec2.right));
+        GameMethod.ThrowsInside(typeof(MagnetGun), "Shoot", () => magnet.Shoot(Vec2.right));
         Assert.Equal(forces, Forces());
         var slam = GameHost.Equip<MeteorSmash>(p, 1);
         var wave = slam.ShockwavePrefab;
         Fix[] Slam() => new[] { slam.groundForce, slam.playerPushForce, slam.shakeStr, wave.defaultForce, wave.platformForce, wave.radius };
         var slamValues = Slam();
         slam.Cast(info);
-        using (Broken(typeof(MeteorSmash), "Dash")) Assert.Throws<InvalidOperationException>(() => slam.Dash());
+        GameMethod.ThrowsInside(typeof(MeteorSmash), "Dash", () => slam.Dash());
         Assert.Equal(slamValues, Slam());
         slam.ExitAbility(default);
         var drill = GameHost.Equip<Drill>(p, 1);
         var tip = (drill.drillOffset, drill.drillHitbox, drill.drillstr, drill.minUndergroundSpeed);
         drill.Cast(info);
-        using (Broken(typeof(Drill), "UpdateSim")) Assert.Throws<InvalidOperationException>(() => drill.UpdateSim());
+        GameMethod.ThrowsInside(typeof(Drill), "UpdateSim", () => drill.UpdateSim());
         Assert.Equal(tip, (drill.drillOffset, drill.drillHitbox, drill.drillstr, drill.minUndergroundSpeed));
         drill.ExitAbility(default);
         var rock = GameHost.Equip<BounceBall>(p, 1);
         Fix duration = rock.maxDuration;
         rock.Cast(info);
-        using (Broken(typeof(BounceBall), "LateUpdateSim")) Assert.Throws<InvalidOperationException>(() => rock.LateUpdateSim());
+        GameMethod.ThrowsInside(typeof(BounceBall), "LateUpdateSim", () => rock.LateUpdateSim());
         Assert.Equal(duration, rock.maxDuration);
         rock.ExitAbility(default);
         var macho = GameHost.Equip<MachoThrow2>(p, 1);
         Fix shrink = macho.scaleReductionOnGroundPlatform;
-        using (Broken(typeof(MachoThrow2), "shrinkPlatform")) Assert.Throws<InvalidOperationException>(() => macho.Cast(info));
+        GameMethod.ThrowsInside(typeof(MachoThrow2), "shrinkPlatform", () => macho.Cast(info));
         Assert.Equal(shrink, macho.scaleReductionOnGroundPlatform);
-    }
-
-    // Makes a game method throw once the plug-in's prefixes have run, as a failing game call would.
-    private static IDisposable Broken(Type type, string method)
-    {
-        var harmony = new Harmony("tests.weapons.broken");
-        var target = AccessTools.Method(type, method);
-        harmony.Patch(target, prefix: new HarmonyMethod(typeof(WeaponsTests), nameof(Throw)) { priority = Priority.Last });
-        return new Undo(() => harmony.Unpatch(target, HarmonyPatchType.Prefix, harmony.Id));
-    }
-
-    private static void Throw() => throw new InvalidOperationException("the game's call failed");
-
-    private sealed class Undo : IDisposable
-    {
-        private readonly Action undo;
-        public Undo(Action undo) { this.undo = undo; }
-        public void Dispose() => undo();
     }
 }
