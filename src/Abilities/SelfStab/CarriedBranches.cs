@@ -4,7 +4,7 @@ using UnityEngine;
 namespace MiraVia.Abilities.SelfStab
 {
     /// <summary>
-    /// The extra preview objects (thorns, gashes) added to a held spike, destroyed with the hold.
+    /// The extra preview objects (thorns, gashes) added to a held spike.
     /// </summary>
     internal sealed class CarriedBranches
     {
