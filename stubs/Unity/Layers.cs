@@ -5,6 +5,13 @@ namespace UnityEngine
 {
     public partial struct LayerMask
     {
+        private int mask;
+
+        /// <summary>Bit i set = layer i included.</summary>
+        public int value { get => mask; set => mask = value; }
+
+        public static implicit operator LayerMask(int intVal) => new LayerMask { mask = intVal };
+
         // The project's layer table (index = layer number); names as the plug-in asks for them.
         private static readonly string[] Names =
         {
