@@ -18,10 +18,7 @@ namespace BoplFixedMath
         public static readonly Fix One = FromRaw(OneRaw);
         public static readonly Fix Half = FromRaw(OneRaw / 2);
         public static readonly Fix MaxValue = FromRaw(long.MaxValue);
-        public static readonly Fix MinValue = FromRaw(long.MinValue);
-        public static readonly Fix Pi = (Fix)Math.PI;
         public static readonly Fix PiTimes2 = (Fix)(Math.PI * 2.0);
-        public static readonly Fix PiOver2 = (Fix)(Math.PI / 2.0);
 
         public static Fix FromRaw(long raw) { Fix f; f.RawValue = raw; return f; }
 
@@ -34,7 +31,6 @@ namespace BoplFixedMath
             if (b.RawValue == 0) throw new DivideByZeroException("Fix division by zero");
             return FromRaw((long)(((Int128)a.RawValue << FractionBits) / b.RawValue));
         }
-        public static Fix operator %(Fix a, Fix b) => FromRaw(a.RawValue % b.RawValue);
         public static bool operator ==(Fix a, Fix b) => a.RawValue == b.RawValue;
         public static bool operator !=(Fix a, Fix b) => a.RawValue != b.RawValue;
         public static bool operator <(Fix a, Fix b) => a.RawValue < b.RawValue;
@@ -49,7 +45,6 @@ namespace BoplFixedMath
         public static explicit operator float(Fix value) => (float)(value.RawValue / Scale);
         public static explicit operator double(Fix value) => value.RawValue / Scale;
         public static explicit operator int(Fix value) => (int)(value.RawValue >> FractionBits);
-        public static explicit operator long(Fix value) => value.RawValue >> FractionBits;
 
         public static Fix Abs(Fix value) => value.RawValue < 0 ? -value : value;
         public static Fix Max(Fix a, Fix b) => a > b ? a : b;
@@ -57,13 +52,10 @@ namespace BoplFixedMath
         public static Fix Clamp(Fix value, Fix min, Fix max) => value < min ? min : value > max ? max : value;
         public static Fix Clamp01(Fix value) => Clamp(value, Zero, One);
         public static Fix Floor(Fix value) => FromRaw(value.RawValue & ~(OneRaw - 1));
-        public static Fix Ceil(Fix value) => -Floor(-value);
-        public static Fix Sign(Fix value) => value.RawValue > 0 ? One : value.RawValue < 0 ? -One : Zero;
         public static Fix Sqrt(Fix value) => value.RawValue <= 0 ? Zero : (Fix)Math.Sqrt((double)value);
         public static Fix Sin(Fix angle) => (Fix)Math.Sin((double)angle);
         public static Fix Cos(Fix angle) => (Fix)Math.Cos((double)angle);
         public static Fix Atan2(Fix y, Fix x) => (Fix)Math.Atan2((double)y, (double)x);
-        public static Fix Lerp(Fix a, Fix b, Fix t) => a + (b - a) * t;
 
         public bool Equals(Fix other) => RawValue == other.RawValue;
         public override bool Equals(object obj) => obj is Fix f && f.RawValue == RawValue;

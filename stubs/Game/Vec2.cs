@@ -10,7 +10,6 @@ public partial struct Vec2 : IEquatable<Vec2>
     public Fix y;
 
     public static readonly Vec2 zero = new Vec2(Fix.Zero, Fix.Zero);
-    public static readonly Vec2 one = new Vec2(Fix.One, Fix.One);
     public static readonly Vec2 up = new Vec2(Fix.Zero, Fix.One);
     public static readonly Vec2 down = new Vec2(Fix.Zero, -Fix.One);
     public static readonly Vec2 right = new Vec2(Fix.One, Fix.Zero);
@@ -30,8 +29,6 @@ public partial struct Vec2 : IEquatable<Vec2>
     public static bool operator !=(Vec2 a, Vec2 b) => !(a == b);
 
     public static explicit operator Vector2(Vec2 v) => new Vector2((float)v.x, (float)v.y);
-    public static explicit operator Vector3(Vec2 v) => new Vector3((float)v.x, (float)v.y, 0f);
-    public static explicit operator Vec2(Vector2 v) => new Vec2((Fix)v.x, (Fix)v.y);
     public static explicit operator Vec2(Vector3 v) => new Vec2((Fix)v.x, (Fix)v.y);
 
     public static Fix Dot(Vec2 a, Vec2 b) => a.x * b.x + a.y * b.y;
