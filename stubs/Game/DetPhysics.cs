@@ -88,8 +88,8 @@ public partial class DetPhysics : MonoBehaviour
             if (at > distance || (best.hit && at >= best.nearDist)) continue;
             best = new RaycastInformation
             {
-                hit = true, pp = c.GetPhysicsParent(), nearDist = at, farDist = far, layer = c.gameObject.layer,
-                nearPos = origin + dir * at, farPos = origin + dir * far
+                hit = true, pp = c.GetPhysicsParent(), nearDist = at, farDist = far,
+                nearPos = origin + dir * at
             };
         }
         return best;
@@ -123,8 +123,7 @@ public partial class DetPhysics : MonoBehaviour
             if (!roundedRects.colliders[i].OverlapPoint(origin)) continue;
             return new RaycastInformation
             {
-                hit = true, pp = roundedRects.physicsParents[i], nearPos = origin, farPos = origin,
-                layer = roundedRects.colliders[i].layer
+                hit = true, pp = roundedRects.physicsParents[i], nearPos = origin
             };
         }
         return RaycastInformation.Empty();
@@ -220,8 +219,8 @@ public partial class DetPhysics : MonoBehaviour
                 if (a == null || b == null || a.gameObject == b.gameObject) continue;
                 if (a is DPhysicsRoundedRect && b is DPhysicsRoundedRect) continue;
                 if (!Touch(a, b, ref m)) continue;
-                Tell(a, b, m.normal, m.point);
-                if (a != null && b != null) Tell(b, a, -m.normal, m.point);
+                Tell(a, b);
+                if (a != null && b != null) Tell(b, a);
             }
     }
 
@@ -242,12 +241,11 @@ public partial class DetPhysics : MonoBehaviour
         return PhysTools.Overlap(s, b.GetShape(), ref m);
     }
 
-    private static void Tell(PhysicsColliderBase self, PhysicsColliderBase other, Vec2 normal, Vec2 point)
+    private static void Tell(PhysicsColliderBase self, PhysicsColliderBase other)
     {
         var info = new CollisionInformation
         {
-            pp = other.GetPhysicsParent(), colliderPP = other.GetPhysicsParent(), layer = other.gameObject.layer,
-            normal = normal, contactPoint = point
+            pp = other.GetPhysicsParent(), colliderPP = other.GetPhysicsParent(), layer = other.gameObject.layer
         };
         var args = new object[] { info };
         foreach (var mb in self.GetComponents<MonoBehaviour>())

@@ -17,7 +17,6 @@ public partial class MeteorSmash : AbilityMonoBehaviour, IAbilityComponent
     public Fix timePassed;
     public bool airStart;
     public bool charging;
-    public Fix vibration;
 
     public override void Cast(PlayerInfo info)
     {
@@ -38,9 +37,9 @@ public partial class MeteorSmash : AbilityMonoBehaviour, IAbilityComponent
     }
 
     /// <summary>Charging shake (strength grows with the charge).</summary>
-    public void Vibrate() { vibration = shakeStr * Fix.Clamp01(timePassed / maxHoldTime); }
+    public void Vibrate() { }
 
-    public void Vibrate_fromAirStart() { vibration = shakeStr * Fix.Clamp01(timePassed / maxHoldTime) * Fix.Half; }
+    public void Vibrate_fromAirStart() { }
 
     /// <summary>
     /// The slam: straight down onto the platform below, where a copy of ShockwavePrefab strikes with
@@ -53,7 +52,6 @@ public partial class MeteorSmash : AbilityMonoBehaviour, IAbilityComponent
         {
             Ft.position = new Vec2(Ft.position.x, hit.nearPos.y + Fix.Half);
             Fix charge = Fix.Clamp01(timePassed / maxHoldTime);
-            vibration = shakeStr * charge;
             if (ShockwavePrefab != null)
             {
                 var wave = FixTransform.InstantiateFixed(ShockwavePrefab, hit.nearPos);

@@ -61,6 +61,4 @@ public partial struct CollisionInformation
     public PhysicsParent pp;
     public PhysicsParent colliderPP;
     public int layer;
-    public Vec2 normal;
-    public Vec2 contactPoint;
 }

@@ -7,7 +7,6 @@ public partial class PlayerCollision : MonoBehaviour
     public IPlayerIdHolder playerIdHolder;
     public bool isInvulnerable;
     public CauseOfDeath lastCauseOfDeath;
-    public int lastKillerId = -1;
 
     public bool IsDestroyed => this == null;
     public bool IsInvulnerable => isInvulnerable;
@@ -51,7 +50,6 @@ public partial class PlayerCollision : MonoBehaviour
         int id = Holder != null ? Holder.GetPlayerId() : -1;
         var player = PlayerHandler.Get().GetPlayer(id);
         if (player != null && !player.IsAlive) return false;
-        lastKillerId = killerId;
         lastCauseOfDeath = causeOfDeath;
         if (player != null && player.ExtraLife > 0)
         {

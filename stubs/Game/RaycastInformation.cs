@@ -8,8 +8,6 @@ public partial struct RaycastInformation
     public Fix nearDist;
     public Fix farDist;
     public Vec2 nearPos;
-    public Vec2 farPos;
-    public int layer;
 
     public static RaycastInformation Empty() => default;
     public static implicit operator bool(RaycastInformation r) => r.hit;

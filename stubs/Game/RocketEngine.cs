@@ -21,7 +21,6 @@ public partial class RocketEngine : MonoBehaviour
     public BoplBody groundBody;
     public DPhysicsBox hitbox;
     public Fix timeSinceEngineStarted;
-    public int ownerId = -1;
 
     public bool IsEngineOn() => isEngineOn;
 
@@ -31,7 +30,6 @@ public partial class RocketEngine : MonoBehaviour
         groundBody = platform.GetGroundBody();
         LocalPlatformPosition = platform.LocalPlayerPosFromPosition(at);
         if (hitbox == null) hitbox = GetComponent<DPhysicsBox>();
-        ownerId = owner;
         isEngineOn = true;
         inStoppingAnimation = false;
         timeSinceEngineStarted = Fix.Zero;

@@ -8,7 +8,6 @@ public partial class ShootDuplicator : AbilityMonoBehaviour
     public Fix range = (Fix)50;
     public LayerMask hitMask = -1;
     public PlayerInfo playerInfo = new PlayerInfo();
-    public GameObject lastCopy;
 
     public override void Cast(PlayerInfo info)
     {
@@ -22,6 +21,6 @@ public partial class ShootDuplicator : AbilityMonoBehaviour
         RaycastInformation hit = DetPhysics.Get().RaycastToClosest(CasterPosition(playerInfo) + aim, aim, range, hitMask);
         var ft = hit ? hit.pp.fixTrans : null;
         if (ft == null || ft.GetComponent<StickyRoundedRectangle>() != null || ft.GetComponent<SlimeController>() != null) return;
-        lastCopy = FixTransform.InstantiateFixed(ft.gameObject, ft.position + Vec2.up * (Fix)1.5);
+        FixTransform.InstantiateFixed(ft.gameObject, ft.position + Vec2.up * (Fix)1.5);
     }
 }

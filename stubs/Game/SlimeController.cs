@@ -26,7 +26,6 @@ public partial class SlimeController : MonoBehaviour, IPlayerIdHolder
     /// <summary>The ability that has taken the slime's place (while isInAbility).</summary>
     public AbilityMonoBehaviour activeAbility;
     public Fix ragdollTimeLeft;
-    public MagnetGun stolenBy;
     /// <summary>Abilities removed by DropAbilities (what the game would leave behind as a pickup).</summary>
     public List<AbilityMonoBehaviour> droppedAbilities = new List<AbilityMonoBehaviour>();
 
@@ -98,13 +97,11 @@ public partial class SlimeController : MonoBehaviour, IPlayerIdHolder
         ragdollTimeLeft = Fix.Max(ragdollTimeLeft, duration);
         if (body != null) body.externalVelocity += force;
         if (playerPhysics != null) playerPhysics.UnGround(true, true);
-        if (magnet != null) stolenBy = magnet;
     }
 
     /// <summary>A magnet gun grabs this slime.</summary>
     public void MagnetSteal(MagnetGun magnet)
     {
-        stolenBy = magnet;
         ragdollTimeLeft = Fix.Max(ragdollTimeLeft, GameTime.FixedTimeStep * (Fix)2);
     }
 }
