@@ -9,9 +9,6 @@ namespace UnityEngine
     {
         private static readonly List<Object> pending = new List<Object>();
 
-        /// <summary>True while Frame runs its Start/Update/LateUpdate calls; Destroy waits for the frame's end then.</summary>
-        public static bool InFrame { get; private set; }
-
         /// <summary>Exceptions thrown by Awake/Start/Update/... (Unity logs them and goes on; so does this).</summary>
         public static readonly List<Exception> Errors = new List<Exception>();
 
@@ -32,24 +29,16 @@ namespace UnityEngine
         {
             Time.Advance(deltaTime);
             var snapshot = Object.AllLive<MonoBehaviour>();
-            InFrame = true;
-            try
-            {
-                foreach (MonoBehaviour b in snapshot)
-                    if (b.running && !b.started && !b.destroyed)
-                    {
-                        b.started = true;
-                        Messages.Send(b, "Start");
-                    }
-                foreach (MonoBehaviour b in snapshot)
-                    if (b.running && !b.destroyed) Messages.Send(b, "Update");
-                foreach (MonoBehaviour b in snapshot)
-                    if (b.running && !b.destroyed) Messages.Send(b, "LateUpdate");
-            }
-            finally
-            {
-                InFrame = false;
-            }
+            foreach (MonoBehaviour b in snapshot)
+                if (b.running && !b.started && !b.destroyed)
+                {
+                    b.started = true;
+                    Messages.Send(b, "Start");
+                }
+            foreach (MonoBehaviour b in snapshot)
+                if (b.running && !b.destroyed) Messages.Send(b, "Update");
+            foreach (MonoBehaviour b in snapshot)
+                if (b.running && !b.destroyed) Messages.Send(b, "LateUpdate");
             FlushDestroys();
             if (InputSystem.Mouse.current != null) InputSystem.Mouse.current.scroll.Value = Vector2.zero;
         }
@@ -70,21 +59,6 @@ namespace UnityEngine
                 if (!go.destroyed && go.transform.parent == null && !go.dontDestroyOnLoad) go.DestroyNow();
             SceneManager.RaiseSceneLoaded(new Scene(name), LoadSceneMode.Single);
         }
-
-        /// <summary>For tests: destroys every object, DontDestroyOnLoad ones and assets included; resets Time,
-        /// RenderTexture.active, Mouse.current, AudioSource.AllPlayed and Errors.</summary>
-        public static void Reset()
-        {
-            pending.Clear();
-            foreach (GameObject go in Object.AllLive<GameObject>())
-                if (!go.destroyed && go.transform.parent == null) go.DestroyNow();
-            foreach (Object o in Object.AllLive<Object>()) o.DestroyNow();
-            RenderTexture.active = null;
-            InputSystem.Mouse.current = null;
-            AudioSource.AllPlayed.Clear();
-            Time.Reset();
-            Errors.Clear();
-        }
     }
 
     public static partial class Time
@@ -104,19 +78,10 @@ namespace UnityEngine
             time += deltaTime;
             frameCount++;
         }
-
-        internal static void Reset()
-        {
-            time = deltaTime = unscaledTime = unscaledDeltaTime = 0f;
-            frameCount = 0;
-            timeScale = 1f;
-        }
     }
 
     public static partial class Debug
     {
-        public static void Log(object message) => Console.Out.WriteLine(message);
-        public static void LogWarning(object message) => Console.Out.WriteLine("Warning: " + message);
         public static void LogError(object message) => Console.Out.WriteLine("Error: " + message);
     }
 

@@ -13,7 +13,6 @@ namespace UnityEngine
         public Rect rect { get; private set; }
         public Rect textureRect => rect;
         public float pixelsPerUnit { get; private set; }
-        internal Vector4 border { get; private set; }
 
         /// <summary>The pivot in pixels inside rect.</summary>
         public Vector2 pivot => Vector2.Scale(pivotNormalized, rect.size);
@@ -43,7 +42,7 @@ namespace UnityEngine
             return new Sprite
             {
                 texture = texture, rect = rect, pivotNormalized = pivot,
-                pixelsPerUnit = pixelsPerUnit <= 0f ? 100f : pixelsPerUnit, border = border
+                pixelsPerUnit = pixelsPerUnit <= 0f ? 100f : pixelsPerUnit
             };
         }
     }
