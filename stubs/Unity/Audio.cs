@@ -41,7 +41,7 @@ namespace UnityEngine
 
     public partial class AudioSource : Behaviour
     {
-        /// <summary>Stand-in only: every clip this source started, in order (Play and PlayOneShot).</summary>
+        /// <summary>Stand-in only: every clip this source started, in order (Play).</summary>
         [NonSerialized] public readonly List<AudioClip> Played = new List<AudioClip>();
 
         /// <summary>Stand-in only: every clip any source started, in order.</summary>
@@ -74,13 +74,6 @@ namespace UnityEngine
             playing = true;
             paused = false;
             startedAt = Time.unscaledTime;
-            Played.Add(clip);
-            AllPlayed.Add(clip);
-        }
-
-        public void PlayOneShot(AudioClip clip)
-        {
-            if (clip == null) return;
             Played.Add(clip);
             AllPlayed.Add(clip);
         }

@@ -12,8 +12,6 @@ namespace UnityEngine
         [NonSerialized] internal bool destroying;
         [NonSerialized] private Transform tr;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name) : this(name, typeof(Transform), false) { }
 
         public GameObject(string name, params Type[] components) : this(name, TransformType(components), false)
@@ -35,7 +33,6 @@ namespace UnityEngine
         }
 
         public Transform transform => tr;
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
 
@@ -99,12 +96,6 @@ namespace UnityEngine
         {
             foreach (Component c in components) if (!c.destroyed && c is T t) return t;
             return default;
-        }
-
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in components) if (!c.destroyed && type.IsInstanceOfType(c)) return c;
-            return null;
         }
 
         public T[] GetComponents<T>()

@@ -44,12 +44,6 @@ namespace UnityEngine
             return 0;
         }
 
-        public static string IDToName(int id)
-        {
-            foreach (var l in Layers) if (l.id == id) return l.name;
-            return "<unknown layer>";
-        }
-
         public static int GetLayerValueFromID(int id)
         {
             for (int i = 0; i < Layers.Length; i++) if (Layers[i].id == id) return i - 1;

@@ -121,21 +121,15 @@ namespace UnityEngine
 
         // ---- instantiation ----
         public static T Instantiate<T>(T original) where T : Object
-            => (T)CloneObject(original, null, false, null, null);
+            => (T)CloneObject(original, null, null, null);
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object
-            => (T)CloneObject(original, parent, false, null, null);
-
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-            => (T)CloneObject(original, parent, worldPositionStays, null, null);
+            => (T)CloneObject(original, parent, null, null);
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-            => (T)CloneObject(original, null, false, position, rotation);
+            => (T)CloneObject(original, null, position, rotation);
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-            => (T)CloneObject(original, parent, false, position, rotation);
-
-        private static Object CloneObject(Object original, Transform parent, bool worldStays, Vector3? pos, Quaternion? rot)
+        private static Object CloneObject(Object original, Transform parent, Vector3? pos, Quaternion? rot)
         {
             if (IsNull(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject root = original as GameObject ?? (original as Component)?.gameObject;
@@ -162,12 +156,6 @@ namespace UnityEngine
                 ct.SetParentRaw(parent);
                 ct.position = pos.Value;
                 ct.rotation = rot.Value;
-            }
-            else if (parent != null && worldStays)
-            {
-                ct.SetParentRaw(parent);
-                ct.position = ot.position;
-                ct.rotation = ot.rotation;
             }
             else if (parent == null)
             {

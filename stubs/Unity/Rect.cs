@@ -24,7 +24,6 @@ namespace UnityEngine
         public float xMax { get => xMinRaw + widthRaw; set => widthRaw = value - xMinRaw; }
         public float yMax { get => yMinRaw + heightRaw; set => heightRaw = value - yMinRaw; }
         public Vector2 min => new Vector2(xMin, yMin);
-        public Vector2 max => new Vector2(xMax, yMax);
 
         public Vector2 size
         {
