@@ -11,8 +11,6 @@ public partial class NamedSprite
     public GameObject associatedGameObject;
     public bool isOffensiveAbility;
 
-    public NamedSprite() { }
-
     public NamedSprite(string name, Sprite sprite, GameObject associatedGameObject, bool isOffensiveAbility)
     {
         this.name = name;
