@@ -7,11 +7,9 @@ public partial class PlaceRocketEngine : AbilityMonoBehaviour
 {
     public RocketEngine enginePrefab;
     public Fix reach = (Fix)2;
-    public PlayerInfo playerInfo = new PlayerInfo();
 
     public override void Cast(PlayerInfo info)
     {
-        playerInfo = info;
         Place(info.playerId);
     }
 
