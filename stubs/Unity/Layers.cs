@@ -5,6 +5,13 @@ namespace UnityEngine
 {
     public partial struct LayerMask
     {
+        private int mask;
+
+        /// <summary>Bit i set = layer i included.</summary>
+        public int value { get => mask; set => mask = value; }
+
+        public static implicit operator LayerMask(int intVal) => new LayerMask { mask = intVal };
+
         // The project's layer table (index = layer number); names as the plug-in asks for them.
         private static readonly string[] Names =
         {
@@ -35,12 +42,6 @@ namespace UnityEngine
         {
             foreach (var l in Layers) if (l.name == name) return l.id;
             return 0;
-        }
-
-        public static string IDToName(int id)
-        {
-            foreach (var l in Layers) if (l.id == id) return l.name;
-            return "<unknown layer>";
         }
 
         public static int GetLayerValueFromID(int id)
