@@ -36,7 +36,7 @@ public partial class MeteorSmash : AbilityMonoBehaviour, IAbilityComponent
         if (!ButtonHeld(playerInfo) || timePassed >= maxHoldTime) { charging = false; Dash(); }
     }
 
-    /// <summary>Charging shake (strength grows with the charge).</summary>
+    /// <summary>The charging shake, on the ground and from the air (the game shakes the view; nothing to do here).</summary>
     public void Vibrate() { }
 
     public void Vibrate_fromAirStart() { }
