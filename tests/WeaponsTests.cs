@@ -1,6 +1,7 @@
 using System.Linq;
 using BoplFixedMath;
 using Example;
+using MiraVia.Abilities.FreezeRay;
 using MiraVia.Abilities.SelfStab;
 using UnityEngine;
 using Xunit;
@@ -228,6 +229,8 @@ public class WeaponsTests
         GameHost.Step(1);
         Assert.Single(water.splashes);
         Assert.True(roll.active && p.Player.IsAlive);
+        // The berserk splash's bubbles, not the game's own.
+        Assert.True(Object.FindObjectsOfType<Debris>().Count(d => d.GetComponent<SpriteRenderer>().sprite == BloodArt.Bubble) >= 6);
         // Below the line, with the safe state the rolling berserk roll keeps: out of the ability, not destroyed.
         body.position = new Vec2(Fix.Zero, SceneBounds.WaterHeight - (Fix)1.5);
         GameHost.Step(1);

@@ -245,7 +245,7 @@ public partial class DetPhysics : MonoBehaviour
     {
         var info = new CollisionInformation
         {
-            pp = other.GetPhysicsParent(), colliderPP = other.GetPhysicsParent(), layer = other.gameObject.layer
+            pp = self.GetPhysicsParent(), colliderPP = other.GetPhysicsParent(), layer = other.gameObject.layer
         };
         var args = new object[] { info };
         foreach (var mb in self.GetComponents<MonoBehaviour>())

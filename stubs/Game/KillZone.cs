@@ -11,7 +11,7 @@ public partial class KillZone : MonoBehaviour
 
     public void OnCollide(CollisionInformation collision)
     {
-        var ft = collision.pp.fixTrans;
+        var ft = collision.colliderPP.fixTrans;
         if (ft == null || ft.IsDestroyed) return;
         SpawnWaterSplash((Vector2)ft.position);
         var pc = ft.GetComponent<PlayerCollision>();

@@ -31,7 +31,7 @@ public partial class Missile : MonoBehaviour
         if (exploded) return;
         var item = GetComponent<Item>();
         int owner = item != null ? item.OwnerId : -1;
-        var other = collision.pp.fixTrans;
+        var other = collision.colliderPP.fixTrans;
         var holder = other != null ? other.GetComponent<IPlayerIdHolder>() : null;
         if (holder != null && holder.GetPlayerId() == owner && age < (Fix)0.2) return;
         exploded = true;

@@ -55,7 +55,7 @@ public partial struct PhysicsParent
     public IPhysicsCollider monobehaviourCollider;
 }
 
-/// <summary>What a collider is told about the other collider it touched.</summary>
+/// <summary>What a collider is told about a touch: pp is its own physics parent, colliderPP the other collider's.</summary>
 public partial struct CollisionInformation
 {
     public PhysicsParent pp;

@@ -23,7 +23,7 @@ namespace MiraVia.Abilities.SelfStab
             // Cheap checks first so the common case of nobody berserk or a non-player layer costs
             // nothing and runs the game's own code.
             if (!SelfStabManager.Any || collision.layer != BerserkLayers.Player) return true;
-            FixTransform ft = collision.pp.fixTrans;
+            FixTransform ft = collision.colliderPP.fixTrans;
             if (ft == null || ft.IsDestroyed) return true;
             Roll roll = ft.GetComponent<Roll>();
             // The roll must be live in the scene; an inactive roll object is left to the original
