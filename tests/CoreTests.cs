@@ -366,10 +366,13 @@ public class CoreTests
         Hold(p, true);
         GameHost.Step(60);
         Assert.True(Child(sprite, "StabKnife").transform.localScale.x > 0f);   // the knife comes in
+        GameHost.Step(120);
+        Assert.True(Child(sprite, "Wound").enabled);                         // and in
         Assert.Contains(BloodSounds.Clip(BloodSounds.Kind.Draw), AudioSource.AllPlayed);
         Hold(p, false);
         GameHost.Step(30);                                                   // cancelled: the knife is drawn back
         Assert.Null(Child(sprite, "StabKnife"));
+        Assert.Null(Child(sprite, "Wound"));
         Assert.Empty(UnityEngine.Object.FindObjectsOfType<BerserkLook>());
         Assert.Equal(before, mat.GetColor(main));
 
@@ -382,14 +385,18 @@ public class CoreTests
         Assert.True(Child(sprite, "BerserkEyes").enabled);
         Assert.True(Child(look.transform, "BerserkAura").color.a > 0f);
         Assert.True((look.transform.position - (Vector3)(Vector2)p.Body.position).magnitude < 0.01f);
+        p.Player.Inputs.joystick = Vec2.zero;                                // stays on the ground to melt there
         AudioSource heart = look.GetComponent<AudioSource>();
         Assert.True(heart.loop && heart.isPlaying);
         Assert.EndsWith("StabHeart", heart.clip.name);                   // no WAV file: synthesized
         float pitch = heart.pitch;
         GameHost.Step(GameHost.Frames(SelfStabTuning.BerserkTime - SelfStabTuning.DyingTime));
         Assert.True(heart.pitch > pitch);                                    // beats faster as time runs out
+        GameHost.Ground.transform.localScale = new Vector3(2f, 2f, 1f);      // the pool keeps its own size on a scaled ground
         GameHost.Step(GameHost.Frames(SelfStabTuning.DyingTime));
         Assert.False(p.Player.IsAlive);
+        MeltPool pool = look.DebugMeltPool;
+        Assert.Equal(pool.Width, Child(pool.transform, "Pool").transform.lossyScale.x * BloodArt.Splat.bounds.size.x, 3);
         Assert.Equal(before, mat.GetColor(main));
         Assert.Empty(UnityEngine.Object.FindObjectsOfType<BerserkLook>());
     }

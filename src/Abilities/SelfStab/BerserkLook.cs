@@ -271,12 +271,14 @@ namespace MiraVia.Abilities.SelfStab
         private void OnDestroy()
         {
             Restore();
-            // The knife, eyes, arms and hands hang off the slime sprite, not off this object, so
-            // they have to be destroyed by hand. The wound stain, hilt, glow and aura are not
+            // The knife, wound stain, eyes, arms and hands hang off the slime sprite, not off this
+            // object, so they have to be destroyed by hand. The hilt, glow and aura are not
             // destroyed here. The hilt and glow are children of the knife and go with it, and the
             // aura is a child of this object.
             if (knife != null)
                 Destroy(knife.gameObject);
+            if (woundStain != null)
+                Destroy(woundStain.gameObject);
             if (eyes != null)
                 Destroy(eyes.gameObject);
             foreach (SpriteRenderer a in arms)
