@@ -28,8 +28,8 @@ namespace MiraVia.Abilities.SelfStab
             MeltPool m = go.AddComponent<MeltPool>();
             m.pool = m.Make("Pool", BloodArt.Splat, layer, order);
             m.shine = m.Make("Shine", IceArt.Glow, layer, order + 1);
-            // Parented last, keeping world position, so the pool rides moving ground; Update
-            // divides by the parent's scale to undo it.
+            // Parented last, keeping world position and scale, so the pool rides moving ground;
+            // Update divides by the pool's own world scale to undo any later change of it.
             go.transform.SetParent(tr, true);
             return m;
         }
@@ -81,8 +81,8 @@ namespace MiraVia.Abilities.SelfStab
             // per second of catch-up.
             shown = Mathf.Lerp(shown, width, 1f - Mathf.Exp(-dt * 8f));
 
-            Vector3 ls = transform.parent != null ? transform.parent.lossyScale : Vector3.one;
-            // Clamped so a zero or mirrored parent scale can't divide by zero or flip the sprite.
+            Vector3 ls = transform.lossyScale;
+            // Clamped so a zero or mirrored world scale can't divide by zero or flip the sprite.
             float sx = Mathf.Max(1e-3f, Mathf.Abs(ls.x));
             float sy = Mathf.Max(1e-3f, Mathf.Abs(ls.y));
 
