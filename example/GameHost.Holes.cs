@@ -6,7 +6,7 @@ namespace Example
 {
     public static partial class GameHost
     {
-        /// <summary>Puts a grow (multiplier above 0) or shrink (below 0) ray into the player's slot.</summary>
+        /// <summary>Puts a grow (multiplier above 1) or shrink (below 1) ray into the player's slot.</summary>
         public static ShootScaleChange RayGunAbility(HostPlayer p, int slot, Fix multiplier)
         {
             var gun = Equip<ShootScaleChange>(p, slot);

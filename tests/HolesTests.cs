@@ -64,7 +64,7 @@ public class HolesTests
     {
         var p = Level();
         GameHost.AddThrowers();
-        GameHost.RayGunAbility(p, 2, Fix.Half);
+        GameHost.RayGunAbility(p, 2, (Fix)1.5);
         GameHost.Fire(p, 1, Down, 1);
         GameHost.Step(BeamFrames);   // drilled through, the beam is over
         Assert.True(BeamPierce.AnyThrough);
@@ -167,8 +167,8 @@ public class HolesTests
     {
         var p = Level();
         var p2 = GameHost.Players[1];
-        GameHost.RayGunAbility(p2, 1, -Fix.Half);
-        GameHost.RayGunAbility(p2, 2, Fix.Half);
+        GameHost.RayGunAbility(p2, 1, Fix.Half);
+        GameHost.RayGunAbility(p2, 2, (Fix)1.5);
         GameHost.Fire(p, 1, Down, BeamFrames);
         GameHost.Fire(p2, 1, Down, 1);                           // its muzzle is in the ground, away from the tunnel
         Assert.Equal(Fix.Half, GameHost.Ground.rr.Scale);
@@ -182,7 +182,7 @@ public class HolesTests
     {
         var p = Level();
         GameHost.AddThrowers();
-        GameHost.RayGunAbility(p, 2, Fix.Half);
+        GameHost.RayGunAbility(p, 2, (Fix)1.5);
         GameHost.Fire(p, 1, Down, BeamFrames + 1);
         GameHost.Fire(p, 2, Down, 1);
         Assert.Equal(Fix.Zero, p.Slime.abilityCooldownTimers[2]);    // the shot is out

@@ -4,6 +4,6 @@ using UnityEngine;
 
 public partial class ScaleChanger : MonoBehaviour
 {
-    /// <summary>Share by which the ray changes the scale of what it hits: above 0 grows, below 0 shrinks.</summary>
+    /// <summary>Factor by which the ray multiplies the scale of what it hits: above 1 grows, below 1 shrinks.</summary>
     public Fix multiplier = Fix.Half;
 }

@@ -2,7 +2,7 @@
 using BoplFixedMath;
 using UnityEngine;
 
-/// <summary>Shoots a ray along the aim (a muzzle inside a platform hits that platform); what it hits has its scale multiplied by 1 + ScaleChangerPrefab.multiplier.</summary>
+/// <summary>Shoots a ray along the aim (a muzzle inside a platform hits that platform); what it hits has its scale multiplied by ScaleChangerPrefab.multiplier.</summary>
 public partial class ShootScaleChange : AbilityMonoBehaviour
 {
     public ScaleChanger ScaleChangerPrefab;
@@ -27,7 +27,7 @@ public partial class ShootScaleChange : AbilityMonoBehaviour
 
     public void ApplyScaleChange(RaycastInformation hit)
     {
-        Fix m = Fix.One + (ScaleChangerPrefab != null ? ScaleChangerPrefab.multiplier : Fix.Zero);
+        Fix m = ScaleChangerPrefab != null ? ScaleChangerPrefab.multiplier : Fix.One;
         var body = hit.pp.fixTrans != null ? hit.pp.fixTrans.GetComponent<BoplBody>() : null;
         if (body != null && body.GetComponent<StickyRoundedRectangle>() == null) { body.Scale = body.Scale * m; return; }
         var col = hit.pp.monobehaviourCollider;

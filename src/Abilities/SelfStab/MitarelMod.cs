@@ -161,10 +161,10 @@ internal static class Patch_RaycastTriple_ThroughHoles {
 [HarmonyPatch(typeof(ShootScaleChange), nameof(ShootScaleChange.ApplyScaleChange))]
 internal static class Patch_GrowRay_HealsHoles {
     private static void Postfix(ShootScaleChange __instance, RaycastInformation hit) {
-        // A multiplier of zero or less is treated as shrinking and never refills holes; with no
+        // A multiplier of one or less is treated as shrinking and never refills holes; with no
         // holes at all there is nothing to heal.
         if (BeamPierce.Count == 0
-            || __instance.ScaleChangerPrefab == null || __instance.ScaleChangerPrefab.multiplier <= Fix.Zero) {
+            || __instance.ScaleChangerPrefab == null || __instance.ScaleChangerPrefab.multiplier <= Fix.One) {
             return; // only growth refills
         }
 
