@@ -249,7 +249,11 @@ namespace MiraVia.Abilities.SelfStab
                     direct = true;
                 }
                 else if (go.GetComponent<Mine>() != null)
+                {
+                    // Mines, too, get their velocity set directly and no force on top.
                     Item.velocity = magnet.FireForceMines * flight;
+                    direct = true;
+                }
                 if (!direct) Item.AddForce(force * flight);
                 SecondThrows++;
             }
