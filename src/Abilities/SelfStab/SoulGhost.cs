@@ -72,5 +72,12 @@ namespace MiraVia.Abilities.SelfStab
             if (VisualRandom.Range(0f, 1f) < Time.deltaTime * 12f)
                 IceVisuals.Twinkle(transform.position + (Vector3)(VisualRandom.InsideUnitCircle() * 0.6f), 0.5f, ren.sortingLayerID, ren.sortingOrder + 1);
         }
+
+        // The copied material goes with the ghost however the ghost is destroyed.
+        void OnDestroy()
+        {
+            if (ownMat != null)
+                Destroy(ownMat);
+        }
     }
 }
