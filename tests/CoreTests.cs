@@ -367,7 +367,7 @@ public class CoreTests
         GameHost.Step(60);
         Assert.True(Child(sprite, "StabKnife").transform.localScale.x > 0f);   // the knife comes in
         GameHost.Step(120);
-        Assert.True(Child(sprite, "Wound").enabled);                         // and in
+        Assert.True(Child(sprite, "Wound").enabled);                         // the blade is in: the wound shows
         Assert.Contains(BloodSounds.Clip(BloodSounds.Kind.Draw), AudioSource.AllPlayed);
         Hold(p, false);
         GameHost.Step(30);                                                   // cancelled: the knife is drawn back
