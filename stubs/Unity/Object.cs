@@ -195,7 +195,7 @@ namespace UnityEngine
             {
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (((int)f.Attributes & 0x80) != 0) continue; // 0x80 = NotSerialized: [NonSerialized] bookkeeping
+                    if (f.IsNotSerialized) continue; // [NonSerialized] bookkeeping
                     f.SetValue(to, Remap(f.GetValue(from), map));
                 }
             }
