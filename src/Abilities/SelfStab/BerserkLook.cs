@@ -216,10 +216,10 @@ namespace MiraVia.Abilities.SelfStab
                 float side = i % 2 == 0 ? 1f : -1f;
                 BloodFx.Blob(feet, new Vector2(side * VisualRandom.Range(3f, 7f), VisualRandom.Range(1f, 4f)), VisualRandom.Range(0.15f, 0.3f), lid, ord);
             }
-            var panel = Debris.Spawn(BloodArt.Streak, feet, 2.2f, new Color(1f, 0.2f, 0.35f, 0.8f), lid, ord - 3);
-            panel.transform.rotation = Quaternion.Euler(0f, 0f, -90f);
-            panel.MaxLife = 0.3f;
-            panel.Velocity = Vector2.up * 6f;
+            var streak = Debris.Spawn(BloodArt.Streak, feet, 2.2f, new Color(1f, 0.2f, 0.35f, 0.8f), lid, ord - 3);
+            streak.transform.rotation = Quaternion.Euler(0f, 0f, -90f);
+            streak.MaxLife = 0.3f;
+            streak.Velocity = Vector2.up * 6f;
             BloodSounds.Play(BloodSounds.Kind.FleshHit, 0.9f, VisualRandom.Range(0.95f, 1.12f));
             BloodSounds.Play(BloodSounds.Kind.Whoosh, 0.35f, 1f);
             // JumpSounds is a static counter shared by all instances and is never reset here.
@@ -887,11 +887,11 @@ namespace MiraVia.Abilities.SelfStab
                 float share = (float)SelfStabTuning.LimpStepShare;
                 if (ph < share)
                 {
-                    float off = Mathf.Sin(ph / share * Mathf.PI);
-                    tilt = -10f * off - dying * 6f;
-                    sy = 1f + 0.06f * off;
-                    sx = 1f - 0.03f * off;
-                    offset = new Vector3(0f, 0.06f * ey * off, 0f);
+                    float lift = Mathf.Sin(ph / share * Mathf.PI);
+                    tilt = -10f * lift - dying * 6f;
+                    sy = 1f + 0.06f * lift;
+                    sx = 1f - 0.03f * lift;
+                    offset = new Vector3(0f, 0.06f * ey * lift, 0f);
                 }
                 else
                 {
@@ -911,10 +911,10 @@ namespace MiraVia.Abilities.SelfStab
             {
                 // Over the first MeltStart of the finale, the body slumps and tilts. After that,
                 // the melt flattens it down to 3% of its height.
-                float appear = EaseOut(Mathf.Clamp01(finale / MeltStart));
-                tilt = Mathf.Lerp(-6f, -20f, appear);
-                sy = Mathf.Lerp(0.85f, 0.62f, appear);
-                sx = Mathf.Lerp(1f, 1.12f, appear);
+                float slump = EaseOut(Mathf.Clamp01(finale / MeltStart));
+                tilt = Mathf.Lerp(-6f, -20f, slump);
+                sy = Mathf.Lerp(0.85f, 0.62f, slump);
+                sx = Mathf.Lerp(1f, 1.12f, slump);
                 if (finale > MeltStart)
                 {
                     float t = Mathf.Clamp01((finale - MeltStart) / (1 - MeltStart));
