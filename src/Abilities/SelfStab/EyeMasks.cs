@@ -72,8 +72,8 @@ namespace MiraVia.Abilities.SelfStab
                 float brightWhite = Mathf.Clamp01((min - 120) / 70f);      // beyaz: min deger yuksek
                 // A channel spread of 25 or less gives 1 and 65 or more gives 0; a spread of 45
                 // gives 0.5.
-                float notGrayish = Mathf.Clamp01(1f - (max - min - 25) / 40f); // renkli (doygun) ise dusuk
-                float scleraness = brightWhite * notGrayish;
+                float colorless = Mathf.Clamp01(1f - (max - min - 25) / 40f); // renkli (doygun) ise dusuk
+                float scleraness = brightWhite * colorless;
                 // RGB is forced to white, so only alpha carries the mask; multiplying by the
                 // source alpha keeps transparent areas clear.
                 pixels[i] = new Color32(255, 255, 255, (byte)(scleraness * c.a));
