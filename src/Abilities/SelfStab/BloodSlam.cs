@@ -32,7 +32,7 @@ namespace MiraVia.Abilities.SelfStab
         /// High priority so the boosted fields are in place before lower-priority prefixes of Dash
         /// read them.
         /// </summary>
-        [HarmonyPriority(600)]
+        [HarmonyPriority(Priority.High)]
         private static void Prefix(MeteorSmash __instance, out Saved __state)
         {
             __state = default;
@@ -87,7 +87,7 @@ namespace MiraVia.Abilities.SelfStab
         /// A finalizer runs even when Dash throws, so the prefab and fields are restored either
         /// way; the exception is passed through unchanged.
         /// </summary>
-        [HarmonyPriority(200)]
+        [HarmonyPriority(Priority.Low)]
         private static Exception Finalizer(MeteorSmash __instance, Saved __state, Exception __exception)
         {
             if (!__state.Active) return __exception;
