@@ -44,9 +44,9 @@ namespace MiraVia.Abilities.SelfStab
         private static void PullItems(MagnetGun magnet, Vec2 firepoint)
         {
             DetPhysics physics = DetPhysics.Get();
-            Vec2 stretched = Vec2.NormalizedSafe(InputRef(magnet));
+            Vec2 dir = Vec2.NormalizedSafe(InputRef(magnet));
             BoplFixedMath.Fix length = (BoplFixedMath.Fix)1000L;
-            RaycastInformation raycast = physics.RaycastToClosestRoundedRect(firepoint, stretched, (BoplFixedMath.Fix)10000L);
+            RaycastInformation raycast = physics.RaycastToClosestRoundedRect(firepoint, dir, (BoplFixedMath.Fix)10000L);
             // The pull box reaches half the distance to the nearest rounded rect, or 1000 when
             // nothing is hit.
             if (raycast)
@@ -56,9 +56,9 @@ namespace MiraVia.Abilities.SelfStab
             BoplFixedMath.Fix width = BoplFixedMath.Fix.Max(magnet.pullWidth, (BoplFixedMath.Fix)0.01);
             Box pullBox = new Box
             {
-                center = firepoint + stretched * length,
-                right = stretched * length,
-                up = Vec2.MulByI(stretched) * width,
+                center = firepoint + dir * length,
+                right = dir * length,
+                up = Vec2.MulByI(dir) * width,
                 inverseExtents = new Vec2(BoplFixedMath.Fix.One / length, BoplFixedMath.Fix.One / width)
             };
             int n = physics.CollideBox(pullBox, ref pullBuffer, magnet.onlyPull);
@@ -86,13 +86,13 @@ namespace MiraVia.Abilities.SelfStab
                     BoplFixedMath.Fix strength = layer == projectile ? magnet.projectilePullStr : magnet.pullStr;
                     if (Vec2.SqrMagnitude(transform.position - firepoint) < magnet.FastPullSqrRadius)
                         strength *= magnet.closePullStrMul;
-                    body.AddForce(-strength * scale * stretched, ForceMode2D.Force);
+                    body.AddForce(-strength * scale * dir, ForceMode2D.Force);
                 }
                 else
                 {
                     PlayerBody playerBody = transform.GetComponent<PlayerBody>();
                     if (playerBody != null && playerBody != BodyRef(magnet))
-                        playerBody.externalVelocity -= magnet.playerPullStr * scale * stretched;
+                        playerBody.externalVelocity -= magnet.playerPullStr * scale * dir;
                 }
             }
         }
