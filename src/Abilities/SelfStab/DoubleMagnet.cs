@@ -368,8 +368,8 @@ namespace MiraVia.Abilities.SelfStab
             core.color = new Color(1f, 0.85f, 0.85f, 0.9f * flick);
             spark.transform.position = b;
             // The glow sprite is sized to about 1.2 to 1.5 world units whatever its native bounds.
-            float spen = (1.2f + 0.3f * flick) / FreezeRay.IceArt.Glow.bounds.size.x / ls;
-            spark.transform.localScale = new Vector3(spen, spen, 1f);
+            float sparkSize = (1.2f + 0.3f * flick) / FreezeRay.IceArt.Glow.bounds.size.x / ls;
+            spark.transform.localScale = new Vector3(sparkSize, sparkSize, 1f);
             spark.color = new Color(1f, 0.15f, 0.3f, 0.6f * flick);
             // kan kıvılcımı akıyor
             sparkTimer -= Time.deltaTime;
@@ -430,14 +430,14 @@ namespace MiraVia.Abilities.SelfStab
         {
             int layer = BloodFx.EffectLayer;
             // Power is clamped to at least 1, so a weaker hit still draws the full base effect.
-            float mo = Mathf.Max(1f, power);
-            BloodFx.Flash(pos, 7f * mo, layer, 30, 0.9f);
-            BloodFx.Ring(pos, 0.8f, 12f * mo, new Color(1f, 0.12f, 0.3f, 1f), layer, 31, 0.45f);
-            BloodFx.Ring(pos, 0.6f, 8f * mo, new Color(0.5f, 0.04f, 0.45f, 0.9f), layer, 31, 0.6f);
-            BloodFx.Ring(pos, 0.4f, 16f * mo, new Color(1f, 0.85f, 0.9f, 0.85f), layer, 32, 0.25f);
+            float strength = Mathf.Max(1f, power);
+            BloodFx.Flash(pos, 7f * strength, layer, 30, 0.9f);
+            BloodFx.Ring(pos, 0.8f, 12f * strength, new Color(1f, 0.12f, 0.3f, 1f), layer, 31, 0.45f);
+            BloodFx.Ring(pos, 0.6f, 8f * strength, new Color(0.5f, 0.04f, 0.45f, 0.9f), layer, 31, 0.6f);
+            BloodFx.Ring(pos, 0.4f, 16f * strength, new Color(1f, 0.85f, 0.9f, 0.85f), layer, 32, 0.25f);
             // Counts scale linearly with power and speeds with its square root; at power 4 that is
             // 184 particles at speed 26.
-            BloodFx.Burst(pos, Mathf.RoundToInt(46 * mo), 13f * Mathf.Sqrt(mo),
+            BloodFx.Burst(pos, Mathf.RoundToInt(46 * strength), 13f * Mathf.Sqrt(strength),
                 0.45f, layer, 33, Vector2.up * 0.5f);
             // yerde yarıklar
             LastCracks = 0;
@@ -452,7 +452,7 @@ namespace MiraVia.Abilities.SelfStab
                 var center = new Vector2(pos.x, groundY) - normal * 0.06f;
                 float perpA = Mathf.Atan2(perp.y, perp.x) * Mathf.Rad2Deg;
                 // At power 1 there are 10 cracks, at power 2 there are 14.
-                int n = Mathf.RoundToInt(6 + 4 * mo);
+                int n = Mathf.RoundToInt(6 + 4 * strength);
                 for (int i = 0; i < n; i++)
                 {
                     float a;
@@ -467,10 +467,10 @@ namespace MiraVia.Abilities.SelfStab
                         float frac = (i + FreezeRay.VisualRandom.Range(0f, 1f)) / n;
                         a = perpA - Mathf.Lerp(30f, 150f, frac);
                     }
-                    var len = FreezeRay.VisualRandom.Range(1.1f, 2.1f) * Mathf.Sqrt(mo)
+                    var len = FreezeRay.VisualRandom.Range(1.1f, 2.1f) * Mathf.Sqrt(strength)
                             * (i % 2 == 0 ? 1.3f : 0.9f);
                     var crack = BloodCrack.Create(center, a, len,
-                        FreezeRay.VisualRandom.Range(0.13f, 0.22f) * (0.8f + 0.2f * mo),
+                        FreezeRay.VisualRandom.Range(0.13f, 0.22f) * (0.8f + 0.2f * strength),
                         host, i * 0.012f);
                     // Create may return null, and only created cracks and branches are counted.
                     if (crack == null) continue;
@@ -493,34 +493,34 @@ namespace MiraVia.Abilities.SelfStab
                 // yerde kan lekeleri
                 for (int i = 0; i < 3; i++)
                     BloodStain.TryCreate(
-                        new Vector3(pos.x + FreezeRay.VisualRandom.Range(-1.2f, 1.2f) * mo * 0.5f,
+                        new Vector3(pos.x + FreezeRay.VisualRandom.Range(-1.2f, 1.2f) * strength * 0.5f,
                                     groundY, 0f),
                         FreezeRay.VisualRandom.Range(0.5f, 0.8f));
             }
             // saçılan toprak parçaları
-            int debris = Mathf.RoundToInt(6 * mo);
+            int debris = Mathf.RoundToInt(6 * strength);
             for (int i = 0; i < debris; i++)
             {
                 var d = FreezeRay.Debris.Spawn(FreezeRay.IceArt.RandomChunk(),
                     pos + Vector3.down * 0.3f, FreezeRay.VisualRandom.Range(0.25f, 0.45f),
                     new Color(0.55f, 0.38f, 0.32f, 1f), layer, 32);
-                d.Velocity = new Vector2(FreezeRay.VisualRandom.Range(-6f, 6f) * mo,
-                    FreezeRay.VisualRandom.Range(6f, 12f) * Mathf.Sqrt(mo));
+                d.Velocity = new Vector2(FreezeRay.VisualRandom.Range(-6f, 6f) * strength,
+                    FreezeRay.VisualRandom.Range(6f, 12f) * Mathf.Sqrt(strength));
                 d.Gravity = 26f;
                 d.Spin = FreezeRay.VisualRandom.Range(-400f, 400f);
                 d.MaxLife = 1.1f; d.FadeStart = 0.7f;
             }
             // dikine kan sütunu
-            int streaks = Mathf.RoundToInt(8 * mo);
+            int streaks = Mathf.RoundToInt(8 * strength);
             for (int i = 0; i < streaks; i++)
             {
                 var d = FreezeRay.Debris.Spawn(BloodArt.Streak,
                     pos + new Vector3(FreezeRay.VisualRandom.Range(-0.4f, 0.4f), 0f, 0f),
-                    FreezeRay.VisualRandom.Range(1.6f, 2.6f) * Mathf.Sqrt(mo),
+                    FreezeRay.VisualRandom.Range(1.6f, 2.6f) * Mathf.Sqrt(strength),
                     new Color(0.95f, 0.1f, 0.25f, 0.9f), layer, 33);
                 d.transform.rotation = Quaternion.Euler(0f, 0f, 90f + FreezeRay.VisualRandom.Range(-18f, 18f));
                 d.Velocity = new Vector2(FreezeRay.VisualRandom.Range(-2f, 2f),
-                    FreezeRay.VisualRandom.Range(14f, 22f) * Mathf.Sqrt(mo));
+                    FreezeRay.VisualRandom.Range(14f, 22f) * Mathf.Sqrt(strength));
                 d.Gravity = 30f; d.MaxLife = 0.6f;
             }
             // yatay kan şok dalgaları (iki yana)
@@ -540,10 +540,10 @@ namespace MiraVia.Abilities.SelfStab
             }
             BloodFx.Smoke(pos, 3f, layer, 28);
             // Boom pitch drops as power grows: 0.8 at power 1, 0.6 at power 3.
-            BloodSounds.Play(BloodSounds.Kind.Boom, 1f, 0.9f - 0.1f * mo);
+            BloodSounds.Play(BloodSounds.Kind.Boom, 1f, 0.9f - 0.1f * strength);
             BloodSounds.Play(BloodSounds.Kind.Crunch, 1f, 0.7f);
-            BloodSounds.Play(BloodSounds.Kind.DeathSplatter, 0.5f + 0.2f * mo, 1.15f);
-            FreezeRay.IceVisuals.ShakeCamera(0.8f + 0.35f * mo);
+            BloodSounds.Play(BloodSounds.Kind.DeathSplatter, 0.5f + 0.2f * strength, 1.15f);
+            FreezeRay.IceVisuals.ShakeCamera(0.8f + 0.35f * strength);
         }
     }
 }
