@@ -138,23 +138,23 @@ namespace MiraVia.Abilities.SelfStab
             // stretched, the other keeps at least the original half-size.
             if (Fix.Abs(off.y) >= Fix.Abs(off.x))
             {
-                var fy = Fix.Min(off.y - box.y, reach.y - bigBox.y);
-                var fyh = Fix.Max(off.y + box.y, reach.y + bigBox.y);
+                var lowY = Fix.Min(off.y - box.y, reach.y - bigBox.y);
+                var highY = Fix.Max(off.y + box.y, reach.y + bigBox.y);
                 // The merged span runs from the lower of the two boxes' near edges to the higher
                 // of their far edges, so the hitbox covers both the original and the extended tip.
                 // Example: off.y=1, box.y=0.5, reach 2, bigBox.y 1 gives span 0.5..3, offset 1.75,
                 // half-height 1.25.
-                newOff = new Vec2(off.x, (fy + fyh) / (Fix)2L);
+                newOff = new Vec2(off.x, (lowY + highY) / (Fix)2L);
                 // The cross axis uses 70% of the scaled box, but never less than the original
                 // width.
-                newBox = new Vec2(Fix.Max(box.x, bigBox.x * (Fix)0.7), (fyh - fy) / (Fix)2L);
+                newBox = new Vec2(Fix.Max(box.x, bigBox.x * (Fix)0.7), (highY - lowY) / (Fix)2L);
             }
             else
             {
-                var fx = Fix.Min(off.x - box.x, reach.x - bigBox.x);
-                var fxh = Fix.Max(off.x + box.x, reach.x + bigBox.x);
-                newOff = new Vec2((fx + fxh) / (Fix)2L, off.y);
-                newBox = new Vec2((fxh - fx) / (Fix)2L, Fix.Max(box.y, bigBox.y * (Fix)0.7));
+                var lowX = Fix.Min(off.x - box.x, reach.x - bigBox.x);
+                var highX = Fix.Max(off.x + box.x, reach.x + bigBox.x);
+                newOff = new Vec2((lowX + highX) / (Fix)2L, off.y);
+                newBox = new Vec2((highX - lowX) / (Fix)2L, Fix.Max(box.y, bigBox.y * (Fix)0.7));
             }
             __instance.drillOffset = newOff;
             __instance.drillHitbox = newBox;
