@@ -106,19 +106,19 @@ namespace MiraVia.Abilities.SelfStab
             // world size, with 1 used when the scale is near zero.
             float fixScale = Mathf.Abs(this.engine.transform.lossyScale.y) > 0.0001f ? 1f / Mathf.Abs(this.engine.transform.lossyScale.y) : 1f;
             Vector3 spriteSize = BloodArt.Flame.bounds.size;
-            Vector3 flameBase3 = new Vector3((float)this.engine.offset.x, (float)this.engine.offset.y * 0.35f, 0f);
+            Vector3 flameBase = new Vector3((float)this.engine.offset.x, (float)this.engine.offset.y * 0.35f, 0f);
             for (int i = 0; i < 3; i++)
             {
                 Transform t = this.flames[i].transform;
                 float pulse = 1f + 0.12f * Mathf.Sin(Time.time * (37f + i * 7f)) + 0.06f * Mathf.Sin(Time.time * (61f + i * 11f));
-                t.localPosition = flameBase3 + new Vector3(Sides[i] * fixScale, 0f, 0f);
+                t.localPosition = flameBase + new Vector3(Sides[i] * fixScale, 0f, 0f);
                 t.localRotation = Quaternion.Euler(0f, 0f, 180f + Angles[i]);
                 // Dividing by the sprite's native size makes Widths and Lengths world units before
                 // scale correction.
                 t.localScale = new Vector3(Widths[i] * (1f + 0.06f * Mathf.Sin(Time.time * 23f + i)) / spriteSize.x * fixScale, Lengths[i] * pulse / spriteSize.y * fixScale, 1f);
             }
             Vector3 glowSize = IceArt.Glow.bounds.size;
-            this.glow.transform.localPosition = flameBase3 + new Vector3(0f, 1.6f * fixScale, 0f);
+            this.glow.transform.localPosition = flameBase + new Vector3(0f, 1.6f * fixScale, 0f);
             this.glow.transform.localScale = new Vector3(4f / glowSize.x * fixScale, 6f / glowSize.y * fixScale, 1f);
             this.glow.color = new Color(1f, 0.25f, 0.35f, 0.35f + 0.1f * Mathf.Sin(Time.time * 30f));
 
