@@ -13,19 +13,19 @@ namespace MiraVia.Abilities.SelfStab
         /// </summary>
         private static readonly Dictionary<ControlPlatform, float> last = new Dictionary<ControlPlatform, float>();
 
-        public static void Effect(ControlPlatform push, Vector2 input)
+        public static void Effect(ControlPlatform platform, Vector2 input)
         {
-            if (push == null)
+            if (platform == null)
                 return;
             float time = Time.time;
-            if (last.TryGetValue(push, out float prev) && time - prev < 0.05f)
+            if (last.TryGetValue(platform, out float prev) && time - prev < 0.05f)
                 return;
-            last[push] = time;
+            last[platform] = time;
 
-            SpriteRenderer ren = push.GetComponent<SpriteRenderer>();
+            SpriteRenderer ren = platform.GetComponent<SpriteRenderer>();
             int layer = ren != null ? ren.sortingLayerID : 0;
             int order = ren != null ? ren.sortingOrder + 2 : 50;
-            Vector3 platformPos = push.transform.position;
+            Vector3 platformPos = platform.transform.position;
             // Blood flies opposite to the push input; a zero input gives a zero vector, leaving
             // only the downward and random parts.
             Vector2 dir = -input.normalized;
