@@ -145,7 +145,7 @@ namespace MiraVia.Shared
                         var ratio = s.Heat / HeatToExplode;
                         // Shake starts above 40% heat and strengthens toward explosion, up to 0.15
                         // at full heat.
-                        if (ratio > (Fix)0.4) s.Platform.GetComponent<ShakablePlatform>()?.AddShake((Fix)0.1, (ratio - (Fix)0.4) * (Fix)0.25, 3, (Material)null, (AnimationCurveFixed)null);
+                        if (ratio > (Fix)0.4) s.Platform.GetComponent<ShakablePlatform>()?.AddShake((Fix)0.1, (ratio - (Fix)0.4) * (Fix)0.25, 3, null, null);
 
                         if (s.Heat >= HeatToExplode)
                         {
@@ -159,7 +159,7 @@ namespace MiraVia.Shared
                         // not advance.
                         if (timeStopped) continue;
                         s.T += dt;
-                        s.Platform.GetComponent<ShakablePlatform>()?.AddShake((Fix)0.1, (Fix)0.12, 3, (Material)null, (AnimationCurveFixed)null);
+                        s.Platform.GetComponent<ShakablePlatform>()?.AddShake((Fix)0.1, (Fix)0.12, 3, null, null);
                         if (s.Booms == 0 && s.T >= GlitchBoom1)
                         {
                             s.Booms = 1;
