@@ -68,11 +68,11 @@ namespace MiraVia.UI
         public static void Install(AbilityGrid grid)
         {
             if (grid == null || grid.GetComponent<AbilityGridScroll>() != null || OtherModInstalled(grid)) return;
-            var entriesA = gridRef(grid);
-            if (entriesA == null || entriesA.Length == 0 || grid.selectionCircle == null) return;
+            var gridEntries = gridRef(grid);
+            if (gridEntries == null || gridEntries.Length == 0 || grid.selectionCircle == null) return;
 
             var s = grid.gameObject.AddComponent<AbilityGridScroll>();
-            try { s.Build(grid, entriesA); }
+            try { s.Build(grid, gridEntries); }
             catch (System.Exception e)
             {
                 Plugin.Log.LogError("Yetenek listesi kaydirma kurulamadi: " + e);
@@ -129,21 +129,21 @@ namespace MiraVia.UI
             }
 
             // Gorunur alanin ust ve alt siniri ilk ikonun merkezinden hesaplanir; disari tasan kisim kesilir.
-            var paint = VisualCenter(entries[0]).y;
+            var firstCenterY = VisualCenter(entries[0]).y;
             // innerLower is the centre of the last visible row; the 0.64 and 0.55 margins leave
             // room for the enlarged selected icon.
-            var innerLower = paint - (visibleRows - 1) * entrySize;
-            var innerUpper = paint + entrySize * 0.64f;
-            var padding = innerLower - entrySize * 0.55f;
-            var window2 = window.gameObject.AddComponent<UnityEngine.UI.RectMask2D>();
+            var innerLower = firstCenterY - (visibleRows - 1) * entrySize;
+            var innerUpper = firstCenterY + entrySize * 0.64f;
+            var maskBottom = innerLower - entrySize * 0.55f;
+            var mask = window.gameObject.AddComponent<UnityEngine.UI.RectMask2D>();
             // The -400 side padding widens the mask sideways so only the top and bottom edges
             // clip.
-            window2.padding = new Vector4(-400f, padding - panel.yMin, -400f, panel.yMax - innerUpper);
-            window2.softness = new Vector2Int(0, Mathf.RoundToInt(entrySize * 0.08f));
+            mask.padding = new Vector4(-400f, maskBottom - panel.yMin, -400f, panel.yMax - innerUpper);
+            mask.softness = new Vector2Int(0, Mathf.RoundToInt(entrySize * 0.08f));
 
             if (rows > visibleRows)
                 BuildScrollbar(parent, VisualCenter(entries[Mathf.Min(columns, entries.Length) - 1]).x + entrySize * 0.75f,
-                    innerUpper, padding);
+                    innerUpper, maskBottom);
         }
 
         private static RectTransform NewRect(string name, RectTransform parent)
@@ -199,9 +199,9 @@ namespace MiraVia.UI
         {
             if (roundSprite != null) return roundSprite;
             const int n = 32;
-            var datac = new Texture2D(n, n, TextureFormat.RGBA32, false);
+            var tex = new Texture2D(n, n, TextureFormat.RGBA32, false);
 
-            var py = new Color[n * n];
+            var pixels = new Color[n * n];
             for (var y = 0; y < n; y++)
             {
                 for (var x = 0; x < n; x++)
@@ -211,18 +211,18 @@ namespace MiraVia.UI
                     // Coverage falls from 1 to 0 across one pixel at the radius, which gives an
                     // antialiased edge.
                     var cov = Mathf.Clamp01((n / 2f) - Mathf.Sqrt(rx * rx + ry * ry));
-                    py[y * n + x] = new Color(1f, 1f, 1f, cov);
+                    pixels[y * n + x] = new Color(1f, 1f, 1f, cov);
                 }
             }
 
-            datac.SetPixels(py);
-            datac.Apply();
-            datac.wrapMode = TextureWrapMode.Clamp;
-            datac.hideFlags = HideFlags.DontUnloadUnusedAsset;
+            tex.SetPixels(pixels);
+            tex.Apply();
+            tex.wrapMode = TextureWrapMode.Clamp;
+            tex.hideFlags = HideFlags.DontUnloadUnusedAsset;
 
             // With 15px borders only the 2px middle of the 32px texture stretches, so the ends
             // stay round at any length.
-            roundSprite = Sprite.Create(datac, new Rect(0f, 0f, n, n), new Vector2(0.5f, 0.5f), 100f, 0, SpriteMeshType.FullRect, new Vector4(15f, 15f, 15f, 15f));
+            roundSprite = Sprite.Create(tex, new Rect(0f, 0f, n, n), new Vector2(0.5f, 0.5f), 100f, 0, SpriteMeshType.FullRect, new Vector4(15f, 15f, 15f, 15f));
             roundSprite.hideFlags = HideFlags.DontUnloadUnusedAsset;
             return roundSprite;
         }
@@ -301,15 +301,15 @@ namespace MiraVia.UI
         private void UpdateScrollbar()
         {
             if (track == null) return;
-            var H = track.rect.height;
+            var trackHeight = track.rect.height;
             // The thumb height is proportional to the visible share of rows, with a floor of 44 so
             // it stays grabbable.
-            var r = Mathf.Max(H * visibleRows / rows, 44f);
+            var thumbHeight = Mathf.Max(trackHeight * visibleRows / rows, 44f);
             var t = MaxFirstRow > 0
                 ? Mathf.Clamp01(offset / (MaxFirstRow * entrySize))
                 : 0f;
-            thumb.sizeDelta = new Vector2(BarWidth, r);
-            thumb.anchoredPosition = new Vector2(0f, -(H - r) * t);
+            thumb.sizeDelta = new Vector2(BarWidth, thumbHeight);
+            thumb.anchoredPosition = new Vector2(0f, -(trackHeight - thumbHeight) * t);
         }
     }
 }
