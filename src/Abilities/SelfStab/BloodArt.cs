@@ -264,13 +264,13 @@ namespace MiraVia.Abilities.SelfStab
             Color[] px = new Color[w * h];
             System.Random rng = new System.Random(seed);
             const int n = 14;
-            float[] arm = new float[n + 1];
+            float[] offsets = new float[n + 1];
             for (int i = 0; i <= n; i++)
             {
                 // Random vertical offsets for the trunk's 15 control points, up to ±0.35 at the
                 // left end. The scale factor (1 - i/n*0.5) shrinks the swing to ±0.175 at the
                 // right end, so the crack settles down toward its thin end.
-                arm[i] = (float)(rng.NextDouble() * 2 - 1) * .35f * (1f - i / (float)n * .5f);
+                offsets[i] = (float)(rng.NextDouble() * 2 - 1) * .35f * (1f - i / (float)n * .5f);
             }
             // a few branches coming off the trunk
             System.Collections.Generic.List<Vector4> branches =
@@ -292,10 +292,10 @@ namespace MiraVia.Abilities.SelfStab
                     float v = (y + .5f) / h * 2f - 1f;
 
                     float path = u * n;
-                    // Clamped to n - 1 so that when u is close to 1, i0 + 1 still indexes arm[n]
+                    // Clamped to n - 1 so that when u is close to 1, i0 + 1 still indexes offsets[n]
                     // and not past the end.
                     int i0 = Mathf.Min(n - 1, (int)path);
-                    float trunk = Mathf.Lerp(arm[i0], arm[i0 + 1], path - i0);
+                    float trunk = Mathf.Lerp(offsets[i0], offsets[i0 + 1], path - i0);
                     // Half thickness narrows from 0.16 at the left end to 0.02 at the right.
                     float half = Mathf.Lerp(.16f, .02f, u);
                     float dist = Mathf.Abs(v - trunk) - half;
@@ -303,9 +303,9 @@ namespace MiraVia.Abilities.SelfStab
                     foreach (Vector4 br in branches)
                     {
                         // Branch root is the midpoint of the trunk segment it starts on. Both
-                        // indices are clamped so a branch starting near u = 1 stays inside arm.
-                        float start = Mathf.Lerp(arm[Mathf.Min(n - 1, (int)(br.x * n))],
-                            arm[Mathf.Min(n, (int)(br.x * n) + 1)], .5f);
+                        // indices are clamped so a branch starting near u = 1 stays inside offsets.
+                        float start = Mathf.Lerp(offsets[Mathf.Min(n - 1, (int)(br.x * n))],
+                            offsets[Mathf.Min(n, (int)(br.x * n) + 1)], .5f);
                         // t is 0 to 1 along the branch. Outside that range the branch doesn't
                         // touch this pixel.
                         float t = (u - br.x) / br.w;
@@ -337,7 +337,7 @@ namespace MiraVia.Abilities.SelfStab
                     px[y * w + x] = col;
                 }
             }
-            return NewTexture(256, 64, px);
+            return NewTexture(w, h, px);
         }
 
         // a dark tunnel mouth with wobbly top and bottom edges and a glowing
@@ -711,8 +711,8 @@ namespace MiraVia.Abilities.SelfStab
                     float r = Mathf.Sqrt(u * u + v * v);
                     // Tent peaking at radius 0.82 with a half width of 0.12. The next line smooths
                     // it with the same curve Smooth uses.
-                    float rng = Mathf.Clamp01(1f - Mathf.Abs(r - .82f) / .12f);
-                    px[y * size + x] = new Color(1f, 1f, 1f, rng * rng * (3f - 2f * rng));
+                    float tent = Mathf.Clamp01(1f - Mathf.Abs(r - .82f) / .12f);
+                    px[y * size + x] = new Color(1f, 1f, 1f, tent * tent * (3f - 2f * tent));
                 }
             }
             return NewTexture(size, size, px);
@@ -749,7 +749,7 @@ namespace MiraVia.Abilities.SelfStab
 
         // every slime part: green fill inside, a black outline band around
         // it, softened at the outer rim
-        private static Texture2D ChannelShape(int w, int h, System.Func<float, float, float> inside,
+        private static Texture2D SlimeShape(int w, int h, System.Func<float, float, float> inside,
             float outline)
         {
             Color[] px = new Color[w * h];
@@ -788,7 +788,7 @@ namespace MiraVia.Abilities.SelfStab
         private static Sprite ArmSprite()
         {
             // a capsule lying along the x axis
-            Texture2D tex = ChannelShape(96, 48, (u, v) =>
+            Texture2D tex = SlimeShape(96, 48, (u, v) =>
             {
                 // u is stretched to -2..2 to match the 2:1 texture, so one unit means the same
                 // distance in x and in v.
@@ -814,22 +814,22 @@ namespace MiraVia.Abilities.SelfStab
         // a round slime hand with two small lumps on top
         private static Texture2D HandTexture()
         {
-            return ChannelShape(96, 96, (u, v) =>
+            return SlimeShape(96, 96, (u, v) =>
             {
                 // The ellipse's center is moved 0.08 down. The 1.1 and 1.3 factors squash it a
                 // little.
                 float body = .62f - Mathf.Sqrt(u * u * 1.1f + (v + .08f) * (v + .08f) * 1.3f);
-                float tucked = .24f - Mathf.Sqrt((u + .25f) * (u + .25f) + (v - .45f) * (v - .45f));
-                float wrist = .24f - Mathf.Sqrt((u - .18f) * (u - .18f) + (v - .5f) * (v - .5f));
+                float leftLump = .24f - Mathf.Sqrt((u + .25f) * (u + .25f) + (v - .45f) * (v - .45f));
+                float rightLump = .24f - Mathf.Sqrt((u - .18f) * (u - .18f) + (v - .5f) * (v - .5f));
                 // Max is the union of the body and the two lumps near the top.
-                return Mathf.Max(body, Mathf.Max(tucked, wrist));
+                return Mathf.Max(body, Mathf.Max(leftLump, rightLump));
             }, .09f);
         }
 
         // flat wobbly slime pool
         private static Texture2D PuddleTexture()
         {
-            return ChannelShape(160, 48, (u, v) =>
+            return SlimeShape(160, 48, (u, v) =>
             {
                 float ang = Mathf.Atan2(v, u);
                 // The 0.35 offset puts the pool in the lower part, near the 0.2 pivot. The factor
@@ -895,7 +895,7 @@ namespace MiraVia.Abilities.SelfStab
             const int th = 64;
             Color[] px = new Color[tw * th];
             // the knife's own mask first, so the outline knows where it is
-            float[] blade = new float[tw * th];
+            float[] mask = new float[tw * th];
             for (int y = 0; y < th; y++)
             {
                 for (int x = 0; x < tw; x++)
@@ -938,14 +938,14 @@ namespace MiraVia.Abilities.SelfStab
                         float hw = .36f - .05f * t;
                         // Lower edge of the blade, rising from -0.42 to 0.36 at the tip. There it
                         // meets hw, which is 0.31, so the width closes to nothing.
-                        float half = -.42f + .78f * Mathf.Pow(t, 2.2f);
-                        inside = Mathf.Min(hw - v, v - half);
+                        float lower = -.42f + .78f * Mathf.Pow(t, 2.2f);
+                        inside = Mathf.Min(hw - v, v - lower);
                         // s is 0 at the lower edge and 1 at the upper one. Max guards against zero
                         // width at the tip.
-                        float s = (v - half) / Mathf.Max(.001f, hw - half);
-                        Color white = new Color(.72f, .75f, .8f);
+                        float s = (v - lower) / Mathf.Max(.001f, hw - lower);
+                        Color steel = new Color(.72f, .75f, .8f);
                         Color shade = new Color(.48f, .50f, .56f);
-                        c = Color.Lerp(new Color(.97f, .98f, 1f), white, Smooth(0f, .3f, s));
+                        c = Color.Lerp(new Color(.97f, .98f, 1f), steel, Smooth(0f, .3f, s));
                         c = Color.Lerp(c, shade, Smooth(.7f, 1f, s) * .7f);
                         // a darker line along the blade
                         if (s > .52f && s < .6f && t < .75f)
@@ -955,7 +955,7 @@ namespace MiraVia.Abilities.SelfStab
                     }
 
                     px[y * tw + x] = c;
-                    blade[y * tw + x] = inside;
+                    mask[y * tw + x] = inside;
                 }
             }
             // dark outline: every pixel outside the knife gets darker the
@@ -968,7 +968,7 @@ namespace MiraVia.Abilities.SelfStab
                     int i = y * tw + x;
                     // Only pixels more than 0.04 inside keep their colour. Everything else, the
                     // thin inner margin included, becomes outline.
-                    if (blade[i] > .04f)
+                    if (mask[i] > .04f)
                     {
                         outP[i] = px[i];
                         continue;
@@ -986,7 +986,7 @@ namespace MiraVia.Abilities.SelfStab
                         for (int dx = -4; dx <= 4; dx++)
                         {
                             int xx = x + dx;
-                            if (xx < 0 || xx >= tw || blade[yy * tw + xx] <= .04f)
+                            if (xx < 0 || xx >= tw || mask[yy * tw + xx] <= .04f)
                             {
                                 continue;
                             }
