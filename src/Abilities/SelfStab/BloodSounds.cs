@@ -225,12 +225,12 @@ namespace MiraVia.Abilities.SelfStab
         }
 
         /// <summary>Tabanin pitch'i + dosya/yedek klipleri.</summary>
-        private static void Use(Kind kind, float pitch, AudioClip[] fallback, params AudioClip[] mine)
+        private static void Use(Kind kind, float pitch, AudioClip[] fallback, params AudioClip[] recorded)
         {
-            // A null entry in mine stands for a file that was missing or could not be read, so
+            // A null entry in recorded stands for a file that was missing or could not be read, so
             // nulls are dropped before the choice is made.
             var list = new System.Collections.Generic.List<AudioClip>();
-            foreach (var c in mine) if (c != null) list.Add(c);
+            foreach (var c in recorded) if (c != null) list.Add(c);
             // The base pitch applies only to recordings. It retunes the files to sit near the
             // synthesized versions, and the fallback array keeps its own pitch of 1.
             if (list.Count > 0) { clips[kind] = list.ToArray(); basePitch[kind] = pitch; }
