@@ -148,9 +148,9 @@ namespace MiraVia.Abilities.SelfStab {
             // Speed blends toward DyingEndSpeed as dying progresses. Within each limp step, the
             // share below LimpStepShare moves at full speed and the rest is multiplied by
             // LimpDrag.
-            Fix card = s + (SelfStabTuning.DyingEndSpeed - s) * dying;
+            Fix blended = s + (SelfStabTuning.DyingEndSpeed - s) * dying;
             Fix limp = LimpPhase(st.Remaining) < SelfStabTuning.LimpStepShare ? Fix.One : SelfStabTuning.LimpDrag;
-            return card * limp;
+            return blended * limp;
         }
 
         public static void StartDashBoost(int playerId) {
@@ -184,14 +184,14 @@ namespace MiraVia.Abilities.SelfStab {
         }
 
         public static void AddSlowField(Vec2 position, Fix radius, int ownerId) {
-            var q = NewField(position, radius, ownerId, SelfStabTuning.SlowFieldTime, SelfStabTuning.SlowFieldSpeed);
-            q.Visual = BloodPoolVisual.Create(position, radius);
+            var f = NewField(position, radius, ownerId, SelfStabTuning.SlowFieldTime, SelfStabTuning.SlowFieldSpeed);
+            f.Visual = BloodPoolVisual.Create(position, radius);
         }
 
         public static void AddPoisonCloud(Vec2 position, int ownerId) {
-            var q = NewField(position, SelfStabTuning.PoisonRadius, ownerId, SelfStabTuning.PoisonTime, SelfStabTuning.PoisonSpeed);
-            q.Poison = true;
-            q.PoisonVisual = PoisonCloudVisual.Create((Vector2)position, (float)SelfStabTuning.PoisonRadius, (float)SelfStabTuning.PoisonTime);
+            var f = NewField(position, SelfStabTuning.PoisonRadius, ownerId, SelfStabTuning.PoisonTime, SelfStabTuning.PoisonSpeed);
+            f.Poison = true;
+            f.PoisonVisual = PoisonCloudVisual.Create((Vector2)position, (float)SelfStabTuning.PoisonRadius, (float)SelfStabTuning.PoisonTime);
         }
 
         private static SlowField NewField(Vec2 position, Fix radius, int ownerId, Fix time, Fix speed) {
@@ -220,12 +220,12 @@ namespace MiraVia.Abilities.SelfStab {
         }
 
         public static void Tick(Fix dt) {
-            bool clock = GameTime.IsTimeStopped();
+            bool timeStopped = GameTime.IsTimeStopped();
 
             // Runs backwards so RemoveAt keeps the remaining indices valid. While time is stopped,
             // fields don't age.
             for (int i = fields.Count - 1; i >= 0; i--) {
-                if (clock) break;
+                if (timeStopped) break;
                 fields[i].Remaining -= dt;
                 if (fields[i].Remaining > Fix.Zero) continue;
                 fields[i].Visual?.Finish();
@@ -245,7 +245,7 @@ namespace MiraVia.Abilities.SelfStab {
                     continue;
                 }
                 // Stopped time or a frozen player pauses both the stab and the berserk timers.
-                if (clock || FreezeBridge.IsPlayerFrozen(s.PlayerId)) continue;
+                if (timeStopped || FreezeBridge.IsPlayerFrozen(s.PlayerId)) continue;
 
                 if (s.Phase == Phase.Stab) {
                     // Letting go before StabTime cancels the stab. Nothing is marked used, so the
