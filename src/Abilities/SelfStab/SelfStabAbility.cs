@@ -60,8 +60,7 @@ namespace MiraVia.Abilities.SelfStab {
             // Only turns a castable result into false, never the reverse. Nothing is checked while
             // the manager holds no state, field or used mark.
             if (!__result || player == null || !SelfStabManager.Active) return;
-            bool mark = __instance.GetComponent<SelfStabMark>() != null;
-            if (mark) {
+            if (__instance.GetComponent<SelfStabMark>() != null) {
                 // Cift basis da baslatma. Kullanilmis oyuncu yeniden kullanmaya calisamaz.
                 if (SelfStabManager.Find(player.Id) != null || SelfStabManager.IsUsed(player.Id)) __result = false;
             }
