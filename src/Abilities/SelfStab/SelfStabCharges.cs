@@ -72,10 +72,10 @@ namespace MiraVia.Abilities.SelfStab
             {
                 emberTimer = Mathf.Lerp(0.08f, 0.02f, charge);
                 float ang = t * 9f + FreezeRay.VisualRandom.Range(0f, 6.28f);
-                Vector2 out2 = new Vector2(Mathf.Cos(ang), Mathf.Sin(ang)) * (0.9f + 0.8f * charge);
-                BloodFx.Ember(c + (Vector3)out2, Vector2.up * FreezeRay.VisualRandom.Range(2f, 5f) - out2 * 2f, layer, 31);
+                Vector2 outward = new Vector2(Mathf.Cos(ang), Mathf.Sin(ang)) * (0.9f + 0.8f * charge);
+                BloodFx.Ember(c + (Vector3)outward, Vector2.up * FreezeRay.VisualRandom.Range(2f, 5f) - outward * 2f, layer, 31);
                 if (FreezeRay.VisualRandom.Range(0f, 1f) < 0.4f)
-                    BloodFx.Blob(c + (Vector3)out2, -out2 * 3f, FreezeRay.VisualRandom.Range(0.10f, 0.20f), layer, 31);
+                    BloodFx.Blob(c + (Vector3)outward, -outward * 3f, FreezeRay.VisualRandom.Range(0.10f, 0.20f), layer, 31);
             }
             beatTimer -= dt;
             if (beatTimer <= 0f)
