@@ -89,13 +89,13 @@ namespace MiraVia.Abilities.SelfStab
                     // 12 pieces.
                     float nx = (gx + 0.5f) / 4f * 2f - 1f, ny = (gy + 0.5f) / 4f * 2f - 1f;
                     if (nx * nx + ny * ny > 1.1f) continue; // corners stay with the round part
-                    Rect rr = new Rect(full.x + gx * w, full.y + gy * h, w, h);
+                    Rect cell = new Rect(full.x + gx * w, full.y + gy * h, w, h);
                     // Uses the same pixelsPerUnit as the source so each piece matches the
                     // original's size on screen.
-                    Sprite piece = Sprite.Create(atlas.texture, rr, new Vector2(0.5f, 0.5f), atlas.pixelsPerUnit);
+                    Sprite piece = Sprite.Create(atlas.texture, cell, new Vector2(0.5f, 0.5f), atlas.pixelsPerUnit);
                     // local offset of the piece from the sprite center (units)
-                    Vector3 local = new Vector3((rr.center.x - full.x) / atlas.pixelsPerUnit - atlas.pivot.x / atlas.pixelsPerUnit,
-                                                (rr.center.y - full.y) / atlas.pixelsPerUnit - atlas.pivot.y / atlas.pixelsPerUnit, 0f);
+                    Vector3 local = new Vector3((cell.center.x - full.x) / atlas.pixelsPerUnit - atlas.pivot.x / atlas.pixelsPerUnit,
+                                                (cell.center.y - full.y) / atlas.pixelsPerUnit - atlas.pivot.y / atlas.pixelsPerUnit, 0f);
                     Vector3 world = t.TransformPoint(local);
                     Debris p = Debris.Spawn(piece, world, Mathf.Abs(t.lossyScale.x), Color.white, ren.sortingLayerID, ren.sortingOrder + 1);
                     p.transform.rotation = t.rotation;
@@ -157,9 +157,9 @@ namespace MiraVia.Abilities.SelfStab
             float speed = vel.magnitude;
             // Glow diameter is 1.8 to 2.8 times the ball's largest side, reaching full size at
             // speed 40, and is corrected for the glow sprite's width and parent scale.
-            float smooth = Mathf.Max(ren.bounds.size.x, ren.bounds.size.y) * (1.8f + Mathf.Clamp01(speed / 40f))
+            float scale = Mathf.Max(ren.bounds.size.x, ren.bounds.size.y) * (1.8f + Mathf.Clamp01(speed / 40f))
                            / FreezeRay.IceArt.Glow.bounds.size.x / Mathf.Max(0.001f, Mathf.Abs(transform.lossyScale.x));
-            glow.transform.localScale = new Vector3(smooth, smooth, 1f);
+            glow.transform.localScale = new Vector3(scale, scale, 1f);
             // Kept unrotated in world space so the glow does not spin with the ball.
             glow.transform.rotation = Quaternion.identity;
             glow.color = new Color(1f, 0.10f, 0.25f, 0.30f + 0.30f * Mathf.Clamp01(speed / 40f));
@@ -169,13 +169,13 @@ namespace MiraVia.Abilities.SelfStab
             if (timer <= 0f && speed > 10f && speed < 300f)
             {
                 timer = 0.04f;
-                Debris t = Debris.Spawn(BloodArt.Streak,
+                Debris streak = Debris.Spawn(BloodArt.Streak,
                     pos - (Vector3)(vel.normalized * ren.bounds.extents.x * 0.5f) +
                     (Vector3)(VisualRandom.InsideUnitCircle() * ren.bounds.extents.y * 0.5f),
                     VisualRandom.Range(1f, 1.8f), new Color(1f, 0.2f, 0.36f, 0.65f),
                     ren.sortingLayerID, ren.sortingOrder - 2);
-                t.transform.rotation = Quaternion.Euler(0f, 0f, Mathf.Atan2(vel.y, vel.x) * Mathf.Rad2Deg);
-                t.MaxLife = 0.2f;
+                streak.transform.rotation = Quaternion.Euler(0f, 0f, Mathf.Atan2(vel.y, vel.x) * Mathf.Rad2Deg);
+                streak.MaxLife = 0.2f;
                 if (VisualRandom.Range(0f, 1f) < 0.3f)
                     BloodFx.Blob(pos, -vel.normalized * 3f + Vector2.up * 2f, VisualRandom.Range(0.12f, 0.22f),
                                  ren.sortingLayerID, ren.sortingOrder + 1);
