@@ -156,11 +156,11 @@ internal static class SeppukuSpikeArt
                 // Dark pits.
                 for (int p = 0; p < 3; p++)
                 {
-                    float puj = (p - 1) * 0.28f * half + 0.05f * Mathf.Sin(v * 9f + p);
+                    float pu = (p - 1) * 0.28f * half + 0.05f * Mathf.Sin(v * 9f + p);
                     float pv = 0.55f + 0.15f * p;
                     // Pit p only appears above height 1 - pv, so the three pits start at 0.45,
                     // 0.30 and 0.15 of the height.
-                    if (v > 1f - pv) c = Over(c, new Color(0.18f, 0f, 0.03f, 1f), Mathf.Exp(-Mathf.Pow((u - puj) / (0.022f + 0.01f * p), 2f)) * 0.8f);
+                    if (v > 1f - pv) c = Over(c, new Color(0.18f, 0f, 0.03f, 1f), Mathf.Exp(-Mathf.Pow((u - pu) / (0.022f + 0.01f * p), 2f)) * 0.8f);
                 }
 
                 // Dark rim along the edge.
@@ -268,12 +268,12 @@ internal static class SeppukuSpikeArt
                     fleshHere.a = Mathf.Clamp01((toOuter + texel) / (2f * texel));
                     c = fleshHere;
                 }
-                float toLower = upper - band; // inside the band — underside shadow
-                if (toLower > -texel && body > 0f)
+                float toInner = upper - band; // inside the band — underside shadow
+                if (toInner > -texel && body > 0f)
                 {
                     var down = Color.Lerp(ink, rim, Smooth(0f, upper, band) * 0.7f);
                     down = Over(down, new Color(1f, 0.25f, 0.3f, 1f), Mathf.Exp(-((x + 0.25f) * (x + 0.25f) / 0.02f + (y - upper * 0.4f) * (y - upper * 0.4f) / 0.0008f)) * 0.6f);
-                    float da = Mathf.Clamp01((toLower + texel) / (2f * texel));
+                    float da = Mathf.Clamp01((toInner + texel) / (2f * texel));
                     // Over existing flesh the slit blends in by its own coverage; on empty pixels
                     // it becomes the alpha.
                     c = c.a > 0f ? Color.Lerp(c, new Color(down.r, down.g, down.b, 1f), da) : new Color(down.r, down.g, down.b, da);
@@ -288,8 +288,8 @@ internal static class SeppukuSpikeArt
                         float t = x * side - 0.78f;
                         // Cracks run from |x| = 0.78 to 0.98 and fade to zero at their outer end.
                         if (t < 0f || t > 0.2f) continue;
-                        float hxc = Mathf.Abs(y - side * (0.08f * Mathf.Sin(t * 30f) + t * 0.25f));
-                        float a = Smooth(1.6f * texel, 0.4f * texel, hxc) * (1f - t / 0.2f) * 0.9f;
+                        float crackDist = Mathf.Abs(y - side * (0.08f * Mathf.Sin(t * 30f) + t * 0.25f));
+                        float a = Smooth(1.6f * texel, 0.4f * texel, crackDist) * (1f - t / 0.2f) * 0.9f;
                         if (a > c.a) c = new Color(ink.r, ink.g, ink.b, a);
                     }
                 }
