@@ -293,16 +293,16 @@ namespace MiraVia.Abilities.SelfStab
         private void LateUpdate()
         {
             if (platform == null || ren == null || !platform.gameObject.activeInHierarchy) return;
-            float dtT = Time.deltaTime;
+            float dt = Time.deltaTime;
             // Wetness builds to full in about 0.7 s under the beam and in about 3.3 s without it,
             // and never decreases here except through Refrozen.
-            wet = Mathf.Min(1f, wet + dtT * (beam ? 1.5f : 0.3f));
+            wet = Mathf.Min(1f, wet + dt * (beam ? 1.5f : 0.3f));
             // Açık buz tonuna kayan, titreyen parıltı: "erimek üzere" hissi.
             float sp = 0.5f + 0.5f * Mathf.Sin(Time.time * 5f);
             ren.color = Color.Lerp(baseColor,
                 new Color(0.82f, 0.97f, 1f, baseColor.a), wet * (0.35f + 0.15f * sp));
             var b = ren.bounds;
-            dripTimer -= dtT;
+            dripTimer -= dt;
             if (dripTimer <= 0f)
             {
                 // Drips spawn every 0.03 s under the beam and every 0.12 s otherwise.
@@ -324,7 +324,7 @@ namespace MiraVia.Abilities.SelfStab
             }
             if (beam)
             {
-                steamTimer -= dtT;
+                steamTimer -= dt;
                 if (steamTimer <= 0f)
                 {
                     steamTimer = 0.04f;
@@ -346,7 +346,7 @@ namespace MiraVia.Abilities.SelfStab
                          + FreezeRay.VisualRandom.Range(-1.5f, 1.5f),
                          FreezeRay.VisualRandom.Range(1f, 4f), 0.22f);
                 }
-                soundTimer -= dtT;
+                soundTimer -= dt;
                 if (soundTimer <= 0f)
                 {
                     soundTimer = 0.35f;
