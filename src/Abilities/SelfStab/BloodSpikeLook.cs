@@ -303,7 +303,7 @@ namespace MiraVia.Abilities.SelfStab
                 return v >= 0f && v <= 1f
                     && Mathf.Abs(q.x - bounds.center.x) <= SeppukuSpikeArt.BladeHalfWidth(v) * halfMax;
             }
-            var start2 = start;
+            var edge = start;
             if (Inside(start))
             {
                 float step = halfMax * 0.02f;
@@ -313,17 +313,17 @@ namespace MiraVia.Abilities.SelfStab
                 {
                     var q = start + radial * (step * i);
                     if (!Inside(q)) break;
-                    start2 = q;
+                    edge = q;
                 }
             }
             // The floor at 0.05 keeps the Pow below from blowing up near the bottom.
-            float v2 = Mathf.Clamp((start2.y - bounds.min.y) / h, 0.05f, 1f);
+            float edgeV = Mathf.Clamp((edge.y - bounds.min.y) / h, 0.05f, 1f);
             // The same tangent the blade edge has at that height, as a normalised local offset.
-            float tx = 0.432f * Mathf.Pow(v2, -0.28f) * halfMax / h * Mathf.Sign(start2.x - bounds.center.x + 0.0001f);
+            float tx = 0.432f * Mathf.Pow(edgeV, -0.28f) * halfMax / h * Mathf.Sign(edge.x - bounds.center.x + 0.0001f);
             // Turned along the blade edge.
             var go = new GameObject("SeppukuRupture");
             go.transform.SetParent(transform, false);
-            go.transform.localPosition = new Vector3(start2.x, start2.y, 0f);
+            go.transform.localPosition = new Vector3(edge.x, edge.y, 0f);
             go.transform.localRotation = Quaternion.Euler(0f, 0f, Mathf.Atan2(1f, tx) * Mathf.Rad2Deg);
             var ren = go.AddComponent<SpriteRenderer>();
             ren.sprite = SeppukuSpikeArt.Gash;
