@@ -18,7 +18,7 @@ namespace MiraVia.Abilities.SelfStab
             var sprite = ren.sprite;
             // Read from the original sprite before it is swapped, so every placement below is
             // measured in the original's local units.
-            float hilt = sprite.bounds.extents.y;
+            float halfH = sprite.bounds.extents.y;
 
             var blade = SeppukuSpikeArt.Blade(sprite);
             if (blade != null)
@@ -32,7 +32,7 @@ namespace MiraVia.Abilities.SelfStab
             float halfW = b.extents.x;
             // BaseAlong scales the half-height down from the centre; if it were 0.5 with extents.y
             // 1, the base sits at -0.5.
-            float baseY = -hilt * (float)BranchSpike.BaseAlong; // the blade's end, where the forms sprout
+            float baseY = -halfH * (float)BranchSpike.BaseAlong; // the blade's end, where the forms sprout
             // Turns that height into 0..1 up the sprite for BladeHalfWidth; the Max guards a
             // zero-height sprite.
             float baseV = Mathf.Clamp01((baseY - b.min.y) / Mathf.Max(0.0001f, b.size.y)); // that height across the blade
@@ -59,7 +59,7 @@ namespace MiraVia.Abilities.SelfStab
                 thorn.transform.localScale = Vector3.one * scale;
                 // Shifting by the scaled half-height along the rotated axis puts the thorn's end
                 // at the seam rather than its centre.
-                float along = hilt * scale; // from the seam, up the thorn's own axis
+                float along = halfH * scale; // from the seam, up the thorn's own axis
                 thorn.transform.localPosition = new Vector3(Mathf.Sin(angle) * along,
                     baseY - Mathf.Cos(angle) * along, 0f);
                 // Registered so the carried set owns these objects along with the rest of the
@@ -74,11 +74,11 @@ namespace MiraVia.Abilities.SelfStab
                 gren.sharedMaterial = IceArt.DefaultSpriteMaterial;
                 gren.sortingLayerID = ren.sortingLayerID;
                 gren.sortingOrder = ren.sortingOrder + 2;
-                float cuffX = SeppukuSpikeArt.BladeHalfWidth(baseV) * halfW;
+                float edgeX = SeppukuSpikeArt.BladeHalfWidth(baseV) * halfW;
                 // Slides down from the base to where the angled thorn crosses the blade edge; the
                 // 0.05 floor keeps a near-zero angle from sending it off to infinity.
-                float edgeY = baseY - cuffX / Mathf.Max(0.05f, Mathf.Tan(Mathf.Abs(angle)));
-                gash.transform.localPosition = new Vector3(side * cuffX, edgeY, 0f);
+                float edgeY = baseY - edgeX / Mathf.Max(0.05f, Mathf.Tan(Mathf.Abs(angle)));
+                gash.transform.localPosition = new Vector3(side * edgeX, edgeY, 0f);
                 gash.transform.localRotation = Quaternion.Euler(0f, 0f, 90f);
                 float len = b.size.x * scale * 1.25f;
                 gash.transform.localScale = new Vector3(len, len, 1f);
