@@ -51,9 +51,9 @@ namespace MiraVia.Abilities.SelfStab {
             if (ft == null || ft.IsDestroyed) return;
             var tunnel = BeamPierce.ThroughHoleAt(null, center);
             if (tunnel == null) return;
-            var phys = PlatformHoles.Find(tunnel.Platform);
-            if (phys == null) return;
-            long limit = PlatformHoles.SortKey(phys.OverlayLayer, phys.OverlayOrder);
+            var holes = PlatformHoles.Find(tunnel.Platform);
+            if (holes == null) return;
+            long limit = PlatformHoles.SortKey(holes.OverlayLayer, holes.OverlayOrder);
             foreach (var r in ft.GetComponentsInChildren<SpriteRenderer>()) {
                 if (r == null) continue;
                 // Marked seen before the raised check, so a sprite lifted on an earlier frame
@@ -64,10 +64,10 @@ namespace MiraVia.Abilities.SelfStab {
                 // below it are lifted and their old sorting is saved.
                 if (PlatformHoles.SortKey(r.sortingLayerID, r.sortingOrder) > limit) continue;
                 raised[r] = new Saved { Layer = r.sortingLayerID, Order = r.sortingOrder };
-                r.sortingLayerID = phys.OverlayLayer;
+                r.sortingLayerID = holes.OverlayLayer;
                 // Two orders above the overlay, on the overlay's own layer, so the sprite draws on
                 // top of the hole cover.
-                r.sortingOrder = phys.OverlayOrder + 2;
+                r.sortingOrder = holes.OverlayOrder + 2;
                 RaisedTotal++;
             }
         }
