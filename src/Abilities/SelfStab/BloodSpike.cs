@@ -227,9 +227,9 @@ namespace MiraVia.Abilities.SelfStab
         {
             // Fast path when no side spikes exist.
             if (SideSpike.Live == 0) return true;
-            FixTransform owner = collision.colliderPP.fixTrans;
-            if (owner == null || owner.IsDestroyed) return true;
-            SideSpike side = owner.GetComponent<SideSpike>();
+            FixTransform from = collision.colliderPP.fixTrans;
+            if (from == null || from.IsDestroyed) return true;
+            SideSpike side = from.GetComponent<SideSpike>();
             IPlayerIdHolder holder = holderRef(__instance);
             // Only the caster's own valid side spike is spared; every other collision runs as
             // usual.
