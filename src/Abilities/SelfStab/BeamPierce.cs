@@ -318,7 +318,7 @@ namespace MiraVia.Abilities.SelfStab {
                 }
             }
 
-            FixTransform vanillaHit = ((Component)platform).GetComponent<FixTransform>();
+            FixTransform vanillaHit = platform.GetComponent<FixTransform>();
             // The hit stays on the platform while drilling, so the vanilla hit effects still apply
             // to it.
             if (vanillaHit != null) hits[ind] = vanillaHit;
