@@ -241,11 +241,11 @@ internal sealed class BeamScarVisual : MonoBehaviour {
         v.face = v.Make("Face", IceArt.Glow, SortingLayer.NameToID("effect"), 16);
         v.face.enabled = false;
         // The tunnel's own glow, over its interior, on the platform's overlay sorting layer when there is one.
-        var parent = v.holes;
+        var holeMap = v.holes;
         // The embers are drawn one order above the platform's overlay, so they sit on top of the
         // cut-out interior.
-        v.embers = v.Make("Embers", IceArt.Glow, parent != null ? parent.OverlayLayer : SortingLayer.NameToID("effect"), 
-            parent != null ? parent.OverlayOrder + 1 : 15);
+        v.embers = v.Make("Embers", IceArt.Glow, holeMap != null ? holeMap.OverlayLayer : SortingLayer.NameToID("effect"), 
+            holeMap != null ? holeMap.OverlayOrder + 1 : 15);
         v.embers.enabled = false;
 
         HolePassVisuals.Ensure();
@@ -284,10 +284,10 @@ internal sealed class BeamScarVisual : MonoBehaviour {
         var t = platform.transform;
         for (var i = 0; i < count && CrackLines.Count < 16; i++) {
             var sign = VisualRandom.Range(0f, 1f) < 0.5f ? -1f : 1f;
-            var onMouth = atExit ? length : VisualRandom.Range(0f, length);
+            var along = atExit ? length : VisualRandom.Range(0f, length);
             // Each crack starts at 0.9 of the radius to one side of the axis, just inside the
             // tunnel wall.
-            var start = (Vector2) tunnel.Entry + dir * onMouth + side * sign * radius * 0.9f;
+            var start = (Vector2) tunnel.Entry + dir * along + side * sign * radius * 0.9f;
             var heading = (side * sign + dir * VisualRandom.Range(-0.6f, 0.7f) + (atExit ? dir * 0.5f : Vector2.zero)).normalized;
             var fanOut = radius * VisualRandom.Range(0.9f, 2.1f);
             const int segments = 4;
@@ -431,12 +431,12 @@ internal sealed class BeamScarVisual : MonoBehaviour {
         var radius = (float) tunnel.Radius;
         var drilled = Mathf.Max(0.05f, depth);
         // still cutting: seen and not yet through
-        var pierced = seen && !tunnel.Through;
+        var cutting = seen && !tunnel.Through;
         var impact = entry + dir * drilled;
 
         // Flickering glow at the impact while it is still cutting
-        face.enabled = pierced;
-        if (pierced) {
+        face.enabled = cutting;
+        if (cutting) {
             face.transform.position = impact;
             var flicker = 1.5f + 0.35f * Mathf.Sin(Time.time * 47f);
             // Dividing by the sprite width turns the world size into a scale; worked example:
@@ -490,7 +490,7 @@ internal sealed class BeamScarVisual : MonoBehaviour {
             sparkTimer = 0.07f;
             var back = -dir;
             BloodFx.Ember(entry, (back + VisualRandom.InsideUnitCircle() * 0.9f) * VisualRandom.Range(6f, 12f), layer, 33);
-            if (pierced) {
+            if (cutting) {
                 var s = side * (VisualRandom.Range(0f, 1f) < 0.5f ? -1f : 1f);
                 BloodFx.Ember(impact, (s * 1.2f + back * 0.6f) * VisualRandom.Range(4f, 9f), layer, 34);
             }
@@ -498,7 +498,7 @@ internal sealed class BeamScarVisual : MonoBehaviour {
 
         // Chips of the wall thrown back out of the mouth while it is still cutting.
         rubbleTimer -= dt;
-        if (rubbleTimer <= 0f && pierced) {
+        if (rubbleTimer <= 0f && cutting) {
             rubbleTimer = 0.18f;
             Rubble(entry, (-dir + VisualRandom.InsideUnitCircle() * 0.8f) * VisualRandom.Range(5f, 10f) + Vector2.up * 2f, layer, 32);
         }
@@ -523,7 +523,7 @@ internal sealed class BeamScarVisual : MonoBehaviour {
 
         // Cracks while it is still cutting
         crackTimer -= dt;
-        if (crackTimer <= 0f && pierced) {
+        if (crackTimer <= 0f && cutting) {
             crackTimer = 0.6f;
             AddCracks(atExit: false, count: 1);
         }
@@ -533,14 +533,14 @@ internal sealed class BeamScarVisual : MonoBehaviour {
         if (sizzleTimer <= 0f && seen) {
             sizzleTimer = 0.28f;
             BloodSounds.Play(BloodSounds.Kind.Sizzle, 0.75f, VisualRandom.Range(0.9f, 1.1f));
-            if (pierced && VisualRandom.Range(0f, 1f) < 0.5f) {
+            if (cutting && VisualRandom.Range(0f, 1f) < 0.5f) {
                 BloodSounds.Play(BloodSounds.Kind.Crunch, 0.35f, VisualRandom.Range(0.7f, 0.9f));
             }
         }
 
         // Slight camera jitter while it is still cutting
         shakeTimer -= dt;
-        if (shakeTimer <= 0f && pierced) {
+        if (shakeTimer <= 0f && cutting) {
             shakeTimer = 0.2f;
             IceVisuals.ShakeCamera(0.12f);
         }
