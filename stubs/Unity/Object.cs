@@ -195,7 +195,7 @@ namespace UnityEngine
             {
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsNotSerialized) continue; // [NonSerialized] bookkeeping
+                    if (f.IsDefined(typeof(NonSerializedAttribute), false)) continue; // engine bookkeeping
                     f.SetValue(to, Remap(f.GetValue(from), map));
                 }
             }
