@@ -167,7 +167,7 @@ namespace MiraVia.Shared
                             s.Look?.SmallBoom();
                         }
 
-                        if (!(s.T >= GlitchBoom2)) continue;
+                        if (s.T < GlitchBoom2) continue;
                         Blast(s);
                         continue;
 

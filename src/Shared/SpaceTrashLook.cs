@@ -157,7 +157,7 @@ namespace MiraVia.Shared
             // The sprite is one unit long but only 0.25 tall (64/256), hence the extra / 0.25 to
             // reach full height.
             fill.transform.localScale = new Vector3(w * 0.97f / sx, h * 0.9f / 0.25f / sy, 1f);
-            fill.transform.localPosition = transform.InverseTransformPoint((Vector2)platform.rr.position) - Vector3.zero;
+            fill.transform.localPosition = transform.InverseTransformPoint((Vector2)platform.rr.position);
         }
 
         public void Remove()
