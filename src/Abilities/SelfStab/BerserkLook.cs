@@ -129,10 +129,10 @@ namespace MiraVia.Abilities.SelfStab
             // and Restore puts them back, keeping only the current facing sign on x.
             baseLocalScale = spriteT.localScale;
             baseLocalPos = spriteT.localPosition;
-            knife = NewRenderer("StabKnife", spriteT, BloodArt.Knife, slimeRen.sortingOrder + 3, MiraVia.Abilities.FreezeRay.IceArt.DefaultSpriteMaterial);
-            knifeGlow = NewRenderer("StabKnifeGlow", knife.transform, MiraVia.Abilities.FreezeRay.IceArt.Glow, slimeRen.sortingOrder + 3, MiraVia.Abilities.FreezeRay.IceArt.DefaultSpriteMaterial);
+            knife = NewRenderer("StabKnife", spriteT, BloodArt.Knife, slimeRen.sortingOrder + 3, IceArt.DefaultSpriteMaterial);
+            knifeGlow = NewRenderer("StabKnifeGlow", knife.transform, IceArt.Glow, slimeRen.sortingOrder + 3, IceArt.DefaultSpriteMaterial);
             knifeGlow.transform.localPosition = new Vector3(0.22f, 0f, 0f);
-            knifeHilt = NewRenderer("StabKnifeHilt", knife.transform, BloodArt.KnifeHilt, slimeRen.sortingOrder + 4, MiraVia.Abilities.FreezeRay.IceArt.DefaultSpriteMaterial);
+            knifeHilt = NewRenderer("StabKnifeHilt", knife.transform, BloodArt.KnifeHilt, slimeRen.sortingOrder + 4, IceArt.DefaultSpriteMaterial);
             knifeGlow.enabled = knifeHilt.enabled = false;
             // The knife starts at zero scale so it is invisible until UpdateStab's appear factor
             // grows it in.
@@ -149,11 +149,11 @@ namespace MiraVia.Abilities.SelfStab
                 hands[i] = NewRenderer("StabHand" + i, spriteT, BloodArt.SlimeHand, slimeRen.sortingOrder + 4 + i, mat);
                 hands[i].enabled = false;
             }
-            eyes = NewRenderer("BerserkEyes", spriteT, null, slimeRen.sortingOrder + 1, MiraVia.Abilities.FreezeRay.IceArt.DefaultSpriteMaterial);
+            eyes = NewRenderer("BerserkEyes", spriteT, null, slimeRen.sortingOrder + 1, IceArt.DefaultSpriteMaterial);
             eyes.enabled = false;
             // The aura is parented to this object, not to the sprite. It follows PlayerPos and is
             // not affected by the squash, lean or offset applied in SetShape.
-            aura = NewRenderer("BerserkAura", transform, MiraVia.Abilities.FreezeRay.IceArt.Glow, slimeRen.sortingOrder - 2, MiraVia.Abilities.FreezeRay.IceArt.DefaultSpriteMaterial);
+            aura = NewRenderer("BerserkAura", transform, IceArt.Glow, slimeRen.sortingOrder - 2, IceArt.DefaultSpriteMaterial);
             aura.color = Color.clear;
             BloodSounds.Play(BloodSounds.Kind.Draw, 1f, 1f);
         }
@@ -164,7 +164,7 @@ namespace MiraVia.Abilities.SelfStab
             obj.transform.SetParent(parent, false);
             var r = obj.AddComponent<SpriteRenderer>();
             r.sprite = sprite;
-            r.sharedMaterial = material != null ? material : MiraVia.Abilities.FreezeRay.IceArt.DefaultSpriteMaterial;
+            r.sharedMaterial = material != null ? material : IceArt.DefaultSpriteMaterial;
             r.sortingLayerID = slimeRen.sortingLayerID;
             r.sortingOrder = order;
             return r;
@@ -692,7 +692,7 @@ namespace MiraVia.Abilities.SelfStab
         {
             if (woundStain == null)
             {
-                woundStain = NewRenderer("Wound", spriteT, BloodArt.Wound, slimeRen.sortingOrder + 1, MiraVia.Abilities.FreezeRay.IceArt.DefaultSpriteMaterial);
+                woundStain = NewRenderer("Wound", spriteT, BloodArt.Wound, slimeRen.sortingOrder + 1, IceArt.DefaultSpriteMaterial);
                 woundStain.enabled = false;
             }
             bool show = SlimeVisible && amount > 0.01f;

@@ -245,7 +245,7 @@ namespace MiraVia.Abilities.SelfStab
         private struct Saved
         {
             public bool Active;
-            public BoplFixedMath.Fix Min, Accel, Instability;
+            public Fix Min, Accel, Instability;
         }
     }
 }

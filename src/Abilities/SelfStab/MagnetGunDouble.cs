@@ -45,25 +45,25 @@ namespace MiraVia.Abilities.SelfStab
         {
             DetPhysics physics = DetPhysics.Get();
             Vec2 dir = Vec2.NormalizedSafe(InputRef(magnet));
-            BoplFixedMath.Fix length = (BoplFixedMath.Fix)1000L;
-            RaycastInformation raycast = physics.RaycastToClosestRoundedRect(firepoint, dir, (BoplFixedMath.Fix)10000L);
+            Fix length = (Fix)1000L;
+            RaycastInformation raycast = physics.RaycastToClosestRoundedRect(firepoint, dir, (Fix)10000L);
             // The pull box reaches half the distance to the nearest rounded rect, or 1000 when
             // nothing is hit.
             if (raycast)
-                length = raycast.nearDist / (BoplFixedMath.Fix)2L;
+                length = raycast.nearDist / (Fix)2L;
             // Both sizes are floored at 0.01 because the box stores their reciprocals.
-            length = BoplFixedMath.Fix.Max(length, (BoplFixedMath.Fix)0.01);
-            BoplFixedMath.Fix width = BoplFixedMath.Fix.Max(magnet.pullWidth, (BoplFixedMath.Fix)0.01);
+            length = Fix.Max(length, (Fix)0.01);
+            Fix width = Fix.Max(magnet.pullWidth, (Fix)0.01);
             Box pullBox = new Box
             {
                 center = firepoint + dir * length,
                 right = dir * length,
                 up = Vec2.MulByI(dir) * width,
-                inverseExtents = new Vec2(BoplFixedMath.Fix.One / length, BoplFixedMath.Fix.One / width)
+                inverseExtents = new Vec2(Fix.One / length, Fix.One / width)
             };
             int n = physics.CollideBox(pullBox, ref pullBuffer, magnet.onlyPull);
             // The pull curve is sampled at 0.5 as a fixed strength scale.
-            BoplFixedMath.Fix scale = magnet.pullStrMultiplierCurve.Evaluate((BoplFixedMath.Fix)0.5);
+            Fix scale = magnet.pullStrMultiplierCurve.Evaluate((Fix)0.5);
             int wall = LayerMask.NameToLayer("wall");
             int rigid = LayerMask.NameToLayer("RigidBodyAffector");
             int projectile = LayerMask.NameToLayer("Projectile");
@@ -83,7 +83,7 @@ namespace MiraVia.Abilities.SelfStab
                 {
                     if (body == held || body.IsDestroyed)
                         continue;
-                    BoplFixedMath.Fix strength = layer == projectile ? magnet.projectilePullStr : magnet.pullStr;
+                    Fix strength = layer == projectile ? magnet.projectilePullStr : magnet.pullStr;
                     if (Vec2.SqrMagnitude(transform.position - firepoint) < magnet.FastPullSqrRadius)
                         strength *= magnet.closePullStrMul;
                     body.AddForce(-strength * scale * dir, ForceMode2D.Force);
@@ -101,7 +101,7 @@ namespace MiraVia.Abilities.SelfStab
         /// Runs after every sim step; leaving berserk, or any state other than Idle with an item
         /// held, drops the second item.
         /// </summary>
-        private static void Postfix(MagnetGun __instance, BoplFixedMath.Fix simDeltaTime)
+        private static void Postfix(MagnetGun __instance, Fix simDeltaTime)
         {
             if (!SelfStabManager.Any)
                 return;
@@ -147,13 +147,13 @@ namespace MiraVia.Abilities.SelfStab
         {
             public bool Active;
             public bool WasLocked;
-            public BoplFixedMath.Fix Force;
-            public BoplFixedMath.Fix Mines;
-            public BoplFixedMath.Fix Ragdoll;
-            public BoplFixedMath.Fix Hole;
-            public BoplFixedMath.Fix Rock;
-            public BoplFixedMath.Fix Missile;
-            public BoplFixedMath.Fix Boulder;
+            public Fix Force;
+            public Fix Mines;
+            public Fix Ragdoll;
+            public Fix Hole;
+            public Fix Rock;
+            public Fix Missile;
+            public Fix Boulder;
         }
 
         /// <summary>
@@ -178,7 +178,7 @@ namespace MiraVia.Abilities.SelfStab
                 Boulder = __instance.FireBoulderForce
             };
             // Every throw force is scaled by one multiplier and restored in the finalizer.
-            BoplFixedMath.Fix mult = SelfStabTuning.MagnetThrow;
+            Fix mult = SelfStabTuning.MagnetThrow;
             __instance.FireForce = __state.Force * mult;
             __instance.FireForceMines = __state.Mines * mult;
             __instance.FireRagdollForce = __state.Ragdoll * mult;

@@ -27,8 +27,8 @@ namespace MiraVia.Abilities.SelfStab
             GameObject go = new GameObject("SlamChargeGlow");
             go.transform.SetParent(transform, false);
             glow = go.AddComponent<SpriteRenderer>();
-            glow.sprite = FreezeRay.IceArt.Glow;
-            glow.sharedMaterial = FreezeRay.IceArt.DefaultSpriteMaterial;
+            glow.sprite = IceArt.Glow;
+            glow.sharedMaterial = IceArt.DefaultSpriteMaterial;
             glow.sortingLayerID = ren != null ? ren.sortingLayerID : 0;
             // One order below the slam sprite so the aura draws behind it.
             glow.sortingOrder = ren != null ? ren.sortingOrder - 1 : 0;
@@ -71,11 +71,11 @@ namespace MiraVia.Abilities.SelfStab
             if (emberTimer <= 0f)
             {
                 emberTimer = Mathf.Lerp(0.08f, 0.02f, charge);
-                float ang = t * 9f + FreezeRay.VisualRandom.Range(0f, 6.28f);
+                float ang = t * 9f + VisualRandom.Range(0f, 6.28f);
                 Vector2 outward = new Vector2(Mathf.Cos(ang), Mathf.Sin(ang)) * (0.9f + 0.8f * charge);
-                BloodFx.Ember(c + (Vector3)outward, Vector2.up * FreezeRay.VisualRandom.Range(2f, 5f) - outward * 2f, layer, 31);
-                if (FreezeRay.VisualRandom.Range(0f, 1f) < 0.4f)
-                    BloodFx.Blob(c + (Vector3)outward, -outward * 3f, FreezeRay.VisualRandom.Range(0.10f, 0.20f), layer, 31);
+                BloodFx.Ember(c + (Vector3)outward, Vector2.up * VisualRandom.Range(2f, 5f) - outward * 2f, layer, 31);
+                if (VisualRandom.Range(0f, 1f) < 0.4f)
+                    BloodFx.Blob(c + (Vector3)outward, -outward * 3f, VisualRandom.Range(0.10f, 0.20f), layer, 31);
             }
             beatTimer -= dt;
             if (beatTimer <= 0f)
@@ -148,7 +148,7 @@ namespace MiraVia.Abilities.SelfStab
                 {
                     Vector2 p = start + dir * (len + step);
                     RaycastInformation info = det.PointCheckAllRoundedRects(new Vec2(
-                        (BoplFixedMath.Fix)p.x, (BoplFixedMath.Fix)p.y));
+                        (Fix)p.x, (Fix)p.y));
                     bool onPlatform = (bool)info && info.pp.fixTrans != null
                                       && info.pp.fixTrans.transform == platform;
                     if (!onPlatform) break;

@@ -139,8 +139,8 @@ namespace MiraVia.Abilities.SelfStab
             GameObject go = new GameObject("BloodRockGlow");
             go.transform.SetParent(transform, false);
             glow = go.AddComponent<SpriteRenderer>();
-            glow.sprite = FreezeRay.IceArt.Glow;
-            glow.sharedMaterial = FreezeRay.IceArt.DefaultSpriteMaterial;
+            glow.sprite = IceArt.Glow;
+            glow.sharedMaterial = IceArt.DefaultSpriteMaterial;
             glow.sortingLayerID = ren != null ? ren.sortingLayerID : 0;
             glow.sortingOrder = ren != null ? ren.sortingOrder - 1 : 0;
         }
@@ -158,7 +158,7 @@ namespace MiraVia.Abilities.SelfStab
             // Glow diameter is 1.8 to 2.8 times the ball's largest side, reaching full size at
             // speed 40, and is corrected for the glow sprite's width and parent scale.
             float scale = Mathf.Max(ren.bounds.size.x, ren.bounds.size.y) * (1.8f + Mathf.Clamp01(speed / 40f))
-                           / FreezeRay.IceArt.Glow.bounds.size.x / Mathf.Max(0.001f, Mathf.Abs(transform.lossyScale.x));
+                           / IceArt.Glow.bounds.size.x / Mathf.Max(0.001f, Mathf.Abs(transform.lossyScale.x));
             glow.transform.localScale = new Vector3(scale, scale, 1f);
             // Kept unrotated in world space so the glow does not spin with the ball.
             glow.transform.rotation = Quaternion.identity;
@@ -227,7 +227,7 @@ namespace MiraVia.Abilities.SelfStab
             GameObject go = new GameObject("BloodDrillBit");
             go.transform.SetParent(transform, false);
             bit = go.AddComponent<SpriteRenderer>();
-            bit.sharedMaterial = FreezeRay.IceArt.DefaultSpriteMaterial;
+            bit.sharedMaterial = IceArt.DefaultSpriteMaterial;
             bit.sortingLayerID = ren != null ? ren.sortingLayerID : 0;
             bit.sortingOrder = ren != null ? ren.sortingOrder + 2 : 10;
             BloodSounds.Play(BloodSounds.Kind.Crunch, 0.7f, 0.8f);
