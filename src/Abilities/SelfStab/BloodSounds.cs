@@ -368,7 +368,7 @@ namespace MiraVia.Abilities.SelfStab
             float prev = 0f;
             for (int i = 0; i < data.Length; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)SampleRate;
                 float rise = 1f + 0.18f * Mathf.Clamp01(t / 0.30f);
                 float metal = 0f;
                 for (int p = 0; p < partials.Length; p++)
@@ -393,7 +393,7 @@ namespace MiraVia.Abilities.SelfStab
             var lp = new BandPass();
             for (int i = 0; i < data.Length; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)SampleRate;
                 // Two beats, the second 0.19 s later, lower in level and higher in pitch, giving
                 // the lub-dub pair.
                 float thump = Thump(t, 0f, 46f, 1f) + Thump(t, 0.19f, 58f, 0.85f);
@@ -431,7 +431,7 @@ namespace MiraVia.Abilities.SelfStab
             var body = new BandPass();
             for (int i = 0; i < data.Length; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)SampleRate;
                 float white = Noise(rng);
                 // Gercek degme: onceki YUKSEK frekans (keskin, metalik cizilme) — uzerinde uzun robotik bir sesin
                 // bosaltildigi saniye boyunca DUZ kaliyordu; artik armoni surukluyor, sabit deger tum olayda kalmiyor
@@ -466,7 +466,7 @@ namespace MiraVia.Abilities.SelfStab
             float freq = 260f + (float)rng.NextDouble() * 200f;
             for (int i = 0; i < data.Length; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)SampleRate;
                 float white = Noise(rng);
                 float env = Mathf.Sin(Mathf.PI * Mathf.Clamp01(t / 0.30f));
                 float wobble = freq * (1f + 0.6f * Mathf.Sin(2f * Mathf.PI * 13f * t + seed));
@@ -488,7 +488,7 @@ namespace MiraVia.Abilities.SelfStab
             var lp = new BandPass();
             for (int i = 0; i < data.Length; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)SampleRate;
                 // The squared raised sine gives pulses at 6.5 per second, and the filter opens on
                 // each pulse.
                 float env = Mathf.Pow(0.5f + 0.5f * Mathf.Sin(13f * Mathf.PI * t - 1.5f), 2f);
@@ -508,14 +508,14 @@ namespace MiraVia.Abilities.SelfStab
             float phase = 0f;
             for (int i = 0; i < data.Length; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)SampleRate;
                 float white = Noise(rng);
                 // A one-pole low-pass with coefficient 0.2, used in place of BandPass.
                 lpOut += (white - lpOut) * 0.2f;
                 float f = Mathf.Lerp(420f, 160f, Mathf.Clamp01(t / 0.08f)) * pitch;
                 // The phase is accumulated sample by sample, so the sweeping frequency stays
                 // continuous with no jumps.
-                phase += 2f * Mathf.PI * f / 44100f;
+                phase += 2f * Mathf.PI * f / SampleRate;
                 data[i] = (Mathf.Sin(phase) * 0.7f + lpOut * 0.5f)
                     * Mathf.Exp(-t * 35f) * Mathf.Clamp01(t / 0.003f);
             }
@@ -531,9 +531,9 @@ namespace MiraVia.Abilities.SelfStab
             float lpOut = 0f;
             for (int i = 0; i < data.Length; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)SampleRate;
                 float thumpFreq = Mathf.Lerp(90f, 32f, Mathf.Clamp01(t / 0.6f));
-                phase += 2f * Mathf.PI * thumpFreq / 44100f;
+                phase += 2f * Mathf.PI * thumpFreq / SampleRate;
                 float thump = Mathf.Sin(phase) * 1.1f * Mathf.Exp(-t * 3.5f);
                 float white = Noise(rng);
                 // The low-pass coefficient closes from 0.6 to 0.04 over 0.4 s, so the noise gets
@@ -553,7 +553,7 @@ namespace MiraVia.Abilities.SelfStab
             float lp1 = 0f, lp2 = 0f;
             for (int i = 0; i < data.Length; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)SampleRate;
                 float white = Noise(rng);
                 // Both one-pole stages open as t grows. Their difference acts as a band that rises
                 // with time.
@@ -578,13 +578,13 @@ namespace MiraVia.Abilities.SelfStab
                 // changes every clip.
                 float start = (float)rng.NextDouble() * 0.5f;
                 float freq = 180f + (float)rng.NextDouble() * 220f;
-                int offset = Mathf.FloorToInt(start * 44100f);
-                int len = Mathf.FloorToInt(0.07f * 44100f);
+                int offset = Mathf.FloorToInt(start * SampleRate);
+                int len = Mathf.FloorToInt(0.07f * SampleRate);
                 float phase = 0f;
                 for (int i = 0; i < len && offset + i < data.Length; i++)
                 {
-                    float t = i / 44100f;
-                    phase += 2f * Mathf.PI * freq * (1f + t * 6f) / 44100f;
+                    float t = i / (float)SampleRate;
+                    phase += 2f * Mathf.PI * freq * (1f + t * 6f) / SampleRate;
                     data[offset + i] += Mathf.Sin(phase) * Mathf.Exp(-t * 40f) * Mathf.Clamp01(t / 0.004f);
                 }
             }
@@ -600,9 +600,9 @@ namespace MiraVia.Abilities.SelfStab
             float phase = 0f;
             for (int i = 0; i < data.Length; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)SampleRate;
                 float freq = 95f * (1f + 0.08f * Mathf.Sin(2f * Mathf.PI * 5.5f * t)) * (1f - 0.25f * t / 1.2f);
-                phase += 2f * Mathf.PI * freq / 44100f;
+                phase += 2f * Mathf.PI * freq / SampleRate;
                 // A sawtooth in [-1, 1) derived from the accumulated phase.
                 float wave = Mathf.Repeat(phase / (2f * Mathf.PI), 1f) * 2f - 1f;
                 float body = lp.Process(wave + Noise(rng) * 0.3f, 420f + 120f * Mathf.Sin(6f * Mathf.PI * t), 3f);
@@ -613,13 +613,13 @@ namespace MiraVia.Abilities.SelfStab
             {
                 float start = (float)rng.NextDouble() * 1.1f;
                 float freq = 140f + (float)rng.NextDouble() * 260f;
-                int offset = Mathf.FloorToInt(start * 44100f);
-                int len = Mathf.FloorToInt(0.06f * 44100f);
+                int offset = Mathf.FloorToInt(start * SampleRate);
+                int len = Mathf.FloorToInt(0.06f * SampleRate);
                 float ph = 0f;
                 for (int i = 0; i < len && offset + i < data.Length; i++)
                 {
-                    float lt = i / 44100f;
-                    ph += 2f * Mathf.PI * freq * (1f + lt * 9f) / 44100f;
+                    float lt = i / (float)SampleRate;
+                    ph += 2f * Mathf.PI * freq * (1f + lt * 9f) / SampleRate;
                     data[offset + i] += Mathf.Sin(ph) * Mathf.Exp(-lt * 45f) * Mathf.Clamp01(lt / 0.003f) * 0.9f;
                 }
             }
@@ -635,7 +635,7 @@ namespace MiraVia.Abilities.SelfStab
             var extra = new BandPass();
             for (int i = 0; i < data.Length; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)SampleRate;
                 float white = Noise(rng);
                 float env = Mathf.Sin(Mathf.PI * Mathf.Clamp01(t / 0.45f));
                 float fizz = hp.Process(white, 5200f, 0.8f) * 0.6f;
@@ -655,7 +655,7 @@ namespace MiraVia.Abilities.SelfStab
             var lp = new BandPass();
             for (int i = 0; i < data.Length; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)SampleRate;
                 float env = Mathf.Clamp01(t / 0.04f) * Mathf.Exp(-t * 3f);
                 // The centre frequency falls from 3200 Hz at 0 s to 2240 Hz at 0.8 s.
                 data[i] = lp.Process(Noise(rng), 3200f - 1200f * t, 0.7f) * env;
@@ -671,7 +671,7 @@ namespace MiraVia.Abilities.SelfStab
             var lp = new BandPass();
             for (int i = 0; i < data.Length; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)SampleRate;
                 // The density of snaps starts at 12 percent of samples and falls by a factor e
                 // every 0.1 s.
                 float density = 0.12f * Mathf.Exp(-t * 10f);
@@ -691,9 +691,9 @@ namespace MiraVia.Abilities.SelfStab
             float phase = 0f;
             for (int i = 0; i < data.Length; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)SampleRate;
                 float f = Mathf.Lerp(700f, 180f, Mathf.Clamp01(t / 0.10f)) * pitch;
-                phase += 2f * Mathf.PI * f / 44100f;
+                phase += 2f * Mathf.PI * f / SampleRate;
                 data[i] = (Mathf.Sin(phase) + Noise(rng) * 0.4f * Mathf.Exp(-t * 60f))
                     * Mathf.Exp(-t * 22f) * Mathf.Clamp01(t / 0.002f);
             }
@@ -710,9 +710,9 @@ namespace MiraVia.Abilities.SelfStab
             var rumble = new BandPass();
             for (int i = 0; i < data.Length; i++)
             {
-                float t = i / 44100f;
+                float t = i / (float)SampleRate;
                 float thumpFreq = Mathf.Lerp(170f, 60f, Mathf.Clamp01(t / 1.0f));
-                phase += 2f * Mathf.PI * thumpFreq / 44100f;
+                phase += 2f * Mathf.PI * thumpFreq / SampleRate;
                 float pulse = Mathf.Repeat(phase / (2f * Mathf.PI), 1f) * 2f - 1f;
                 float white = Noise(rng);
                 // Mixes pulse and noise through a one-pole low-pass with coefficient 0.08.
@@ -737,7 +737,7 @@ namespace MiraVia.Abilities.SelfStab
             {
                 // The frequency is clamped to 20 Hz up to 45 percent of the sample rate, about
                 // 19845 Hz, which keeps w below pi and the filter stable.
-                float w = 2f * Mathf.PI * Mathf.Clamp(freq, 20f, 44100f * 0.45f) / 44100f;
+                float w = 2f * Mathf.PI * Mathf.Clamp(freq, 20f, SampleRate * 0.45f) / SampleRate;
                 float alpha = Mathf.Sin(w) / (2f * q);
                 float cosw = Mathf.Cos(w);
                 float a0 = 1f + alpha;
