@@ -142,7 +142,6 @@ namespace MiraVia.Abilities.SelfStab
             // Surface tangent, the normal turned a quarter turn, along which each pair is spread.
             Vec2 tangent = new Vec2(strikeNormal.y, -strikeNormal.x);
 
-            int built = 0;
             Fix d = default;
             for (int ring = 0; ring < 2; ring++)
             {
@@ -159,7 +158,6 @@ namespace MiraVia.Abilities.SelfStab
 
                     // The far ring starts SideSpikeStagger later than the near ring.
                     Spawn(prefab, ground, at - n * d, n, playerScale * SelfStabTuning.SideSpikeScale, owner, SelfStabTuning.SideSpikeStagger * (Fix)ring);
-                    built++;
                 }
             }
         }

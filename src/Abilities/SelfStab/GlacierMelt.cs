@@ -342,7 +342,7 @@ namespace MiraVia.Abilities.SelfStab
                     puff.MaxLife = FreezeRay.VisualRandom.Range(0.6f, 1f);
                     puff.FadeIn = 0.1f;
                     puff.FadeStart = 0.3f;
-                    Drop((Vector3)hit, -dir.x * FreezeRay.VisualRandom.Range(2f, 5f)
+                    Drop(hit, -dir.x * FreezeRay.VisualRandom.Range(2f, 5f)
                          + FreezeRay.VisualRandom.Range(-1.5f, 1.5f),
                          FreezeRay.VisualRandom.Range(1f, 4f), 0.22f);
                 }
